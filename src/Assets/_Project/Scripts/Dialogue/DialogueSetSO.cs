@@ -1,0 +1,10 @@
+using UnityEngine;
+
+namespace Phalanx.Dialogue
+{
+    [CreateAssetMenu(menuName = "Phalanx/DialogueSet")]
+    public class DialogueSetSO : ScriptableObject
+    {
+        public DialogueLine[] Lines;
+    }
+}
