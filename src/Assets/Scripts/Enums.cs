@@ -1,12 +1,3 @@
-namespace Phalanx.Dialogue
-{
-	public enum DialogueTrigger
-	{
-		BattleStart, TurnStart, LowHpTurnStart, LowHpTurnEnd,
-		KillingBlow, BeforeDeath, OnDeath, BattleEnd,
-	}
-}
-
 namespace Phalanx.Grid
 {
 	public enum TileType { Normal, Impassable, Void }
@@ -47,7 +38,7 @@ namespace Phalanx.Units
 
 	public enum WeaponGrip { None, OneHanded, TwoHanded }
 	public enum AbilitySource { Race, Class, Learned }
-	public enum AbilityCategory { Physical, Mental }
+	public enum AbilityCategory { Physical, Mental, Defense }
 	public enum AbilityVisual { None, Melee, Projectile }
 	public enum AbilityAnim { Auto, Attack, Cast, Defend, None, Shout }
 	public enum TargetingMode

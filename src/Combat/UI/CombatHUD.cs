@@ -94,7 +94,7 @@ namespace Phalanx.UI
             _selectedAbility = evt.SelectedAbility;
             _charge = evt.Charge;
             // Back at the root (or out of the turn): forget the chosen category.
-            if (evt.Phase == PlayerTurnPhase.RootMenu || evt.Phase == PlayerTurnPhase.None)
+            if (evt.Phase == PlayerTurnPhase.RootMenu || evt.Phase == PlayerTurnPhase.Idle)
                 _category = null;
             Refresh();
         }
@@ -114,7 +114,7 @@ namespace Phalanx.UI
             }
 
             bool show = _activeUnit != null
-                     && _phase != PlayerTurnPhase.None
+                     && _phase != PlayerTurnPhase.Idle
                      && _phase != PlayerTurnPhase.TargetLockSelect
                      && _phase != PlayerTurnPhase.AttackPreview
                      && _phase != PlayerTurnPhase.ActionResolving;

@@ -370,10 +370,10 @@ namespace Phalanx.Units
         /// <summary>The stat an ability SCALES its Power with (attack / spell): the authored pick, else
         /// Strength for physical actives and Spellpower for spells.</summary>
         public static CombatStat ResolveAttack(CombatStat picked, AbilityCategory cat)
-            => picked != CombatStat.None ? picked : (cat == AbilityCategory.Active ? CombatStat.Strength : CombatStat.Spellpower);
+            => picked != CombatStat.Auto ? picked : (cat == AbilityCategory.Physical ? CombatStat.Strength : CombatStat.Spellpower);
         /// <summary>The stat the defender DECIDES with: the authored GUARD pick, else the substance's own
         /// (physical → Resilience, magic → Warding).</summary>
         public static CombatStat ResolveGuard(CombatStat picked, AbilityCategory cat)
-            => picked != CombatStat.None ? picked : (cat == AbilityCategory.Active ? CombatStat.Resilience : CombatStat.Warding);
+            => picked != CombatStat.Auto ? picked : (cat == AbilityCategory.Physical ? CombatStat.Resilience : CombatStat.Warding);
     }
 }

@@ -138,7 +138,7 @@ namespace Phalanx.Combat
                 return;
             }
             var r = e.Target.State.Resources;
-            string elem = e.Element != Element.None ? $" {e.Element}" : "";
+            string elem = e.Element != ElementFlags.None ? $" {e.Element}" : "";
             // The optional cause describes what the event was (status tick, AoE,
             // backlash, ...); HP follows in the parenthetical.
             string hpTag = $"  (HP {r.CurrentHP}/{r.MaxHP})";

@@ -140,7 +140,7 @@ namespace Phalanx.Combat
 
             // Reaction prompt: only single-target attacks on a player-side unit can be reacted to
             // (area effects are indefensible).
-            var rx = !ability.IsAreaEffect && target.Faction == Faction.Ally
+            var rx = !ability.IsAreaEffect && target.Faction == Faction.Player
                 ? AffordableReactions(attacker, target, ability) : new System.Collections.Generic.List<(ReactionChoice, AbilityData)>();
             bool prompt = rx.Count >= 1;
             int rxDodge = 0, rxCounter = 0, rxBlock = 0;
@@ -167,7 +167,7 @@ namespace Phalanx.Combat
                 EventBus.Unsubscribe<PlayerReactionChosenEvent>(Handler);
                 ActionSystem.Instance?.SetPendingReaction(target, choice, rxAbility);
             }
-            else if (attacker.Faction != Faction.Ally)
+            else if (attacker.Faction != Faction.Player)
             {
                 yield return new WaitUntil(AckPressed);
             }

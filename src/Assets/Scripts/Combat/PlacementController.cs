@@ -106,7 +106,7 @@ namespace Phalanx.Combat
         private void Redraw()
         {
             foreach (var c in _zone) SetHl(c, TileHighlight.Movement);
-            foreach (var kv in _placed) SetHl(kv.Value, kv.Key == _selected ? TileHighlight.Attack : TileHighlight.Path);
+            foreach (var kv in _placed) SetHl(kv.Value, kv.Key == _selected ? TileHighlight.Attack : TileHighlight.Selected);
         }
 
         private static void SetHl(Vector2Int c, TileHighlight h)

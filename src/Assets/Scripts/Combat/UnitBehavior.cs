@@ -153,7 +153,7 @@ namespace Phalanx.Combat
                 Vector2Int anchor = kvp.Key;
                 if (anchor == self.GridCoord || !kvp.Value.Standable) continue; // own tile is not a destination; skip non-standable cells
                 int drop = kvp.Value.MaxDrop;
-                int fall = combat.FallDamageFromDrop(self, drop, withArmor: false);
+                int fall = combat.FallDamageFromDrop(self, drop, forced: false);
                 if (fall >= hpNow) continue; // never pick a landing that would kill this unit
                 float score = FootprintDistance(anchor, size, target) + fall * SelfPreservation * FallWeightPerLevel;
                 if (score < bestScore) { bestScore = score; best = anchor; }
@@ -177,7 +177,7 @@ namespace Phalanx.Combat
             {
                 Vector2Int anchor = kvp.Key;
                 if (anchor == self.GridCoord || !kvp.Value.Standable) continue;
-                int fall = combat.FallDamageFromDrop(self, kvp.Value.MaxDrop, withArmor: false);
+                int fall = combat.FallDamageFromDrop(self, kvp.Value.MaxDrop, forced: false);
                 if (fall >= hpNow) continue; // a fleeing unit doesn't step off a cliff — it stands instead
                 int dist = FootprintDistance(anchor, size, threat);
                 if (dist <= now) continue; // not getting away — nothing better than holding here

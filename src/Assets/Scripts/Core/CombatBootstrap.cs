@@ -193,7 +193,7 @@ public class CombatBootstrap : MonoBehaviour
         var equipment = UnitBuilder.EffectiveEquipment(member);
         int hpMod = 0, staminaMod = 0, speedMod = 0;
         var equipStats = new Phalanx.Units.StatBlock();
-        var equipRes = Phalanx.Units.ElementFlags.None, equipWeak = Phalanx.Units.ElementFlags.None,
+        Phalanx.Units.ElementFlags equipRes = Phalanx.Units.ElementFlags.None, equipWeak = Phalanx.Units.ElementFlags.None,
             equipAbs = Phalanx.Units.ElementFlags.None, equipImm = Phalanx.Units.ElementFlags.None;
         foreach (var it in equipment)
         {
@@ -295,7 +295,7 @@ public class CombatBootstrap : MonoBehaviour
             if (it?.GrantedStatuses != null)
                 foreach (var status in it.GrantedStatuses)
                     if (status != null)
-                        unit.State.StatusEffects.AddEffect(new Phalanx.Units.DataStatusEffect(status));
+                        unit.State.StatusEffects.AddEffect(new Phalanx.Units.DataStatusEffect(status, null, status.DefaultDuration));
         if (_fallbackAttack != null && !unit.State.EquippedActives().Any())
         {
             // No equipped active at all: learn and equip the fallback attack.

@@ -5,6 +5,11 @@ using Phalanx.Units;
 
 namespace Phalanx.Combat
 {
+    /// <summary>How a battle stands: still going, won or lost.</summary>
+    public enum BattleResult { Ongoing, Victory, Defeat }
+
+    /// <summary>Battle has started: every unit is placed and the turn order is set.</summary>
+    public readonly struct BattleStartedEvent { }
     /// <summary>Battle has ended; carries the result.</summary>
     public readonly struct BattleEndedEvent
     {
@@ -169,4 +174,16 @@ namespace Phalanx.Combat
             AbilityData selectedAbility = null, ChargingState charge = null, CombatPreviewData preview = null)
         { Phase = phase; ActiveUnit = activeUnit; SelectedAbility = selectedAbility; Charge = charge; Preview = preview; }
     }
+
+    /// <summary>A unit committed a charged ability; it fires when its ticks run out.</summary>
+    public readonly struct ChargeCommittedEvent
+    {
+        public readonly Unit Caster;
+        public readonly AbilityData Ability;
+        public ChargeCommittedEvent(Unit caster, AbilityData ability) { Caster = caster; Ability = ability; }
+    }
+    /// <summary>The attack preview was dismissed.</summary>
+    public readonly struct CombatPreviewHiddenEvent { }
+    /// <summary>The player confirmed the previewed attack.</summary>
+    public readonly struct PlayerConfirmAttackEvent { }
 }

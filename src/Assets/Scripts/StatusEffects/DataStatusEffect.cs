@@ -42,7 +42,7 @@ namespace Phalanx.Units
                     if (So.IncomingDamageMult != 1f)
                         dr.MitigationMultiplier *= So.IncomingDamageMult;
                     // Block stance bonuses apply to physical damage only.
-                    if (dr.Packet != null && dr.Packet.Category == AttackCategory.Damage)
+                    if (dr.Packet != null && dr.Packet.Category == AbilityCategory.Physical)
                     {
                         if (So.BlockChanceBonus > 0)
                         {

@@ -12,7 +12,7 @@ namespace Phalanx.Units
         {
             if (context is DamageReceiveContext dr &&
                 dr.Packet != null &&
-                dr.Packet.Category == AttackCategory.Damage)
+                dr.Packet.Category == AbilityCategory.Physical)
             {
                 // Block chance by facing: front 95, side 60, otherwise 25.
                 int blockChance;

@@ -2056,7 +2056,7 @@ namespace Phalanx.UI
         private VisualElement StatTable(PartyMember m)
         {
             var eff = UnitBuilder.EffectiveStats(m);
-            StatBlock s = eff.eff;
+            StatBlock s = eff.stats;
             (string key, int value)[] s1 =
             {
                 ("STR", s.Strength), ("RES", s.Resilience), ("SPL", s.Spellpower), ("WRD", s.Warding),
@@ -2095,11 +2095,11 @@ namespace Phalanx.UI
         private VisualElement StatChips(PartyMember m)
         {
             var eff = UnitBuilder.EffectiveStats(m);
-            StatBlock s = eff.eff;
+            StatBlock s = eff.stats;
             VisualElement r = Row();
             r.style.flexWrap = Wrap.Wrap;
-            r.Add(Chip("HP", eff.mhp));
-            r.Add(Chip("ST", eff.mst));
+            r.Add(Chip("HP", eff.hp));
+            r.Add(Chip("ST", eff.stamina));
             r.Add(Chip("STR", s.Strength));
             r.Add(Chip("RES", s.Resilience));
             r.Add(Chip("SPL", s.Spellpower));

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Phalanx.Core;
 using UnityEngine;
 using Phalanx.Combat;
-using Phalanx.Items;
 using Phalanx.Grid;
 
 namespace Phalanx.Units
@@ -560,7 +559,7 @@ namespace Phalanx.Units
             }
             // a unit that is charging an action returns to its cast stance
             bool charging = ActionSystem.Instance != null && ActionSystem.Instance.IsCharging(this);
-            Anim?.SetState(charging ? UnitAnimationState.CastStance : UnitAnimationState.Idle);
+            Anim?.SetState(charging ? UnitAnimationState.ChargingIdle : UnitAnimationState.Idle);
             _moveCoroutine = null;
         }
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Phalanx.Core;
-using Phalanx.Progression;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;

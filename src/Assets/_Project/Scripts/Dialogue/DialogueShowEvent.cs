@@ -17,4 +17,7 @@ namespace Phalanx.Dialogue
             Roleplay = roleplay;
         }
     }
+
+    /// <summary>The dialogue line on screen was dismissed.</summary>
+    public readonly struct DialogueHideEvent { }
 }

@@ -173,7 +173,7 @@ namespace Phalanx.Combat
             MovementProfile profile;
             switch (mode.Vertical)
             {
-                case VerticalMode.IgnoreHeight: profile = MovementProfile.Walking(0); break;
+                case VerticalMode.GroundedNoJump: profile = MovementProfile.Walking(0); break;
                 case VerticalMode.Aerial:
                     profile = new MovementProfile(true, 0, mode.ClearsObstacles, mode.Airborne);
                     break;
@@ -379,7 +379,7 @@ namespace Phalanx.Combat
             var from = unit.GridCoord;
             int fallDmg = FallDamageForPath(unit, path);
 
-            res.ModifyStamina(-cost, immediate: true);
+            res.ModifyStamina(-cost, voluntary: true);
 
             unit.WalkPath(path);
             EventBus.Publish(new UnitMovedEvent(unit, from, targetCoord));
@@ -413,7 +413,7 @@ namespace Phalanx.Combat
             cost = Mathf.Min(cost, spendable); // capped at what's spendable; a blink takes no fall damage
             var from = unit.GridCoord;
 
-            res.ModifyStamina(-cost, immediate: true);
+            res.ModifyStamina(-cost, voluntary: true);
             unit.Blink(targetCoord);
             EventBus.Publish(new UnitMovedEvent(unit, from, targetCoord));
             ApplyContentDamage(unit, targetCoord);
@@ -438,7 +438,7 @@ namespace Phalanx.Combat
             }
 
             if (res.CurrentStamina - cost < res.StaminaFloor) return false;
-            res.ModifyStamina(-cost, immediate: true);
+            res.ModifyStamina(-cost, voluntary: true);
 
             var centerTile = aoeCenter != null ? GridSystem.Instance?.GetTile(aoeCenter.Value) : null;
             EnqueueAction(AnnounceAndApply(unit, ability, targets, PrimaryTarget(targets, centerTile, lockUnit), aoeCenter));
@@ -553,7 +553,7 @@ namespace Phalanx.Combat
                 }
                 else
                 {
-                    res.ModifyStamina(-charge.EffectiveCost, immediate: false);
+                    res.ModifyStamina(-charge.EffectiveCost, voluntary: false);
                 }
 
                 var targets = charge.Targets;
@@ -1444,7 +1444,7 @@ namespace Phalanx.Combat
             if (chance <= 0 || defender.State.Resources.CurrentStamina < cost) return ReactionResult.None;
             if (!Roll(chance)) return ReactionResult.None;
 
-            defender.State.Resources.ModifyStamina(-cost, immediate: false);
+            defender.State.Resources.ModifyStamina(-cost, voluntary: false);
             EventBus.Publish(new ReactionUsedEvent(defender, attacker, rx.AbilityName, true));
 
             bool avoided = false, mitigated = false;

@@ -20,4 +20,16 @@ namespace Phalanx.UI
         public readonly bool TargetUnit;
         public PlayerTargetLockChosenEvent(bool targetUnit) { TargetUnit = targetUnit; }
     }
+
+    /// <summary>The player asked to move the active unit.</summary>
+    public readonly struct PlayerMoveRequestedEvent { }
+
+    /// <summary>The player asked to act with the active unit.</summary>
+    public readonly struct PlayerActRequestedEvent { }
+
+    /// <summary>The player asked to end the active unit's turn.</summary>
+    public readonly struct PlayerEndTurnRequestedEvent { }
+
+    /// <summary>The player backed out of the current menu step.</summary>
+    public readonly struct PlayerMenuBackEvent { }
 }

@@ -248,7 +248,7 @@ namespace Phalanx.Units
                 // An explicit None means NO caster clip: keep the current
                 // visual state.
                 case AbilityAnim.None:    return _current;
-                default:                  return ability.Category == TargetCategory.Enemy
+                default:                  return !ability.IsBeneficialTargeting
                                               ? UnitAnimationState.Attacking
                                               : UnitAnimationState.Casting;
             }

@@ -56,7 +56,7 @@ namespace Phalanx.Combat
             float detRadius = p != null ? p.DetonationRadius : ability.DetonationRadiusAt(tier);
             string onHitSfx = p != null ? p.OnHitSfxId : null;
             string fireSfx = p != null ? p.OnFireSfxId : null;
-            ProjectileVfx vfx = p != null ? p.Vfx : ProjectileVfx.Streak;
+            ProjectileVfx vfx = p != null ? p.Vfx : ProjectileVfx.Trail;
             var particles = System.Array.Empty<ParticleSystem>();
             bool faceTravel = p != null && p.FaceTravel;
             Quaternion faceOffset = p != null ? Quaternion.Euler(p.FaceOffsetEuler) : Quaternion.identity;

@@ -1,0 +1,134 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UIElements;
+
+namespace Phalanx.Player
+{
+    /// <summary>
+    /// One run of the game as the player sees it: boots like the Unity player, runs frames at a
+    /// fixed step, and plays the user's commands. The console start and the tests both use it.
+    /// </summary>
+    public sealed class Session
+    {
+        public const float FrameStep = 1f / 30f;
+
+        public const string Help = "commands: show | click TEXT | key NAME | tile X Y | type TEXT | wait SECONDS | quit";
+
+        private int _logLines;
+
+        public Session()
+        {
+            Application.logMessageReceived += (_, _, _) => _logLines++;
+        }
+
+        /// <summary>Registers the scenes, calls the [RuntimeInitializeOnLoadMethod]s around loading
+        /// Title, and runs frames until the title screen has settled.</summary>
+        public void Boot()
+        {
+            Scenes.RegisterAll();
+            var game = typeof(Phalanx.Core.GameStateManager).Assembly;
+            Engine.RunInitializers(RuntimeInitializeLoadType.BeforeSceneLoad, game);
+            if (Engine.HasScene("Title")) Engine.LoadScene("Title");
+            Engine.RunInitializers(RuntimeInitializeLoadType.AfterSceneLoad, game);
+            Settle();
+        }
+
+        /// <summary>Runs one command; returns what changed on screen, or null for quit.</summary>
+        public string Execute(string line)
+        {
+            line = line.Trim();
+            if (line.Length == 0) return "";
+            int space = line.IndexOf(' ');
+            string verb = (space < 0 ? line : line.Substring(0, space)).ToLowerInvariant();
+            string arg = space < 0 ? "" : line.Substring(space + 1).Trim();
+            List<string> before = ScreenText.Lines();
+            string scene = Engine.ActiveScene;
+            switch (verb)
+            {
+                case "quit":
+                    return null;
+                case "show":
+                    return Show();
+                case "click":
+                    string clicked = Click(arg);
+                    if (clicked != null) return clicked;
+                    break;
+                case "key":
+                    if (arg.Length == 0) return "key NAME (escape, space, enter…)";
+                    Keyboard.current.Press(arg);
+                    break;
+                case "type":
+                    if (!UIToolkitHost.Type(arg)) return "no text field has the focus";
+                    break;
+                case "wait":
+                    if (!float.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out float seconds)) return "wait SECONDS";
+                    Run(seconds);
+                    break;
+                default:
+                    return Help;
+            }
+            Settle();
+            return Changes(before, scene);
+        }
+
+        /// <summary>The whole visible UI, one line per row.</summary>
+        public string Show() => string.Join(Environment.NewLine, ScreenText.Lines());
+
+        /// <summary>Runs frames for this many seconds of game time.</summary>
+        public void Run(float seconds)
+        {
+            for (float t = 0f; t < seconds; t += FrameStep) Engine.Step(FrameStep);
+        }
+
+        /// <summary>Runs frames until the screen and the log have been still for a second
+        /// (the game waits for the player), or for at most <paramref name="maxSeconds"/>.</summary>
+        public void Settle(float maxSeconds = 30f)
+        {
+            string last = null;
+            int logs = _logLines;
+            float still = 0f;
+            for (float t = 0f; t < maxSeconds && still < 1f; t += FrameStep)
+            {
+                Engine.Step(FrameStep);
+                string now = string.Join("\n", ScreenText.Lines());
+                bool quiet = now == last && logs == _logLines;
+                still = quiet ? still + FrameStep : 0f;
+                last = now;
+                logs = _logLines;
+            }
+        }
+
+        private string Click(string text)
+        {
+            if (text.Length == 0) return "click TEXT";
+            VisualElement target = ScreenText.Find(text);
+            if (target != null)
+                return UIToolkitHost.Click(target) ? null : $"'{text}' is disabled";
+            foreach (var (rect, label) in GUIHost.Labels)
+            {
+                if (!string.Equals(label.Trim(), text, StringComparison.OrdinalIgnoreCase)) continue;
+                GUIHost.QueueMouse(EventType.MouseDown, rect.center);
+                GUIHost.QueueMouse(EventType.MouseUp, rect.center);
+                return null;
+            }
+            return $"nothing visible reads '{text}'";
+        }
+
+        /// <summary>The lines that appeared or went away, or the whole screen after a scene change.</summary>
+        private string Changes(List<string> before, string scene)
+        {
+            List<string> after = ScreenText.Lines();
+            if (Engine.ActiveScene != scene) return string.Join(Environment.NewLine, after);
+            var gone = new List<string>(before);
+            var added = new List<string>();
+            foreach (string l in after)
+                if (!gone.Remove(l)) added.Add(l);
+            if (added.Count == 0 && gone.Count == 0) return "(no change)";
+            return string.Join(Environment.NewLine, gone.Select(l => "- " + l).Concat(added.Select(l => "+ " + l)));
+        }
+    }
+}

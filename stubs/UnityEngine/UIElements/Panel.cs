@@ -1,0 +1,42 @@
+// Stand-in for Unity UI Toolkit: IPanel (one per live UIDocument) and RuntimePanelUtils (screen/world to panel coordinates).
+namespace UnityEngine.UIElements
+{
+    /// <summary>The panel a document's tree is drawn in. Panel coordinates: pixels from the top-left of the screen.</summary>
+    public interface IPanel
+    {
+        /// <summary>The panel's root element (the document's root).</summary>
+        VisualElement visualTree { get; }
+
+        /// <summary>The topmost pickable element at a point; the stand-in has no hit testing and returns null.</summary>
+        VisualElement Pick(Vector2 point);
+    }
+
+    /// <summary>The panel of one UIDocument (internal to the stand-in).</summary>
+    internal sealed class DocumentPanel : IPanel
+    {
+        private readonly UIDocument _document;
+
+        internal DocumentPanel(UIDocument document)
+        {
+            _document = document;
+        }
+
+        public VisualElement visualTree => _document.rootVisualElement;
+
+        public VisualElement Pick(Vector2 point) => null;
+    }
+
+    public static class RuntimePanelUtils
+    {
+        /// <summary>Screen point (origin bottom-left) to panel point (origin top-left): y is flipped.</summary>
+        public static Vector2 ScreenToPanel(IPanel panel, Vector2 screenPosition) =>
+            new Vector2(screenPosition.x, Screen.height - screenPosition.y);
+
+        /// <summary>World point to panel point through the camera's WorldToScreenPoint, then y flipped.</summary>
+        public static Vector2 CameraTransformWorldToPanel(IPanel panel, Vector3 worldPosition, Camera camera)
+        {
+            Vector3 screen = camera.WorldToScreenPoint(worldPosition);
+            return ScreenToPanel(panel, new Vector2(screen.x, screen.y));
+        }
+    }
+}
