@@ -61,6 +61,10 @@ namespace Phalanx.Player
                     if (arg.Length == 0) return "key NAME (escape, space, enter…)";
                     Keyboard.current.Press(arg);
                     break;
+                case "tile":
+                    string missed = Tile(arg);
+                    if (missed != null) return missed;
+                    break;
                 case "type":
                     if (!UIToolkitHost.Type(arg)) return "no text field has the focus";
                     break;
@@ -116,6 +120,25 @@ namespace Phalanx.Player
                 return null;
             }
             return $"nothing visible reads '{text}'";
+        }
+
+        /// <summary>Moves the mouse onto the grid tile's screen point (through the camera) and clicks.</summary>
+        private string Tile(string arg)
+        {
+            string[] xy = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (xy.Length != 2 || !int.TryParse(xy[0], out int x) || !int.TryParse(xy[1], out int y)) return "tile X Y";
+            var grid = Phalanx.Grid.GridSystem.Instance;
+            var tile = grid != null ? grid.GetTile(new Vector2Int(x, y)) : null;
+            if (tile == null || Camera.main == null) return $"no tile ({x}, {y}) on screen";
+            UIToolkitHost.Hover(null);
+            for (int i = 0; i < 2; i++)
+            {
+                Vector3 screen = Camera.main.WorldToScreenPoint(grid.StandPosition(tile));
+                Mouse.current.MoveTo(new Vector2(screen.x, screen.y));
+                if (i == 0) Engine.Step(FrameStep);
+            }
+            Mouse.current.Click();
+            return null;
         }
 
         /// <summary>The lines that appeared or went away, or the whole screen after a scene change.</summary>

@@ -3,6 +3,7 @@
 //   - a field of a UnityEngine.Object type holds the Resources path of another asset (loaded once, cached by path);
 //   - [SerializeReference] fields and asset files name their concrete type in "$type" (full or simple class name);
 //   - as in Unity, loaded arrays/lists are never null, strings are "" and nested [Serializable] objects exist;
+//   - a VisualTreeAsset is read from <path>.uxml and a StyleSheet from <path>.uss;
 //   - art with no file (Sprite, Texture2D, Material, AudioClip…) is a blank placeholder.
 using System;
 using System.Collections;
@@ -35,9 +36,12 @@ namespace UnityEngine
 
             Object asset = null;
             string json = Path.Combine(Root, path + ".json");
-            string uxml = Path.Combine(Root, path + ".uxml");
+            string uxml = Path.Combine(Root, path + ".uxml"), uss = Path.Combine(Root, path + ".uss");
             if (typeof(UIElements.VisualTreeAsset).IsAssignableFrom(type) && File.Exists(uxml))
-                asset = UIElements.VisualTreeAsset.FromUxml(File.ReadAllText(uxml));
+                asset = UIElements.VisualTreeAsset.FromUxml(File.ReadAllText(uxml),
+                    src => File.ReadAllText(Path.Combine(Path.GetDirectoryName(uxml), src)));
+            else if (typeof(UIElements.StyleSheet).IsAssignableFrom(type) && File.Exists(uss))
+                asset = UIElements.StyleSheet.FromUss(File.ReadAllText(uss));
             else if (File.Exists(json))
             {
                 JObject data = JObject.Parse(File.ReadAllText(json));

@@ -12,17 +12,22 @@ namespace UnityEngine.UIElements
     /// Toggle, Slider, TextField and TextElement elements (matched by local name; an unknown element becomes a
     /// VisualElement) and the attributes name, class, text, label, value, low-value, high-value, picking-mode,
     /// tooltip, focusable, enabled and style (inline declarations, see the stand-in's USS parser). A
-    /// <c>&lt;Style&gt;</c> element with USS text inside adds that sheet to its parent element (or to the clone
-    /// target at the top level); a <c>src</c> reference is not followed.
+    /// <c>&lt;Style&gt;</c> element adds its sheet (<c>src</c>, a file beside the UXML, or USS text inside) to its
+    /// parent element (or to the clone target at the top level).
     /// </summary>
     public class VisualTreeAsset : ScriptableObject
     {
         [NonSerialized]
         private UxmlNode _root = new UxmlNode("UXML");
 
-        /// <summary>Stand-in only: parses UXML text (Resources.Load calls it for <c>Resources/&lt;path&gt;.uxml</c>).</summary>
-        public static VisualTreeAsset FromUxml(string uxmlText)
+        [ThreadStatic]
+        private static Func<string, string> _readStyle;
+
+        /// <summary>Stand-in only: parses UXML text (Resources.Load calls it for <c>Resources/&lt;path&gt;.uxml</c>);
+        /// <paramref name="readStyle"/> reads a <c>&lt;Style src&gt;</c> file's text.</summary>
+        public static VisualTreeAsset FromUxml(string uxmlText, Func<string, string> readStyle = null)
         {
+            _readStyle = readStyle;
             XmlDocument doc = new XmlDocument();
             using (StringReader text = new StringReader(uxmlText ?? string.Empty))
             using (XmlTextReader reader = new XmlTextReader(text) { Namespaces = false, DtdProcessing = DtdProcessing.Ignore })
@@ -81,13 +86,18 @@ namespace UnityEngine.UIElements
                     string type = LocalName(ce);
                     if (type == "Style")
                     {
-                        if (!string.IsNullOrWhiteSpace(ce.InnerText))
+                        string src = ce.GetAttribute("src");
+                        if (src.Length > 0 && _readStyle != null)
+                        {
+                            node.StyleSheets.Add(StyleSheet.FromUss(_readStyle(src)));
+                        }
+                        else if (!string.IsNullOrWhiteSpace(ce.InnerText))
                         {
                             node.StyleSheets.Add(StyleSheet.FromUss(ce.InnerText));
                         }
                         else
                         {
-                            Debug.LogWarning("[UXML] <Style src=...> is not followed by the stand-in; put the USS inside <Style>.");
+                            Debug.LogWarning($"[UXML] <Style src=\"{src}\"> could not be read.");
                         }
                         continue;
                     }

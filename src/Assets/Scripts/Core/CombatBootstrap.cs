@@ -145,7 +145,7 @@ public class CombatBootstrap : MonoBehaviour
         // Snap the camera to the first living player unit, else the grid centre.
         Unit lead = allUnits.Find(u => u != null && u.Faction == Faction.Player && u.IsAlive);
         if (CameraRig.Instance != null)
-            CameraRig.Instance.FocusOn(lead != null ? lead.transform.position : focusPos, snap: true);
+            CameraRig.Instance.FocusOn(lead != null ? lead.transform.position : focusPos, instant: true);
     }
 
     /// <summary>

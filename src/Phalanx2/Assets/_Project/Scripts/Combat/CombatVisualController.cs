@@ -120,7 +120,7 @@ namespace Phalanx.Combat
                 if (arc) pos.y += arcH * Mathf.Sin(u * Mathf.PI);
                 go.transform.position = pos;
                 if (_cameraTracksProjectile)
-                    CameraRig.Instance?.FocusOn(pos, immediate: false);
+                    CameraRig.Instance?.FocusOn(pos, instant: false);
 
                 if (faceTravel)
                 {
