@@ -15,7 +15,7 @@ namespace Phalanx.Player
         {
             Battlefield();
             Add<GridInputHandler>(new GameObject("GridInput"));
-            Add<PlacementController>(new GameObject("Placement"));
+            Screen<PlacementController>("Placement");
         }
 
         /// <summary>Combat: the battle's systems, presentation and UI.</summary>
@@ -38,13 +38,12 @@ namespace Phalanx.Player
             Add<BattleDialogueDirector>(systems);
             Add<CombatSkydome>(new GameObject("Skydome"), """{ "_skyTexture": "Art/Sky" }""");
 
-            var hud = new GameObject("CombatHUD");
-            Add<UIDocument>(hud, """{ "sourceAsset": "UI/CombatHUD" }""");
-            Add<CombatHUD>(hud);
-            Add<TurnOrderTimeline>(new GameObject("TurnOrderTimeline"));
-            Add<FloatingCombatText>(new GameObject("FloatingCombatText"));
-            Add<DialogueUI>(new GameObject("DialogueUI"));
-            Add<BattleResultScreen>(new GameObject("BattleResultScreen"));
+            var hud = Screen<CombatHUD>("CombatHUD");
+            Add<UIDocument>(hud.gameObject, """{ "sourceAsset": "UI/CombatHUD" }""");
+            Screen<TurnOrderTimeline>("TurnOrderTimeline");
+            Screen<FloatingCombatText>("FloatingCombatText");
+            Screen<DialogueUI>("DialogueUI");
+            Screen<BattleResultScreen>("BattleResultScreen");
         }
 
         /// <summary>The grid and the camera rig with the scene's main camera.</summary>

@@ -9,7 +9,7 @@ namespace Phalanx.Player
         private static void BuildWorldMap()
         {
             MainCamera(new Vector3(0f, 1f, -10f), Quaternion.identity);
-            Add<WorldMapScreen>(new GameObject("WorldMapScreen"), """
+            Screen<WorldMapScreen>("WorldMapScreen", """
                 {
                   "_map": "Content/Maps/WorldMap",
                   "_nodeSprite": "Art/MapNode",
@@ -24,14 +24,14 @@ namespace Phalanx.Player
         private static void BuildTown()
         {
             MainCamera(new Vector3(0f, 1f, -10f), Quaternion.identity);
-            Add<TownScreen>(new GameObject("TownScreen"), """{ "_shopImage": "Art/TownShop" }""");
+            Screen<TownScreen>("TownScreen", """{ "_shopImage": "Art/TownShop" }""");
         }
 
         /// <summary>Camp: party management.</summary>
         private static void BuildCamp()
         {
             MainCamera(new Vector3(0f, 1f, -10f), Quaternion.identity);
-            Add<CampScreen>(new GameObject("CampScreen"), """
+            Screen<CampScreen>("CampScreen", """
                 {
                   "_fallbackParty": ["Content/Units/Aldric", "Content/Units/Mira", "Content/Units/Bren"],
                   "_fallbackAttack": "Content/Abilities/Attack"

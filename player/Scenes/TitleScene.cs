@@ -26,7 +26,7 @@ namespace Phalanx.Player
 
             MainCamera(new Vector3(0f, 1f, -10f), Quaternion.identity);
 
-            Add<TitleScreen>(new GameObject("TitleScreen"), """
+            Screen<TitleScreen>("TitleScreen", """
                 { "_background": "Art/TitleBackdrop" }
                 """);
 
