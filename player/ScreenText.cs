@@ -44,30 +44,26 @@ namespace Phalanx.Player
             foreach (VisualElement child in e.Children()) Collect(child, into);
         }
 
+        // A row whose parts are one line each reads as one line; otherwise its parts stack.
         private static void Walk(VisualElement e, List<string> lines)
         {
             if (!UIToolkitHost.IsDisplayed(e)) return;
-            FlexDirection dir = e.style.flexDirection.value;
-            if (dir == FlexDirection.Row || dir == FlexDirection.RowReverse)
-            {
-                var parts = new List<string>();
-                Inline(e, parts);
-                if (parts.Count > 0) lines.Add(string.Join("  ", parts));
-                return;
-            }
             string own = Describe(e);
             if (own != null) lines.Add(own);
             if (e is Button) return;
-            foreach (VisualElement child in e.Children()) Walk(child, lines);
-        }
-
-        private static void Inline(VisualElement e, List<string> parts)
-        {
-            if (!UIToolkitHost.IsDisplayed(e)) return;
-            string own = Describe(e);
-            if (own != null) parts.Add(own);
-            if (e is Button) return;
-            foreach (VisualElement child in e.Children()) Inline(child, parts);
+            FlexDirection dir = e.style.flexDirection.value;
+            bool row = dir == FlexDirection.Row || dir == FlexDirection.RowReverse;
+            var parts = new List<List<string>>();
+            foreach (VisualElement child in e.Children())
+            {
+                var part = new List<string>();
+                Walk(child, part);
+                if (part.Count > 0) parts.Add(part);
+            }
+            if (row && parts.Count > 1 && parts.All(p => p.Count == 1))
+                lines.Add(string.Join("  ", parts.Select(p => p[0])));
+            else
+                foreach (var part in parts) lines.AddRange(part);
         }
 
         private static string Describe(VisualElement e)

@@ -88,21 +88,22 @@ namespace Phalanx.Player
             for (float t = 0f; t < seconds; t += FrameStep) Engine.Step(FrameStep);
         }
 
-        /// <summary>Runs frames until the screen and the log have been still for a second
-        /// (the game waits for the player), or for at most <paramref name="maxSeconds"/>.</summary>
+        /// <summary>Runs frames until the screen, the log and the coroutines have been still for a
+        /// second (the game waits for the player), or for at most <paramref name="maxSeconds"/>.</summary>
         public void Settle(float maxSeconds = 30f)
         {
             string last = null;
-            int logs = _logLines;
+            int logs = _logLines, steps = Engine.CoroutineSteps;
             float still = 0f;
             for (float t = 0f; t < maxSeconds && still < 1f; t += FrameStep)
             {
                 Engine.Step(FrameStep);
                 string now = string.Join("\n", ScreenText.Lines());
-                bool quiet = now == last && logs == _logLines;
+                bool quiet = now == last && logs == _logLines && steps == Engine.CoroutineSteps;
                 still = quiet ? still + FrameStep : 0f;
                 last = now;
                 logs = _logLines;
+                steps = Engine.CoroutineSteps;
             }
         }
 

@@ -27,6 +27,10 @@ namespace UnityEngine
         /// <summary>Number of frames started since the last <see cref="Reset"/>.</summary>
         public static int FrameCount { get; private set; }
 
+        /// <summary>How many times a coroutine has run on since the last <see cref="Reset"/> (a host
+        /// sees the game is busy while it grows).</summary>
+        public static int CoroutineSteps { get; private set; }
+
         /// <summary>Name of the active scene.</summary>
         public static string ActiveScene { get; private set; } = "";
 
@@ -111,7 +115,7 @@ namespace UnityEngine
             _objects.Clear(); _behaviours.Clear(); _coroutines.Clear(); _pendingDestroy.Clear();
             _sceneBuilders.Clear();
             _pendingLoad = null; _deferredAwake = null;
-            ActiveScene = ""; FrameCount = 0;
+            ActiveScene = ""; FrameCount = 0; CoroutineSteps = 0;
             Time.Reset();
             Resources.UnloadAll();
             SceneManager.ClearHandlers();
@@ -428,7 +432,7 @@ namespace UnityEngine
                 if (co.Finished) { _coroutines.Remove(co); continue; }
                 if (co.Owner._destroyed || !co.Owner.gameObject.activeInHierarchy) { co.Stop(); _coroutines.Remove(co); continue; }
                 if (co.LastStepFrame >= FrameCount) continue;
-                if (co.Ready()) co.MoveNext();
+                if (co.Ready()) { co.MoveNext(); CoroutineSteps++; }
                 if (co.Finished) _coroutines.Remove(co);
             }
         }
