@@ -15,6 +15,7 @@ namespace Phalanx.Player
     public sealed class Session
     {
         public const float FrameStep = 1f / 30f;
+        private const int FrameMilliseconds = 33;
 
         public const string Help = "commands: show | click TEXT | key NAME | tile X Y | type TEXT | wait SECONDS | quit";
 
@@ -29,6 +30,7 @@ namespace Phalanx.Player
         /// Title, and runs frames until the title screen has settled.</summary>
         public void Boot()
         {
+            Debug.Log($"[Player] Phalanx {Application.version} starting; data in {Application.persistentDataPath}");
             Scenes.RegisterAll();
             var game = typeof(Phalanx.Core.GameStateManager).Assembly;
             Engine.RunInitializers(RuntimeInitializeLoadType.BeforeSceneLoad, game);
@@ -89,7 +91,8 @@ namespace Phalanx.Player
         }
 
         /// <summary>Runs frames until the screen, the log and the coroutines have been still for a
-        /// second (the game waits for the player), or for at most <paramref name="maxSeconds"/>.</summary>
+        /// second and no web request is out (the game waits for the player), or for at most
+        /// <paramref name="maxSeconds"/> of game time.</summary>
         public void Settle(float maxSeconds = 30f)
         {
             string last = null;
@@ -97,9 +100,16 @@ namespace Phalanx.Player
             float still = 0f;
             for (float t = 0f; t < maxSeconds && still < 1f; t += FrameStep)
             {
+                // A web request runs in real time: wait for it rather than for game time.
+                bool waiting = UnityEngine.Networking.UnityWebRequest.InFlight > 0;
+                if (waiting)
+                {
+                    System.Threading.Thread.Sleep(FrameMilliseconds);
+                    t -= FrameStep;
+                }
                 Engine.Step(FrameStep);
                 string now = string.Join("\n", ScreenText.Lines());
-                bool quiet = now == last && logs == _logLines && steps == Engine.CoroutineSteps;
+                bool quiet = !waiting && now == last && logs == _logLines && steps == Engine.CoroutineSteps;
                 still = quiet ? still + FrameStep : 0f;
                 last = now;
                 logs = _logLines;

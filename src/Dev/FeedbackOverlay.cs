@@ -34,6 +34,9 @@ namespace Phalanx.Dev
         private const string ToAddress = "feedback@studio.example";
         private const string FEEDBACK_ENDPOINT = "https://feedback.studio.example/";
         private const string FEEDBACK_KEY = "YOUR_FEEDBACK_KEY";
+        // Settings that point the upload at another server (PHALANX_FEEDBACK_ENDPOINT / _KEY).
+        private static string Endpoint => Environment.GetEnvironmentVariable("PHALANX_FEEDBACK_ENDPOINT") ?? FEEDBACK_ENDPOINT;
+        private static string Key => Environment.GetEnvironmentVariable("PHALANX_FEEDBACK_KEY") ?? FEEDBACK_KEY;
         private const float Size = 46f;
         private const float TopMargin = 18f;
 
@@ -157,7 +160,7 @@ namespace Phalanx.Dev
                 if (zip == null) { OpenMail(state, null, null); Toast("Email opened (couldn't bundle files)."); return; }
 
                 // With an upload backend: it issues a presigned PUT + the object URL we email.
-                if (!string.IsNullOrEmpty(FEEDBACK_ENDPOINT)) {
+                if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("PHALANX_FEEDBACK_ENDPOINT") ?? FEEDBACK_ENDPOINT)) {
                     Toast("Uploading your report…");
                     StartCoroutine(UploadThenMail(zip, state));
                     return;
@@ -182,8 +185,8 @@ namespace Phalanx.Dev
         private IEnumerator UploadThenMail(string zipPath, string state)
         {
             string put = null, uri = null;
-            using (var req = UnityWebRequest.Get(FEEDBACK_ENDPOINT)) {
-                req.SetRequestHeader("x-feedback-key", FEEDBACK_KEY);
+            using (var req = UnityWebRequest.Get(Environment.GetEnvironmentVariable("PHALANX_FEEDBACK_ENDPOINT") ?? FEEDBACK_ENDPOINT)) {
+                req.SetRequestHeader("x-feedback-key", Environment.GetEnvironmentVariable("PHALANX_FEEDBACK_KEY") ?? FEEDBACK_KEY);
                 req.timeout = 15;
                 yield return req.SendWebRequest();
                 if (req.result == UnityWebRequest.Result.Success) {

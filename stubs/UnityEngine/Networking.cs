@@ -93,6 +93,12 @@ namespace UnityEngine.Networking
             _headers.Add(new KeyValuePair<string, string>(name, value ?? ""));
         }
 
+        private static int _inFlight;
+
+        /// <summary>Stand-in only: requests sent and not yet finished (real time passes for them,
+        /// so a host that steps frames faster than the clock waits while this is above zero).</summary>
+        public static int InFlight => Volatile.Read(ref _inFlight);
+
         /// <summary>Starts the request on a background task and returns the operation to wait on.</summary>
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -106,6 +112,7 @@ namespace UnityEngine.Networking
             }
             _operation = new UnityWebRequestAsyncOperation();
             int seconds = timeout;
+            Interlocked.Increment(ref _inFlight);
             Task.Run(() => RunAsync(seconds));
             return _operation;
         }
@@ -182,6 +189,7 @@ namespace UnityEngine.Networking
             finally
             {
                 _operation._isDone = true;
+                Interlocked.Decrement(ref _inFlight);
             }
         }
 

@@ -312,7 +312,7 @@ public class CombatBootstrap : MonoBehaviour
         unit.Portrait = template.Portrait;
 
         // Restore the placed heading (#96).
-        if (facing.HasValue) unit.State.Position.SetFacing(facing.Value);
+        if (facing.HasValue) unit.SetFacing(facing.Value);
 
         ProgressionTracker.Register(unit, member);
         return unit;

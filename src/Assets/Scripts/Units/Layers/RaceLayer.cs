@@ -88,7 +88,7 @@ namespace Phalanx.Units
         {
             ElementFlags.Fire, ElementFlags.Frost, ElementFlags.Poison, ElementFlags.Lightning,
             ElementFlags.Holy, ElementFlags.Dark, ElementFlags.Earth, ElementFlags.Bludgeon,
-            ElementFlags.Piercing, ElementFlags.Slashing,
+            ElementFlags.Piercing, ElementFlags.Slashing, ElementFlags.Arcane,
         };
     }
 }
