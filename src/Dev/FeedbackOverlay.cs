@@ -160,7 +160,7 @@ namespace Phalanx.Dev
                 if (zip == null) { OpenMail(state, null, null); Toast("Email opened (couldn't bundle files)."); return; }
 
                 // With an upload backend: it issues a presigned PUT + the object URL we email.
-                if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("PHALANX_FEEDBACK_ENDPOINT") ?? FEEDBACK_ENDPOINT)) {
+                if (!string.IsNullOrEmpty(Endpoint)) {
                     Toast("Uploading your report…");
                     StartCoroutine(UploadThenMail(zip, state));
                     return;
@@ -185,8 +185,8 @@ namespace Phalanx.Dev
         private IEnumerator UploadThenMail(string zipPath, string state)
         {
             string put = null, uri = null;
-            using (var req = UnityWebRequest.Get(Environment.GetEnvironmentVariable("PHALANX_FEEDBACK_ENDPOINT") ?? FEEDBACK_ENDPOINT)) {
-                req.SetRequestHeader("x-feedback-key", Environment.GetEnvironmentVariable("PHALANX_FEEDBACK_KEY") ?? FEEDBACK_KEY);
+            using (var req = UnityWebRequest.Get(Endpoint)) {
+                req.SetRequestHeader("x-feedback-key", Key);
                 req.timeout = 15;
                 yield return req.SendWebRequest();
                 if (req.result == UnityWebRequest.Result.Success) {
