@@ -1,0 +1,135 @@
+using System.Linq;
+using Phalanx.Core;
+using Phalanx.Core.States;
+using Phalanx.Party;
+using UnityEngine;
+using Xunit;
+
+namespace Phalanx.Tests
+{
+    /// <summary>The game's flow outside battle, played through the screens from the start.</summary>
+    [Collection("Game")]
+    public class FlowTests
+    {
+        [Fact]
+        public void NewGame_OpensTheMapWithTheStartingParty()
+        {
+            var s = TestGame.Boot();
+            string map = s.Do("click New Game");
+
+            Assert.Equal("WorldMap", Engine.ActiveScene);
+            Assert.Contains("Green Field", map);
+            Assert.Equal(new[] { "Aldric", "Mira", "Bren" }, PartyState.Instance.Members.Select(m => m.Name));
+            Assert.IsType<ExplorationState>(GameStateManager.Instance.Current);
+        }
+
+        [Fact]
+        public void Options_Hard_RaisesTheEnemyHpMultiplier()
+        {
+            var s = TestGame.Boot();
+            try
+            {
+                s.Do("click Options", "click Hard", "click Back");
+                Assert.True(GameSettings.Difficulty > 1f);
+                s.Do("click Options", "click Easy");
+                Assert.True(GameSettings.Difficulty < 1f);
+            }
+            finally { GameSettings.Tier = GameSettings.DifficultyTier.Normal; }
+        }
+
+        [Fact]
+        public void Town_ShowsItsCountersAndLeavesToTheMap()
+        {
+            var s = TestGame.Boot();
+            s.Do("click New Game", "click Oakvale", "click Enter");
+            Assert.Equal("Town", Engine.ActiveScene);
+
+            Assert.Contains("The shelves are bare", s.Do("click Buy"));
+            s.Do("click Back", "click Leave");
+            Assert.Equal("WorldMap", Engine.ActiveScene);
+        }
+
+        [Fact]
+        public void PauseMenu_QuitsToTitleAfterConfirming()
+        {
+            var s = TestGame.Boot();
+            s.Do("click New Game", "key escape");
+            Assert.Contains("[Resume]", s.Show());
+            s.Do("click Quit to Title");
+            Assert.Equal("WorldMap", Engine.ActiveScene);
+            s.Do("click Quit");
+            Assert.Equal("Title", Engine.ActiveScene);
+            Assert.IsType<MainMenuState>(GameStateManager.Instance.Current);
+        }
+
+        [Fact]
+        public void Camp_RefusesAnAbilityOverTheMemoryBudget()
+        {
+            var s = TestGame.Boot();
+            s.Do("click New Game", "key escape", "click Camp", "click Open Sheet  →", "click Loadout");
+            var loadout = PartyState.Instance.Members[0].Loadout;
+
+            Assert.Contains("Not enough Memory.", s.Do("click Dodge"));
+            s.Do("click Counter", "click Dodge");
+            Assert.Contains("dodge", loadout.Actives);
+            Assert.DoesNotContain("counter", loadout.Actives);
+        }
+
+        [Fact]
+        public void Camp_SwitchesClassAndLearnsWithSiphon()
+        {
+            var s = TestGame.Boot();
+            s.Do("click New Game", "key escape", "click Camp", "click Open Sheet  →");
+            var aldric = PartyState.Instance.Members[0];
+
+            s.Do("click Class", "click Switch");
+            Assert.Equal("Mystic", aldric.Progression.CurrentClassId);
+
+            s.Do("click +100", "click Reveal all (dev)", "click Ability Library");
+            int before = aldric.Progression.LearnedSpells.Count;
+            s.Do("click Learn");
+            Assert.Equal(before + 1, aldric.Progression.LearnedSpells.Count);
+            Assert.Equal(100 - ProgressionTuning.LearnCost, PartyState.Instance.Siphon);
+        }
+
+        [Fact]
+        public void SaveFromCamp_ThenContinueLoadsTheSameParty()
+        {
+            var s = TestGame.Boot();
+            s.Do("click New Game", "key escape", "click Camp", "click Open Sheet  →", "click Loadout",
+                 "click Counter", "click Dodge", "click Save", "click ＋   New Save File", "click Confirm");
+            Assert.Single(SaveSystem.ListSlots());
+
+            s.Do("click ✕", "click Roster", "click World Map", "key escape", "click Quit to Title", "click Quit");
+            PartyState.Instance.NewGame();
+            s.Do("click Continue", "click Load");
+
+            Assert.Equal("WorldMap", Engine.ActiveScene);
+            var loadout = PartyState.Instance.Members[0].Loadout;
+            Assert.Contains("dodge", loadout.Actives);
+            Assert.DoesNotContain("counter", loadout.Actives);
+        }
+
+        [Fact]
+        public void Continue_DeletesASlotOnlyAfterConfirming()
+        {
+            var s = TestGame.Boot();
+            s.Do("click New Game");
+            SaveSystem.Save(PartyState.Instance, SaveSystem.NewSlotId());
+            s.Do("key escape", "click Quit to Title", "click Quit", "click Continue", "click Delete");
+            Assert.Single(SaveSystem.ListSlots());
+            s.Do("click Confirm");
+            Assert.Empty(SaveSystem.ListSlots());
+        }
+
+        [Fact]
+        public void PlayTimeAccruesWhileExploring()
+        {
+            var s = TestGame.Boot();
+            s.Do("click New Game");
+            long before = RunState.SecondsPlayed;
+            s.Run(3f);
+            Assert.True(RunState.SecondsPlayed >= before + 2);
+        }
+    }
+}
