@@ -28,7 +28,10 @@ namespace Phalanx.Player
                 { "_castingStatus": "Content/Statuses/Casting", "_downStatus": "Content/Statuses/Down" }
                 """);
             Add<EnemyTurnController>(systems);
-            Add<CombatBootstrap>(systems, """{ "_fallbackAttack": "Content/Abilities/Attack" }""");
+            Add<PlayerTurnController>(systems);
+            Add<CombatBootstrap>(systems, """
+                { "_level": "Content/Levels/GreenField", "_fallbackAttack": "Content/Abilities/Attack" }
+                """);
             Add<GridInputHandler>(systems);
             Add<ForcedMovePreview>(systems);
             Add<LootRoller>(systems);
@@ -40,6 +43,7 @@ namespace Phalanx.Player
 
             var hud = Screen<CombatHUD>("CombatHUD");
             Add<UIDocument>(hud.gameObject, """{ "sourceAsset": "UI/CombatHUD" }""");
+            Screen<CombatPreviewDialog>("CombatPreviewDialog");
             Screen<TurnOrderTimeline>("TurnOrderTimeline");
             Screen<FloatingCombatText>("FloatingCombatText");
             Screen<DialogueUI>("DialogueUI");

@@ -56,6 +56,10 @@ namespace Phalanx.UI
             root.Q<Button>("btn-cancel-move").clicked += () => EventBus.Publish(new PlayerMenuBackEvent());
             root.Q<Button>("btn-back-ability").clicked += () => EventBus.Publish(new PlayerMenuBackEvent());
             root.Q<Button>("btn-back-target").clicked += () => EventBus.Publish(new PlayerMenuBackEvent());
+            root.Q<Button>("btn-face-north").clicked += () => EventBus.Publish(new PlayerFacingChosenEvent(Facing.North));
+            root.Q<Button>("btn-face-east").clicked += () => EventBus.Publish(new PlayerFacingChosenEvent(Facing.East));
+            root.Q<Button>("btn-face-south").clicked += () => EventBus.Publish(new PlayerFacingChosenEvent(Facing.South));
+            root.Q<Button>("btn-face-west").clicked += () => EventBus.Publish(new PlayerFacingChosenEvent(Facing.West));
 
             // Self-built: Unit / Tile sub-choice over the battlefield.
             BuildLockMenu();

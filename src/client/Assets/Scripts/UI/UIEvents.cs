@@ -16,7 +16,7 @@ namespace Phalanx.UI
     /// </summary>
     public readonly struct PlayerTargetLockChosenEvent
     {
-        /// <summary>true = Attack, false = Move.</summary>
+        /// <summary>true = lock on the unit, false = lock on the tile.</summary>
         public readonly bool TargetUnit;
         public PlayerTargetLockChosenEvent(bool targetUnit) { TargetUnit = targetUnit; }
     }
@@ -32,4 +32,11 @@ namespace Phalanx.UI
 
     /// <summary>The player backed out of the current menu step.</summary>
     public readonly struct PlayerMenuBackEvent { }
+
+    /// <summary>The player picked the heading the active unit ends its turn with.</summary>
+    public readonly struct PlayerFacingChosenEvent
+    {
+        public readonly Facing Facing;
+        public PlayerFacingChosenEvent(Facing facing) { Facing = facing; }
+    }
 }
