@@ -25,9 +25,9 @@ namespace Phalanx.Combat
     /// The battle's clock (scene singleton). Every clock tick the pending charges count
     /// down (and fire), then each unit in play gains CT by its speed (× its CT-gain
     /// modifiers); the unit with the most CT at 100 or more takes the next turn (ties:
-    /// the faster one, then the turn order set at the start). At a turn's start its
-    /// statuses tick and expire, its passives recover HP/stamina and damage/heal-over-time
-    /// lands; a downed unit instead rolls its recovery save. A turn ends with
+    /// the faster one, then the turn order set at the start). At a turn's start
+    /// damage/heal-over-time lands, its statuses count down and expire and its passives
+    /// recover HP/stamina; a downed unit instead rolls its recovery save. A turn ends with
     /// <see cref="EndTurn"/> and costs 100 CT. The battle ends as soon as the level's
     /// objectives are decided.
     /// </summary>
@@ -133,14 +133,15 @@ namespace Phalanx.Combat
             }
         }
 
-        // Turn-start upkeep, then the turn itself. False when the unit can't take it.
+        // Turn-start upkeep — damage/heal over time from the statuses in force, then their
+        // countdown and the passive recovery — then the turn itself. False when the unit can't take it.
         private bool BeginTurn(Unit unit)
         {
             var res = unit.State.Resources;
+            ActionSystem.Instance?.ApplyStatusTick(unit);
             var ctx = new TurnStartContext();
             unit.State.Query(ctx);
             res.ApplyTurnStart(ctx);
-            ActionSystem.Instance?.ApplyStatusTick(unit);
             foreach (var id in unit.State.StatusEffects.ExpiredThisTick.ToArray())
                 EventBus.Publish(new UnitStatusExpiredEvent(unit, id));
 

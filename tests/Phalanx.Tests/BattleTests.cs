@@ -1,0 +1,230 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Phalanx.Combat;
+using Phalanx.Core;
+using Phalanx.Data;
+using Phalanx.Party;
+using Phalanx.Player;
+using Phalanx.UI;
+using Phalanx.Units;
+using UnityEngine;
+using Xunit;
+
+namespace Phalanx.Tests
+{
+    /// <summary>Battles from the map to their end, the turn loop and what the battle earns.</summary>
+    [Collection("Game")]
+    public class BattleTests
+    {
+        private Session _s;
+
+        [Fact]
+        public void AWonBattle_ShowsItsRewards_ClearsTheNode_AndAutosaves()
+        {
+            EnterBattle("Green Field");
+            var xp = new List<ClassXpGainedEvent>();
+            EventBus.Subscribe<ClassXpGainedEvent>(xp.Add);
+            int items = PartyState.Instance.Inventory.Values.Sum();
+
+            string results = PlayToTheEnd();
+
+            Assert.Contains("VICTORY", results);
+            Assert.NotEmpty(xp);
+            Assert.Equal(items + LootRoller.LastSpoils.Count, PartyState.Instance.Inventory.Values.Sum());
+            _s.Do("click Return to World Map");
+            Assert.Equal("WorldMap", Engine.ActiveScene);
+            Assert.True(MapProgress.IsCleared("Green Field"));
+            var saved = SaveSystem.ListSlots().Single();
+            PartyState.Instance.NewGame();
+            Assert.True(SaveSystem.Load(PartyState.Instance, saved.Id));
+            Assert.Contains(PartyState.Instance.Members, m => m.Progression.Classes.Values.Any(c => c.Xp > 0 || c.Level > 1));
+        }
+
+        [Fact]
+        public void ALostBattle_OffersRetry()
+        {
+            EnterBattle("Green Field");
+            foreach (Unit u in Party()) u.State.Resources.Permadie();
+
+            string results = PlayToTheEnd();
+
+            Assert.Contains("DEFEAT", results);
+            _s.Do("click Retry");
+            Assert.Equal("Combat", Engine.ActiveScene);
+            Assert.True(TurnManager.Instance.BattleActive);
+        }
+
+        [Fact]
+        public void AnEnemyTurn_MovesTowardTheParty_AndStrikes()
+        {
+            EnterBattle("Green Field");
+            Unit enemy = TurnManager.Instance.ActiveUnit;
+            Assert.Equal(Faction.Enemy, enemy.Faction);
+            Vector2Int from = enemy.GridCoord;
+            int near = Party().Min(p => p.DistanceTo(enemy));
+            bool struck = false;
+            EventBus.Subscribe<AbilityUsedEvent>(e => struck |= e.Caster == enemy);
+
+            for (int i = 0; i < 10 && TurnManager.Instance.ActiveUnit == enemy; i++) Answer();
+
+            Assert.NotEqual(from, enemy.GridCoord);
+            Assert.True(Party().Min(p => p.DistanceTo(enemy)) < near);
+            Assert.True(struck);
+        }
+
+        [Fact]
+        public void TurnOrder_FollowsTheForecast_FastestFirst()
+        {
+            EnterBattle("Green Field");
+            var forecast = TurnManager.Instance.PredictTimeline(6).Select(e => e.Unit).ToList();
+            var actual = new List<Unit> { TurnManager.Instance.ActiveUnit };
+            EventBus.Subscribe<TurnStartedEvent>(e => actual.Add(e.Unit));
+
+            for (int i = 0; i < 40 && actual.Count < 6; i++) Answer(passPartyTurns: true);
+
+            Assert.Equal(forecast, actual.Take(6));
+            Assert.Equal(TurnManager.Instance.Units.Max(u => u.Speed), forecast[0].Speed);
+        }
+
+        [Fact]
+        public void AStatus_TicksOnItsHoldersTurns_ThenExpires()
+        {
+            EnterBattle("Green Field");
+            Unit foe = Foes().First();
+            var poison = Resources.Load<StatusEffectSO>("Content/Statuses/Poison");
+            foe.State.StatusEffects.AddEffect(new DataStatusEffect(poison, null, 2));
+            int ticks = 0;
+            bool expired = false;
+            EventBus.Subscribe<UnitDamagedEvent>(e => ticks += e.Target == foe && e.Source == foe ? 1 : 0);
+            EventBus.Subscribe<UnitStatusExpiredEvent>(e => expired |= e.Unit == foe && e.StatusId == poison.Id);
+
+            for (int i = 0; i < 60 && !expired; i++) Answer(passPartyTurns: true);
+
+            Assert.True(expired);
+            Assert.Equal(2, ticks);
+            Assert.False(foe.State.StatusEffects.HasEffect(poison.Id));
+        }
+
+        [Fact]
+        public void ADownedUnit_RollsItsRecoverySave_OnItsTurn()
+        {
+            EnterBattle("Green Field");
+            Unit bren = Party().Single(u => u.UnitName == "Bren");
+            var res = bren.State.Resources;
+            res.GoDown();
+            bool recovered = false;
+            EventBus.Subscribe<UnitRecoveredEvent>(e => recovered |= e.Unit == bren);
+
+            UnityEngine.Random.InitState(1);
+            for (int i = 0; i < 60 && !recovered && res.RecoveryFails == 0; i++) Answer(passPartyTurns: true);
+
+            Assert.True(recovered || res.RecoveryFails == 1);
+            Assert.Equal(recovered, res.IsAlive);
+        }
+
+        [Fact]
+        public void AChargedAbility_FiresWhenItsTicksRunOut()
+        {
+            EnterBattle("Green Field");
+            Unit caster = Foes().First();
+            Unit target = Party().First();
+            var smite = GameContent.Instance.Ability("smite");
+            ActionSystem.Instance.TryUseAbility(caster, smite, new[] { target }, null, target);
+            Assert.True(ActionSystem.Instance.IsCharging(caster));
+            bool fired = false;
+            EventBus.Subscribe<ChargeFiredEvent>(e => fired |= e.Caster == caster);
+
+            for (int i = 0; i < 60 && !fired; i++) Answer(passPartyTurns: true);
+
+            Assert.True(fired);
+            Assert.False(ActionSystem.Instance.IsCharging(caster));
+        }
+
+        [Fact]
+        public void ARevisitOfAClearedLevel_RollsARandomEncounter()
+        {
+            _s = TestGame.Boot();
+            _s.Do("click New Game");
+            MapProgress.MarkCleared("Green Field");
+            _s.Do("click Green Field", "click Enter", "click Confirm  →  To Battle");
+
+            var table = Resources.Load<EncounterTableSO>("Content/Encounters/GreenField");
+            var foes = Foes().ToList();
+            Assert.InRange(foes.Count, table.MinEnemies, table.MaxEnemies);
+            Assert.All(foes, f => Assert.Contains(table.Roster, r => r.Enemy.UnitName == f.UnitName));
+        }
+
+        [Fact]
+        public void Objectives_ShowAndDecide_AFallenVipLosesTheBattle()
+        {
+            _s = TestGame.Boot();
+            _s.Do("click New Game", "click Rocky Pass", "click Enter", "click Confirm  →  To Battle");
+            Assert.Contains("(gui) •  Aldric must not fall", _s.Show());
+
+            Party().Single(u => u.UnitName == "Aldric").State.Resources.Permadie();
+
+            Assert.Contains("DEFEAT", PlayToTheEnd());
+        }
+
+        // ---------- playing ----------
+
+        private void EnterBattle(string node)
+        {
+            _s = TestGame.Boot();
+            UnityEngine.Random.InitState(11);
+            _s.Do("click New Game", "click " + node, "click Enter", "click Confirm  →  To Battle");
+            Assert.Equal("Combat", Engine.ActiveScene);
+        }
+
+        private static IEnumerable<Unit> Party() => TurnManager.Instance.Units.Where(u => u.Faction == Faction.Player);
+        private static IEnumerable<Unit> Foes() => TurnManager.Instance.Units.Where(u => u.Faction == Faction.Enemy);
+
+        /// <summary>Plays the party as a simple player until the results show; returns the screen.</summary>
+        private string PlayToTheEnd()
+        {
+            for (int i = 0; i < 300 && TurnManager.Instance.BattleActive; i++) Answer();
+            Assert.False(TurnManager.Instance.BattleActive);
+            return _s.Show();
+        }
+
+        /// <summary>One answer to what the game waits for: a dialogue line or an enemy strike (a key),
+        /// a reaction prompt ("No reaction"), or a party turn (played, or passed).</summary>
+        private void Answer(bool passPartyTurns = false)
+        {
+            string screen = _s.Show();
+            if (screen.Contains("[No reaction]")) _s.Do("click No reaction");
+            else if (!screen.Contains("[End Turn]")) _s.Execute("key space");
+            else
+            {
+                if (!passPartyTurns) Fight(TurnManager.Instance.ActiveUnit);
+                if (_s.Show().Contains("[End Turn]")) _s.Do("click End Turn", "click North");
+            }
+        }
+
+        /// <summary>Steps toward the nearest foe still in play, then strikes it while stamina lasts.</summary>
+        private void Fight(Unit unit)
+        {
+            var sys = ActionSystem.Instance;
+            AbilityData attack = unit.State.EquippedActives().First(a => a.Id == "attack");
+            int Nearest(Vector2Int c) => Foes().Where(f => f.InPlay).Select(f => f.DistanceTo(c)).DefaultIfEmpty(99).Min();
+            Vector2Int best = sys.ComputeReachable(unit)
+                .Where(kv => kv.Value.Standable && !Phalanx.Grid.GridSystem.Instance.GetTile(kv.Key).IsOccupied)
+                .Select(kv => kv.Key).OrderBy(Nearest).DefaultIfEmpty(unit.GridCoord).First();
+            if (Nearest(best) < Nearest(unit.GridCoord)) _s.Do("click Move", $"tile {best.x} {best.y}");
+
+            for (int i = 0; i < 3 && TurnManager.Instance.ActiveUnit == unit; i++)
+            {
+                Unit foe = Foes().FirstOrDefault(f => f.InPlay && unit.DistanceTo(f) <= sys.EffectiveRange(unit.GridCoord, f.GridCoord, attack));
+                int cost = sys.ComputeEffectiveCost(unit, attack);
+                if (foe == null || unit.State.Resources.CurrentStamina < cost) return;
+                var source = unit.State.Spellbook.SourceOf(SpellbookLayer.KeyOf(attack));
+                string category = source == AbilitySource.Race ? unit.State.Race.RaceName : source == AbilitySource.Class ? unit.State.Job.JobName : "Learned";
+                string aim = _s.Do("click " + category, $"click Attack  ST:{cost}", $"tile {foe.GridCoord.x} {foe.GridCoord.y}");
+                if (!aim.Contains("[Confirm]")) { _s.Do("key escape", "key escape"); return; }
+                _s.Do("click Confirm");
+                if (!TurnManager.Instance.BattleActive) return;
+            }
+        }
+    }
+}
