@@ -123,6 +123,25 @@ namespace Phalanx.Tests
         }
 
         [Fact]
+        public void Map_WheelZoomsIn_AndDragPans()
+        {
+            var s = TestGame.Boot();
+            s.Do("click New Game");
+            var map = Object.FindAnyObjectByType<Phalanx.UI.WorldMapScreen>();
+            var viewport = map.GetComponent<UnityEngine.UIElements.UIDocument>().rootVisualElement.Children().First();
+            T View<T>(string field) => (T)typeof(Phalanx.UI.WorldMapScreen)
+                .GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(map);
+
+            float zoom = View<float>("_zoom");
+            UnityEngine.UIElements.UIToolkitHost.Wheel(viewport, -1f);
+            Assert.True(View<float>("_zoom") > zoom);
+
+            Vector2 pan = View<Vector2>("_pan");
+            UnityEngine.UIElements.UIToolkitHost.Drag(viewport, new Vector2(-40f, -25f));
+            Assert.NotEqual(pan, View<Vector2>("_pan"));
+        }
+
+        [Fact]
         public void PlayTimeAccruesWhileExploring()
         {
             var s = TestGame.Boot();

@@ -152,6 +152,24 @@ namespace UnityEngine.UIElements
             return true;
         }
 
+        /// <summary>A left-button drag on the element by <paramref name="delta"/> panel pixels: PointerDownEvent
+        /// at its centre, one PointerMoveEvent carrying the delta, PointerUpEvent (bubbling). Returns whether
+        /// it was delivered.</summary>
+        public static bool Drag(VisualElement element, Vector2 delta)
+        {
+            VisualElement target = PointerTarget(element);
+            if (target == null)
+            {
+                return false;
+            }
+            Hover(target);
+            Vector2 p = Centre(target), q = p + delta;
+            EventBase.Dispatch(new PointerDownEvent { position = p, pointerId = 0, button = 0 }, target);
+            EventBase.Dispatch(new PointerMoveEvent { position = q, deltaPosition = delta, pointerId = 0, button = -1 }, target);
+            EventBase.Dispatch(new PointerUpEvent { position = q, pointerId = 0, button = 0 }, target);
+            return true;
+        }
+
         /// <summary>Clears all UI state: the document list, scheduled items, focus, hover and pointer captures.</summary>
         public static void Reset()
         {
