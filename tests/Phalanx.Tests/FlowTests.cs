@@ -93,6 +93,31 @@ namespace Phalanx.Tests
         }
 
         [Fact]
+        public void Camp_EquipsGearFromTheInventory()
+        {
+            var s = TestGame.Boot();
+            s.Do("click New Game");
+            PartyState.Instance.AddItem("iron_helm");
+            s.Do("key escape", "click Camp", "click Open Sheet  →", "click Equipment", "click Equip");
+
+            var aldric = PartyState.Instance.Members[0];
+            Assert.Contains("iron_helm", aldric.Loadout.Equipment);
+            Assert.Contains(UnitBuilder.EffectiveEquipment(aldric), item => item.Id == "iron_helm");
+        }
+
+        [Fact]
+        public void Camp_PicksAMovementModeAndAPassive()
+        {
+            var s = TestGame.Boot();
+            s.Do("click New Game", "key escape", "click Camp", "click Open Sheet  →", "click Loadout",
+                 "click + Learn movement & passives (dev)", "click Shield Bash", "click Counter", "click Siphon", "click Fly", "click Regeneration");
+
+            var loadout = PartyState.Instance.Members[0].Loadout;
+            Assert.Equal("flying", loadout.Movement);
+            Assert.Contains("regen", loadout.Passives);
+        }
+
+        [Fact]
         public void SaveFromCamp_ThenContinueLoadsTheSameParty()
         {
             var s = TestGame.Boot();
