@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
@@ -13,7 +12,6 @@ namespace UnityEngine
         internal readonly List<Component> _components = new List<Component>();
         internal bool _activeSelf = true, _dontDestroyOnLoad;
         internal Transform _transform;
-        internal string _sceneName;
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
@@ -24,20 +22,16 @@ namespace UnityEngine
             _transform = rect ? new RectTransform() : new Transform();
             _transform._gameObject = this;
             _components.Add(_transform);
-            _sceneName = Engine.ActiveScene;
             Engine.Register(this);
             foreach (Type t in components)
                 if (!typeof(Transform).IsAssignableFrom(t)) AddComponent(t);
         }
 
         public Transform transform => _transform;
-        public GameObject gameObject => this;
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && !_destroyed && (_transform.parent == null || _transform.parent.gameObject.activeInHierarchy);
-        public Scene scene => new Scene(_dontDestroyOnLoad ? "DontDestroyOnLoad" : _sceneName);
-        public bool CompareTag(string t) => tag == t;
 
         public void SetActive(bool value)
         {
