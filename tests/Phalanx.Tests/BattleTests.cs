@@ -167,6 +167,36 @@ namespace Phalanx.Tests
             Assert.Contains("DEFEAT", PlayToTheEnd());
         }
 
+        [Fact]
+        public void Objectives_SurviveAndReach_WinWhileAVipLossDefeats()
+        {
+            Engine.Reset();
+            Unit Spawn(string name, Faction faction, int x)
+            {
+                var unit = new GameObject(name).AddComponent<Unit>();
+                unit.Initialize(name, faction, new Vector2Int(x, 0));
+                return unit;
+            }
+            Unit hero = Spawn("Hero", Faction.Player, 0), vip = Spawn("Vip", Faction.Player, 1), foe = Spawn("Foe", Faction.Enemy, 5);
+            var units = new List<Unit> { hero, vip, foe };
+            var survive = new LevelObjectives(new[] { new LevelObjective { Kind = ObjectiveKind.WinSurviveTurns, TurnCount = 4 } });
+            var reach = new LevelObjectives(new[] { new LevelObjective { Kind = ObjectiveKind.WinReachZone, ReachTiles = new[] { new Vector2Int(0, 0) } } });
+            var guard = new LevelObjectives(new[]
+            {
+                new LevelObjective { Kind = ObjectiveKind.WinSurviveTurns, TurnCount = 1 },
+                new LevelObjective { Kind = ObjectiveKind.LoseIfUnitDies, UnitName = "Vip" },
+            });
+
+            Assert.Equal(BattleResult.Ongoing, survive.Evaluate(units, 3));
+            Assert.Equal(BattleResult.Victory, survive.Evaluate(units, 4));
+            Assert.Equal(BattleResult.Victory, reach.Evaluate(units, 1));
+            Assert.Equal(BattleResult.Ongoing, new LevelObjectives(null).Evaluate(units, 9));
+            vip.State.Resources.Permadie();
+            Assert.Equal(BattleResult.Defeat, guard.Evaluate(units, 9));
+            hero.State.Resources.Permadie();
+            Assert.Equal(BattleResult.Defeat, survive.Evaluate(units, 9));
+        }
+
         // ---------- playing ----------
 
         private void EnterBattle(string node)
