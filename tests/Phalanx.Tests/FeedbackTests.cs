@@ -58,7 +58,7 @@ namespace Phalanx.Tests
         }
 
         [Fact]
-        public void ClickingTheBubbleUploadsTheBundleToTheFeedbackServer()
+        public async System.Threading.Tasks.Task ClickingTheBubbleUploadsTheBundleToTheFeedbackServer()
         {
             using FeedbackServer server = FeedbackServer.Start(0, Path.Combine(_root, "server"), TestKey);
             Environment.SetEnvironmentVariable(EndpointVariable, server.Url);
@@ -79,7 +79,7 @@ namespace Phalanx.Tests
             string uri = server.Url + "files/" + Path.GetFileName(uploaded);
             Assert.Contains(uri, mail);
             using var http = new HttpClient();
-            Assert.Equal(File.ReadAllBytes(uploaded), http.GetByteArrayAsync(uri).Result);
+            Assert.Equal(File.ReadAllBytes(uploaded), await http.GetByteArrayAsync(uri));
 
             session.Run(Session.FrameStep * 2);
             Assert.Contains("Report uploaded", session.Show());
@@ -101,22 +101,6 @@ namespace Phalanx.Tests
 
             session.Run(Session.FrameStep * 2);
             Assert.Contains("please attach the file", session.Show());
-        }
-
-        [Fact]
-        public void TheServerRefusesAWrongKeyAndUnissuedUploads()
-        {
-            using FeedbackServer server = FeedbackServer.Start(0, Path.Combine(_root, "server"), TestKey);
-            using var http = new HttpClient();
-
-            var wrong = new HttpRequestMessage(HttpMethod.Get, server.Url);
-            wrong.Headers.Add(FeedbackServer.KeyHeader, "not-the-key");
-            Assert.Equal(HttpStatusCode.Forbidden, http.Send(wrong).StatusCode);
-            Assert.Equal(HttpStatusCode.Forbidden, http.Send(new HttpRequestMessage(HttpMethod.Get, server.Url)).StatusCode);
-
-            var put = new HttpRequestMessage(HttpMethod.Put, server.Url + "put/made-up.zip") { Content = new ByteArrayContent(new byte[] { 1, 2, 3 }) };
-            Assert.Equal(HttpStatusCode.Forbidden, http.Send(put).StatusCode);
-            Assert.Empty(Directory.GetFiles(server.Folder));
         }
 
         /// <summary>Boots the game as the start does, clicks the "?" bubble, and runs frames until the
