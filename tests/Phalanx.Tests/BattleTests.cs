@@ -34,6 +34,7 @@ namespace Phalanx.Tests
             Assert.Equal(items + LootRoller.LastSpoils.Count, PartyState.Instance.Inventory.Values.Sum());
             _s.Do("click Return to World Map");
             Assert.Equal("WorldMap", Engine.ActiveScene);
+            Assert.IsType<Phalanx.Core.States.ExplorationState>(GameStateManager.Instance.Current);
             Assert.True(MapProgress.IsCleared("Green Field"));
             var saved = SaveSystem.ListSlots().Single();
             PartyState.Instance.NewGame();

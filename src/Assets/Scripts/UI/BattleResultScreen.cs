@@ -300,6 +300,7 @@ namespace Phalanx.UI
             ve.style.borderTopLeftRadius = ve.style.borderTopRightRadius = ve.style.borderBottomRightRadius = ve.style.borderBottomLeftRadius = r;
         private void ReturnToMap()
         {
+            GameStateManager.Instance?.Transition(new Core.States.ExplorationState());
             if (SceneLoader.Instance != null) SceneLoader.Instance.LoadScene(_worldMapScene);
             else Debug.LogError("[BattleResult] No SceneLoader to return to the world map.");
         }
