@@ -19,9 +19,10 @@ namespace Phalanx.Player
 
         public const string Help = "commands: show | click TEXT | key NAME | tile X Y | type TEXT | wait SECONDS | quit";
 
-        private int _logLines;
+        // Log lines written so far (one subscription for the process, however many sessions a test run makes).
+        private static int _logLines;
 
-        public Session()
+        static Session()
         {
             Application.logMessageReceived += (_, _, _) => _logLines++;
         }
