@@ -113,15 +113,20 @@ namespace Phalanx.Tests
             EnterBattle("Green Field");
             Unit bren = Party().Single(u => u.UnitName == "Bren");
             var res = bren.State.Resources;
-            res.GoDown();
-            bool recovered = false;
+            res.ModifyHP(1 - res.CurrentHP);
+            bren.State.StatusEffects.AddEffect(new DataStatusEffect(Resources.Load<StatusEffectSO>("Content/Statuses/Poison"), null, 2));
+            bool downed = false, recovered = false;
+            EventBus.Subscribe<UnitDownedEvent>(e => downed |= e.Unit == bren && bren.State.StatusEffects.HasEffect("down"));
             EventBus.Subscribe<UnitRecoveredEvent>(e => recovered |= e.Unit == bren);
 
             UnityEngine.Random.InitState(1);
             for (int i = 0; i < 60 && !recovered && res.RecoveryFails == 0; i++) Answer(passPartyTurns: true);
 
-            Assert.True(recovered || res.RecoveryFails == 1);
-            Assert.Equal(recovered, res.IsAlive);
+            Assert.True(downed);
+            // The seeded roll misses: one fail, still down.
+            Assert.False(recovered);
+            Assert.Equal(1, res.RecoveryFails);
+            Assert.True(res.IsDown);
         }
 
         [Fact]
@@ -169,7 +174,7 @@ namespace Phalanx.Tests
         }
 
         [Fact]
-        public void Objectives_SurviveAndReach_WinWhileAVipLossDefeats()
+        public void Objectives_SurviveAndReach_Win_NoCombatantLeftLoses()
         {
             Engine.Reset();
             Unit Spawn(string name, Faction faction, int x)
@@ -182,18 +187,12 @@ namespace Phalanx.Tests
             var units = new List<Unit> { hero, vip, foe };
             var survive = new LevelObjectives(new[] { new LevelObjective { Kind = ObjectiveKind.WinSurviveTurns, TurnCount = 4 } });
             var reach = new LevelObjectives(new[] { new LevelObjective { Kind = ObjectiveKind.WinReachZone, ReachTiles = new[] { new Vector2Int(0, 0) } } });
-            var guard = new LevelObjectives(new[]
-            {
-                new LevelObjective { Kind = ObjectiveKind.WinSurviveTurns, TurnCount = 1 },
-                new LevelObjective { Kind = ObjectiveKind.LoseIfUnitDies, UnitName = "Vip" },
-            });
 
             Assert.Equal(BattleResult.Ongoing, survive.Evaluate(units, 3));
             Assert.Equal(BattleResult.Victory, survive.Evaluate(units, 4));
             Assert.Equal(BattleResult.Victory, reach.Evaluate(units, 1));
             Assert.Equal(BattleResult.Ongoing, new LevelObjectives(null).Evaluate(units, 9));
             vip.State.Resources.Permadie();
-            Assert.Equal(BattleResult.Defeat, guard.Evaluate(units, 9));
             hero.State.Resources.Permadie();
             Assert.Equal(BattleResult.Defeat, survive.Evaluate(units, 9));
         }

@@ -28,7 +28,7 @@ namespace Phalanx.Tests
             Assert.Equal("Combat", Engine.ActiveScene);
             Unit mira = TurnManager.Instance.Units.Single(u => u.UnitName == "Mira");
             Assert.Equal(new Vector2Int(5, 1), mira.GridCoord);
-            Assert.Equal(Facing.East, mira.State.Position.Facing);
+            Assert.True(Vector3.Distance(Vector3.right, mira.transform.forward) < 0.01f);
         }
     }
 }

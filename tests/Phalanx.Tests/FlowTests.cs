@@ -1,7 +1,9 @@
 using System.Linq;
+using Phalanx.Combat;
 using Phalanx.Core;
 using Phalanx.Core.States;
 using Phalanx.Party;
+using Phalanx.Units;
 using UnityEngine;
 using Xunit;
 
@@ -24,15 +26,20 @@ namespace Phalanx.Tests
         }
 
         [Fact]
-        public void Options_Hard_RaisesTheEnemyHpMultiplier()
+        public void Options_Hard_RaisesAnEnemysHpInBattle()
         {
-            var s = TestGame.Boot();
+            int FirstFoeMaxHp(params string[] before)
+            {
+                var s = TestGame.Boot();
+                s.Do(before);
+                s.Do("click New Game", "click Green Field", "click Enter", "click Confirm  →  To Battle");
+                return TurnManager.Instance.Units.First(u => u.Faction == Faction.Enemy).State.Resources.MaxHP;
+            }
             try
             {
-                s.Do("click Options", "click Hard", "click Back");
-                Assert.True(GameSettings.Difficulty > 1f);
-                s.Do("click Options", "click Easy");
-                Assert.True(GameSettings.Difficulty < 1f);
+                int normal = FirstFoeMaxHp();
+                int hard = FirstFoeMaxHp("click Options", "click Hard", "click Back");
+                Assert.Equal(Mathf.RoundToInt(normal * 1.5f), hard);
             }
             finally { GameSettings.Tier = GameSettings.DifficultyTier.Normal; }
         }
@@ -154,16 +161,15 @@ namespace Phalanx.Tests
             s.Do("click New Game");
             var map = Object.FindAnyObjectByType<Phalanx.UI.WorldMapScreen>();
             var viewport = map.GetComponent<UnityEngine.UIElements.UIDocument>().rootVisualElement.Children().First();
-            T View<T>(string field) => (T)typeof(Phalanx.UI.WorldMapScreen)
-                .GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(map);
+            var content = viewport.Children().First();
 
-            float zoom = View<float>("_zoom");
+            var scale = content.style.scale;
             UnityEngine.UIElements.UIToolkitHost.Wheel(viewport, -1f);
-            Assert.True(View<float>("_zoom") > zoom);
+            Assert.NotEqual(scale, content.style.scale);
 
-            Vector2 pan = View<Vector2>("_pan");
+            var translate = content.style.translate;
             UnityEngine.UIElements.UIToolkitHost.Drag(viewport, new Vector2(-40f, -25f));
-            Assert.NotEqual(pan, View<Vector2>("_pan"));
+            Assert.NotEqual(translate, content.style.translate);
         }
 
         [Fact]

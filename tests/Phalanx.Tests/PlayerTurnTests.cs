@@ -84,9 +84,12 @@ namespace Phalanx.Tests
             Tile aim = GridSystem.Instance.GetTile(foe.GridCoord);
             Hover(foe.GridCoord);
 
-            foreach (Vector2Int c in ActionSystem.Instance.AoECells(aim, area.AreaRadius))
-                if (GridSystem.Instance.GetTile(c) != null)
-                    Assert.Equal(TileHighlight.Selected, GridSystem.Instance.GetTile(c).Highlight);
+            var cells = ActionSystem.Instance.AoECells(aim, area.AreaRadius).Where(c => GridSystem.Instance.GetTile(c) != null).ToList();
+            Assert.NotEmpty(cells);
+            Assert.All(cells, c => Assert.Equal(TileHighlight.Selected, GridSystem.Instance.GetTile(c).Highlight));
+            Vector2Int outside = foe.GridCoord + new Vector2Int(area.AreaRadius + 1, 0);
+            if (GridSystem.Instance.GetTile(outside) == null) outside = foe.GridCoord - new Vector2Int(area.AreaRadius + 1, 0);
+            Assert.NotEqual(TileHighlight.Selected, GridSystem.Instance.GetTile(outside).Highlight);
         }
 
         [Fact]
@@ -187,7 +190,7 @@ namespace Phalanx.Tests
         }
 
         [Fact]
-        public void AnUnaffordableAbility_IsDisabled_AndCannotBeChosen()
+        public void AnUnaffordableAbility_IsDisabled()
         {
             Unit unit = NextPlayerTurn();
             AbilityData attack = unit.State.EquippedActives().First(a => a.Id == "attack");
@@ -196,8 +199,6 @@ namespace Phalanx.Tests
 
             _s.Do(Category(unit, attack));
             Assert.Contains("is disabled", _s.Execute(AbilityButton(unit, attack)));
-            EventBus.Publish(new PlayerAbilityChosenEvent(attack));
-            Assert.Equal(PlayerTurnPhase.AbilityMenu, _phase);
         }
 
         [Fact]

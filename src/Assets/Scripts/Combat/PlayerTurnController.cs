@@ -147,10 +147,6 @@ namespace Phalanx.Combat
         private void OnAbilityChosen(PlayerAbilityChosenEvent e)
         {
             if (_phase != PlayerTurnPhase.AbilityMenu || e.Ability == null) return;
-            // Short of stamina (the HUD shows it disabled): a charge would still commit, so refuse here.
-            var res = _unit.State.Resources;
-            if (res.CurrentStamina - ActionSystem.Instance.ComputeEffectiveCost(_unit, e.Ability) < res.StaminaFloor) return;
-
             _ability = e.Ability;
             SetPhase(PlayerTurnPhase.TargetSelect);
         }

@@ -28,7 +28,6 @@ public class SceneLoader : MonoBehaviour
     {
         if (Instance != null) { Destroy(gameObject); return; }
         Instance = this;
-        DontDestroyOnLoad(gameObject);
     }
 
     /// <summary>Enter combat on a level. The combat scene loads it via
