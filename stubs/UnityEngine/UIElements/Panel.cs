@@ -1,4 +1,7 @@
 // Stand-in for Unity UI Toolkit: IPanel (one per live UIDocument) and RuntimePanelUtils (screen/world to panel coordinates).
+using System.Collections.Generic;
+using System.Linq;
+
 namespace UnityEngine.UIElements
 {
     /// <summary>The panel a document's tree is drawn in. Panel coordinates: pixels from the top-left of the screen.</summary>
@@ -7,7 +10,8 @@ namespace UnityEngine.UIElements
         /// <summary>The panel's root element (the document's root).</summary>
         VisualElement visualTree { get; }
 
-        /// <summary>The topmost pickable element at a point; the stand-in has no hit testing and returns null.</summary>
+        /// <summary>The topmost displayed element with pickingMode Position whose worldBound holds the point
+        /// (the document's root itself is not picked), or null.</summary>
         VisualElement Pick(Vector2 point);
     }
 
@@ -23,7 +27,12 @@ namespace UnityEngine.UIElements
 
         public VisualElement visualTree => _document.rootVisualElement;
 
-        public VisualElement Pick(Vector2 point) => null;
+        public VisualElement Pick(Vector2 point)
+        {
+            List<VisualElement> all = new List<VisualElement>();
+            _document.rootVisualElement.CollectSubtree(all);
+            return all.Skip(1).LastOrDefault(e => e.pickingMode == PickingMode.Position && UIToolkitHost.IsDisplayed(e) && e.worldBound.Contains(point));
+        }
     }
 
     public static class RuntimePanelUtils
