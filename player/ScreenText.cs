@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Phalanx.Grid;
+using Phalanx.Units;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -9,7 +11,8 @@ namespace Phalanx.Player
 {
     /// <summary>
     /// The screen as text: the visible UI Toolkit documents (topmost last), a row of elements
-    /// on one line, buttons as [text], then the IMGUI labels drawn this frame.
+    /// on one line, buttons as [text], then the battlefield (units and lit tiles) when there is a
+    /// grid, then the IMGUI labels drawn this frame.
     /// </summary>
     public static class ScreenText
     {
@@ -18,23 +21,61 @@ namespace Phalanx.Player
             var lines = new List<string> { $"== {Engine.ActiveScene} ==" };
             foreach (UIDocument doc in UIToolkitHost.Documents)
                 Walk(doc.rootVisualElement, lines);
+            Battlefield(lines);
             foreach (var (_, text) in GUIHost.Labels)
                 if (!string.IsNullOrWhiteSpace(text)) lines.Add("(gui) " + Plain(text));
             return lines;
         }
 
         /// <summary>The visible element a click on TEXT means: a button with that text, else an
-        /// element of that name, else a text (the click bubbles to its owner); topmost document first.</summary>
-        public static VisualElement Find(string text)
+        /// element of that name, else a text (the click bubbles to its owner); topmost document first,
+        /// or with <paramref name="nth"/> &gt; 0 the nth such match in show's order. The text of a row
+        /// holding one toggle or slider stands for that control.</summary>
+        public static VisualElement Find(string text, int nth = 0)
         {
             var all = new List<VisualElement>();
-            foreach (UIDocument doc in UIToolkitHost.Documents.Reverse())
+            foreach (UIDocument doc in nth > 0 ? UIToolkitHost.Documents : UIToolkitHost.Documents.Reverse())
                 Collect(doc.rootVisualElement, all);
             bool Same(string s) => s != null && string.Equals(Plain(s), text, StringComparison.OrdinalIgnoreCase);
-            return all.FirstOrDefault(e => e is Button b && Same(b.text))
-                ?? all.FirstOrDefault(e => Same(e.name))
-                ?? all.FirstOrDefault(e => e is Toggle t && Same(t.label))
-                ?? all.FirstOrDefault(e => e is TextElement t && Same(t.text));
+            Func<VisualElement, bool>[] kinds =
+            {
+                e => e is Button b && Same(b.text),
+                e => Same(e.name),
+                e => e is Toggle t && Same(t.label),
+                e => e is TextElement t && Same(t.text)
+            };
+            VisualElement hit = kinds.Select(k => all.Where(k).ToList()).FirstOrDefault(l => l.Count > 0)?.ElementAtOrDefault(Math.Max(nth, 1) - 1);
+            var controls = hit is Label ? hit.parent?.Children().Where(c => c is Toggle || c is Slider).ToList() : null;
+            return controls?.Count == 1 ? controls[0] : hit;
+        }
+
+        /// <summary>From the game's objects: a line per unit on the grid (name, faction, tile, facing,
+        /// HP, down or dead), then the highlighted tiles by kind.</summary>
+        private static void Battlefield(List<string> lines)
+        {
+            GridSystem grid = GridSystem.Instance;
+            if (grid == null) return;
+            var units = new List<Unit>();
+            var lit = new SortedDictionary<TileHighlight, List<string>>();
+            for (int y = 0; y < grid.Depth; y++)
+                for (int x = 0; x < grid.Width; x++)
+                {
+                    Tile tile = grid.GetTile(new Vector2Int(x, y));
+                    if (tile == null) continue;
+                    foreach (var u in new[] { tile.Occupant, tile.Corpse })
+                        if (u is Unit unit && unit != null && !units.Contains(unit)) units.Add(unit);
+                    if (tile.Highlight == TileHighlight.None) continue;
+                    if (!lit.ContainsKey(tile.Highlight)) lit[tile.Highlight] = new List<string>();
+                    lit[tile.Highlight].Add($"({x},{y})");
+                }
+            foreach (Unit u in units)
+            {
+                var r = u.State.Resources;
+                lines.Add($"(unit) {u.UnitName}  {u.Faction}  ({u.GridCoord.x},{u.GridCoord.y})  facing {u.State.Position.Facing}  HP {r.CurrentHP}/{r.MaxHP}"
+                    + (r.IsDead ? "  dead" : r.IsDown ? "  down" : ""));
+            }
+            foreach (var kind in lit)
+                lines.Add($"(tiles) {kind.Key}: {string.Join(" ", kind.Value)}");
         }
 
         private static void Collect(VisualElement e, List<VisualElement> into)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
@@ -17,7 +18,8 @@ namespace Phalanx.Player
         public const float FrameStep = 1f / 30f;
         private const int FrameMilliseconds = 33;
 
-        public const string Help = "commands: show | click TEXT | key NAME | tile X Y | type TEXT | wait SECONDS | quit";
+        public const string Help = "commands: show | click TEXT | hover TEXT | wheel TEXT N | drag TEXT DX DY | key NAME | tile X Y | type TEXT | wait SECONDS | quit"
+            + " (TEXT #N: the Nth match)";
 
         // Log lines written so far (one subscription for the process, however many sessions a test run makes).
         private static int _logLines;
@@ -60,6 +62,12 @@ namespace Phalanx.Player
                     string clicked = Click(arg);
                     if (clicked != null) return clicked;
                     break;
+                case "hover":
+                case "wheel":
+                case "drag":
+                    string missing = Pointer(verb, arg);
+                    if (missing != null) return missing;
+                    break;
                 case "key":
                     if (arg.Length == 0) return "key NAME (escape, space, enter…)";
                     Keyboard.current.Press(arg);
@@ -69,7 +77,9 @@ namespace Phalanx.Player
                     if (missed != null) return missed;
                     break;
                 case "type":
-                    if (!UIToolkitHost.Type(arg)) return "no text field has the focus";
+                    if (UIToolkitHost.Focused is Slider slider && float.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out float v))
+                        slider.value = v;
+                    else if (!UIToolkitHost.Type(arg)) return "no text field or slider has the focus";
                     break;
                 case "wait":
                     if (!float.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out float seconds)) return "wait SECONDS";
@@ -118,23 +128,48 @@ namespace Phalanx.Player
             }
         }
 
-        private string Click(string text)
+        private string Click(string arg)
         {
-            if (text.Length == 0) return "click TEXT";
-            VisualElement target = ScreenText.Find(text);
+            if (arg.Length == 0) return "click TEXT";
+            var (text, nth) = Nth(arg);
+            VisualElement target = ScreenText.Find(text, nth);
             if (target != null)
-                return UIToolkitHost.Click(target) ? null : $"'{text}' is disabled";
+                return UIToolkitHost.Click(target) ? null : $"'{arg}' is disabled";
             foreach (var (rect, label) in GUIHost.Labels)
             {
-                if (!string.Equals(label.Trim(), text, StringComparison.OrdinalIgnoreCase)) continue;
+                if (!string.Equals(label.Trim(), text, StringComparison.OrdinalIgnoreCase) || nth-- > 1) continue;
                 GUIHost.QueueMouse(EventType.MouseDown, rect.center);
                 GUIHost.QueueMouse(EventType.MouseUp, rect.center);
                 return null;
             }
-            return $"nothing visible reads '{text}'";
+            return $"nothing visible reads '{arg}'";
         }
 
-        /// <summary>Moves the mouse onto the grid tile's screen point (through the camera) and clicks.</summary>
+        /// <summary>hover TEXT, wheel TEXT N or drag TEXT DX DY: the pointer on the element TEXT names, as for click.</summary>
+        private static string Pointer(string verb, string arg)
+        {
+            int count = verb == "drag" ? 2 : verb == "wheel" ? 1 : 0;
+            Match m = Regex.Match(arg, @"^(.*?\S)((?:\s+-?\d+(?:\.\d+)?){" + count + "})$");
+            if (!m.Success) return verb + " TEXT" + (count == 2 ? " DX DY" : count == 1 ? " N" : "");
+            float[] n = m.Groups[2].Value.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+            var (text, nth) = Nth(m.Groups[1].Value);
+            VisualElement target = ScreenText.Find(text, nth);
+            if (target == null) return $"nothing visible reads '{m.Groups[1].Value}'";
+            bool done = count == 2 ? UIToolkitHost.Drag(target, new Vector2(n[0], n[1]))
+                : count == 1 ? UIToolkitHost.Wheel(target, n[0])
+                : UIToolkitHost.Hover(target);
+            return done ? null : $"'{m.Groups[1].Value}' is disabled";
+        }
+
+        /// <summary>TEXT and N from "TEXT #N" (N = 0 without it).</summary>
+        private static (string text, int nth) Nth(string arg)
+        {
+            Match m = Regex.Match(arg, @"^(.*\S)\s+#(\d+)$");
+            return m.Success ? (m.Groups[1].Value, int.Parse(m.Groups[2].Value)) : (arg, 0);
+        }
+
+        /// <summary>Moves the mouse onto the grid tile's screen point (through the camera) and clicks, unless
+        /// the game's UI covers that point (UIPointerGuard), which it reports instead.</summary>
         private string Tile(string arg)
         {
             string[] xy = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -149,6 +184,7 @@ namespace Phalanx.Player
                 Mouse.current.MoveTo(new Vector2(screen.x, screen.y));
                 if (i == 0) Engine.Step(FrameStep);
             }
+            if (Phalanx.UI.UIPointerGuard.Blocks(Mouse.current.position.ReadValue())) return $"tile ({x}, {y}) is under the UI: no click";
             Mouse.current.Click();
             return null;
         }
