@@ -128,11 +128,20 @@ namespace Phalanx.Tests
         public void AChargedAbility_FiresWhenItsTicksRunOut()
         {
             EnterBattle("Green Field");
-            Unit caster = Foes().First();
-            Unit target = Party().First();
+            Unit caster = Foes().First(), poisoned = Foes().Last();
+            Unit target = Party().First(), downed = Party().Last();
             var smite = GameContent.Instance.Ability("smite");
-            ActionSystem.Instance.TryUseAbility(caster, smite, new[] { target }, null, target);
+            foreach (Unit u in new[] { caster, poisoned, downed })
+                ActionSystem.Instance.TryUseAbility(u, smite, new[] { target }, null, target);
             Assert.True(ActionSystem.Instance.IsCharging(caster));
+
+            // Downed by a status, a caster loses its charge; downed by other means, its charge is not forecast.
+            poisoned.State.Resources.ModifyHP(1 - poisoned.State.Resources.CurrentHP);
+            poisoned.State.StatusEffects.AddEffect(new DataStatusEffect(Resources.Load<StatusEffectSO>("Content/Statuses/Poison"), null, 1));
+            ActionSystem.Instance.ApplyStatusTick(poisoned);
+            Assert.False(ActionSystem.Instance.IsCharging(poisoned));
+            downed.State.Resources.GoDown();
+            Assert.DoesNotContain(TurnManager.Instance.PredictTimeline(12), e => e.IsCast && e.Unit == downed);
             bool fired = false;
             EventBus.Subscribe<ChargeFiredEvent>(e => fired |= e.Caster == caster);
 

@@ -119,7 +119,12 @@ namespace Phalanx.Tests
         [Fact]
         public void EnemyStrike_OnAUnitThatCanReact_OffersTheReactions_AndThePickIsUsed()
         {
+            var parry = ScriptableObject.CreateInstance<AbilityData>(); // a held reaction, known but not equipped
+            parry.AbilityName = "Parry";
+            parry.UsableAsReaction = true;
+            foreach (Unit u in TurnManager.Instance.Units.Where(u => u.Faction == Faction.Player)) u.State.Spellbook.Learn(parry);
             string screen = WaitFor("[No reaction]");
+            Assert.Contains("[Parry (", screen);
             string pick = new[] { "Dodge", "Counter", "Block" }.First(r => screen.Contains($"[{r} ("));
             Unit defender = _preview.Defender;
             bool used = false;

@@ -213,7 +213,7 @@ namespace Phalanx.Combat
                 if (u == null || !u.InPlay) continue;
                 ct[u] = u.State.Resources.CT - (u == ActiveUnit ? TurnCost : 0f);
                 var charge = ActionSystem.Instance?.GetCharge(u);
-                if (charge != null) casts[u] = (charge.RemainingTicks, charge.Ability);
+                if (charge != null && u.IsAlive) casts[u] = (charge.RemainingTicks, charge.Ability); // as TickCharges
             }
             if (pendingCastUnit != null && pendingCastAbility != null && pendingCastAbility.ChargeTicks > 0)
                 casts[pendingCastUnit] = (pendingCastAbility.ChargeTicks, pendingCastAbility);

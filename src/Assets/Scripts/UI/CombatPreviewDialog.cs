@@ -111,7 +111,7 @@ namespace Phalanx.UI
         }
 
         /// <summary>The reactions the defender can afford: the built-ins with a chance and the stamina the
-        /// event names, the equipped held reactions, then "No reaction".</summary>
+        /// event names, the held reactions (as EnemyTurnController raises the prompt for them), then "No reaction".</summary>
         private static void AddReactions(VisualElement row, CombatPreviewShownEvent e)
         {
             var defender = e.Defender;
@@ -121,8 +121,7 @@ namespace Phalanx.UI
             AddBuiltin(row, ReactionChoice.Block, e.BlockChance, e.BlockCost, stamina);
             foreach (var a in defender.State.Spellbook.Abilities)
             {
-                if (a == null || !a.UsableAsReaction || a.BuiltinReaction != ReactionChoice.None
-                    || !defender.State.Loadout.HasActive(SpellbookLayer.KeyOf(a))) continue;
+                if (a == null || !a.UsableAsReaction || a.BuiltinReaction != ReactionChoice.None) continue;
                 int cost = ActionSystem.Instance.ComputeEffectiveCost(defender, a);
                 if (stamina < cost) continue;
                 var held = a;

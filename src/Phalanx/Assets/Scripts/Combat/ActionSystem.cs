@@ -799,6 +799,7 @@ namespace Phalanx.Combat
             else
             {
                 res.GoDown();
+                CancelCharge(u); // the Casting status goes with the rest, and so does its Charge
                 u.State.StatusEffects.ClearAll();
                 if (_downStatus != null)
                     u.State.StatusEffects.AddEffect(new DataStatusEffect(_downStatus, null, _downStatus.DefaultDuration));
