@@ -73,6 +73,9 @@ namespace Phalanx.Tests
             s.Do("click Counter", "click Dodge");
             Assert.Contains("dodge", loadout.Actives);
             Assert.DoesNotContain("counter", loadout.Actives);
+
+            s.Do("click Next ›", "click Equipment", "click ✕", "click Loadout"); // Mira takes off her Sage's Charm
+            Assert.Contains("(6/6 Memory)", s.Show());
         }
 
         [Fact]
@@ -82,8 +85,11 @@ namespace Phalanx.Tests
             s.Do("click New Game", "key escape", "click Camp", "click Open Sheet  →");
             var aldric = PartyState.Instance.Members[0];
 
-            s.Do("click Class", "click Switch");
+            s.Do("click Class");
+            Assert.Contains("Current: Squire   (Lv.1)", s.Show());
+            s.Do("click Switch");
             Assert.Equal("Mystic", aldric.Progression.CurrentClassId);
+            Assert.Contains("Human  •  Mystic", s.Show());
 
             s.Do("click +100", "click Reveal all (dev)", "click Ability Library");
             int before = aldric.Progression.LearnedSpells.Count;
@@ -125,7 +131,9 @@ namespace Phalanx.Tests
                  "click Counter", "click Dodge", "click Save", "click ＋   New Save File", "click Confirm");
             Assert.Single(SaveSystem.ListSlots());
 
-            s.Do("click ✕", "click Roster", "click World Map", "key escape", "click Quit to Title", "click Quit");
+            s.Do("click ✕", "click Class", "click Switch", "click Roster", "click World Map", "key escape", "click Save Game",
+                 "click Quit to Title", "click Quit");
+            Assert.Single(SaveSystem.ListSlots()); // the map's Save Game wrote the active slot
             PartyState.Instance.NewGame();
             s.Do("click Continue", "click Load");
 
@@ -133,6 +141,7 @@ namespace Phalanx.Tests
             var loadout = PartyState.Instance.Members[0].Loadout;
             Assert.Contains("dodge", loadout.Actives);
             Assert.DoesNotContain("counter", loadout.Actives);
+            Assert.Equal("Mystic", PartyState.Instance.Members[0].Progression.CurrentClassId);
         }
 
         [Fact]

@@ -120,10 +120,8 @@ namespace Phalanx.UI
         private int TotalMemory()
         {
             int total = new MemoryContext().Memory;
-            UnitTemplateSO t = _sheetMember?.Template;
-            if (t != null && t.Equipment != null)
-                foreach (EquipmentItemSO it in t.Equipment)
-                    if (it != null) total += it.MemoryBonus;
+            foreach (EquipmentItemSO it in UnitBuilder.EffectiveEquipment(_sheetMember))
+                total += it.MemoryBonus;
             // Equipped passives raise Memory, so the sheet meter must count them too.
             foreach (string pid in EquippedPassiveIds())
             {
@@ -876,7 +874,7 @@ namespace Phalanx.UI
             info.style.flexGrow = 1f;
             info.style.marginLeft = 14;
             info.Add(Lbl(NameOf(t), "name"));
-            Label lvl = Lbl($"Lv.{UnitBuilder.EffectiveStats(_hoverMember).level}   {RaceOf(t)} • {JobOf(t)}", "sub");
+            Label lvl = Lbl($"Lv.{UnitBuilder.EffectiveStats(_hoverMember).level}   {RaceOf(t)} • {JobOf(_hoverMember)}", "sub");
             lvl.style.marginBottom = 8;
             info.Add(lvl);
             info.Add(StatChips(_hoverMember));
@@ -896,7 +894,7 @@ namespace Phalanx.UI
             nameLbl.style.fontSize = 14;
             nameLbl.style.marginTop = 6;
             card.Add(nameLbl);
-            card.Add(Lbl($"Lv.{UnitBuilder.EffectiveStats(m).level}  {JobOf(t)}", "sub"));
+            card.Add(Lbl($"Lv.{UnitBuilder.EffectiveStats(m).level}  {JobOf(m)}", "sub"));
 
             card.RegisterCallback<PointerEnterEvent>(_ => { _hoverMember = m; RefreshRosterDetail(); });
             card.RegisterCallback<ClickEvent>(_ => OpenSheet(m)); // immediate (no hover gate — mobile)
@@ -1125,7 +1123,7 @@ namespace Phalanx.UI
             nameRow.Add(lvlLbl);
             info.Add(nameRow);
 
-            Label race = Lbl(RaceOf(t) + "  •  " + JobOf(t), "sub");
+            Label race = Lbl(RaceOf(t) + "  •  " + JobOf(_sheetMember), "sub");
             race.style.marginBottom = 4;
             info.Add(race);
 
@@ -1568,7 +1566,7 @@ namespace Phalanx.UI
 
             // Current class + level
             _tabContent.Add(Lbl("Class", "section"));
-            Label current = Lbl($"Current: {curClass ?? "—"}   (Lv.{prog.LevelOf(curClass)})", "body");
+            Label current = Lbl($"Current: {curClass ?? "—"}   (Lv.{prog.Class(curClass)?.Level ?? 0})", "body");
             current.style.marginBottom = 10;
             _tabContent.Add(current);
 
@@ -2035,9 +2033,10 @@ namespace Phalanx.UI
             return t.Race != null ? t.Race.RaceName : "—";
         }
 
-        private static string JobOf(UnitTemplateSO t)
+        private static string JobOf(PartyMember m)
         {
-            return t.StartingJob != null ? t.StartingJob.JobName : "Wanderer";
+            JobDataSO job = UnitBuilder.EffectiveJob(m);
+            return job != null ? job.JobName : "Wanderer";
         }
 
         private string NameFor(string id)

@@ -382,11 +382,9 @@ namespace Phalanx.UI
 
         private void DoSave()
         {
-            // Full party/gold/rations save is owned by the save-system
-            // workstream; the map layer keeps its own progress persistent.
-            PlayerPrefs.Save();
+            // Into the active slot, or a new one when none is active (whatever the Autosave setting).
+            SaveSystem.Save(PartyState.Instance, SaveSystem.ActiveSlotId ?? SaveSystem.NewSlotId());
             if (_saveFeedback != null) _saveFeedback.text = "Game saved.";
-            Debug.Log("[WorldMapScreen] Save: map progress persisted (full party save pending the save system).");
         }
 
         private void AskQuit()
