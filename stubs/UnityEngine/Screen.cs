@@ -1,4 +1,4 @@
-// Stand-in for Unity: the screen (1920×1080 unless the host sets another size), system information and player preferences.
+// Stand-in for Unity: the screen (1920×1080 unless the host sets another size), system information and quality settings.
 using System.Runtime.InteropServices;
 
 namespace UnityEngine
@@ -34,11 +34,15 @@ namespace UnityEngine
         public static string graphicsDeviceName => "Null Device";
     }
 
-    /// <summary>Player preferences; the game only asks to save them, and nothing is kept.</summary>
-    public static class PlayerPrefs
+    /// <summary>The graphics quality settings: the values are kept, nothing is drawn.</summary>
+    public static class QualitySettings
     {
-        public static void Save()
-        {
-        }
+        private static int _level;
+
+        /// <summary>Vertical syncs per frame (0 = off).</summary>
+        public static int vSyncCount { get; set; }
+
+        /// <summary>Sets the quality level by index.</summary>
+        public static void SetQualityLevel(int index) => _level = index;
     }
 }

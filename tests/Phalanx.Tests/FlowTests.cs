@@ -145,6 +145,16 @@ namespace Phalanx.Tests
         }
 
         [Fact]
+        public void Options_Fullscreen_AppliesToTheScreen()
+        {
+            var s = TestGame.Boot();
+            s.Do("click Options", "click Fullscreen");
+            Assert.False(Screen.fullScreen);
+            s.Do("click Fullscreen");
+            Assert.True(Screen.fullScreen);
+        }
+
+        [Fact]
         public void Continue_DeletesASlotOnlyAfterConfirming()
         {
             var s = TestGame.Boot();

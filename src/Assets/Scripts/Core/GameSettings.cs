@@ -1,3 +1,5 @@
+using UnityEngine;
+
 namespace Phalanx.Core
 {
     /// <summary>
@@ -27,8 +29,12 @@ namespace Phalanx.Core
         /// <summary>Save into the active slot after every won battle.</summary>
         public static bool Autosave { get; set; } = true;
 
-        public static GraphicsQuality Quality { get; set; } = GraphicsQuality.High;
-        public static bool Fullscreen { get; set; } = true;
-        public static bool VSync { get; set; } = true;
+        private static GraphicsQuality _quality = GraphicsQuality.High;
+        private static bool _fullscreen = true, _vSync = true;
+
+        /// <summary>Each graphics setting is applied to Unity as it is set.</summary>
+        public static GraphicsQuality Quality { get => _quality; set { _quality = value; QualitySettings.SetQualityLevel((int)value); } }
+        public static bool Fullscreen { get => _fullscreen; set { _fullscreen = value; Screen.fullScreen = value; } }
+        public static bool VSync { get => _vSync; set { _vSync = value; QualitySettings.vSyncCount = value ? 1 : 0; } }
     }
 }

@@ -85,7 +85,7 @@ namespace Phalanx.UI
             l.style.color = Palette.Tan;
             l.style.flexGrow = 1;
             row.Add(l);
-            var toggle = new Toggle { value = get() };
+            var toggle = new Toggle { name = label, value = get() }; // found by its row's text
             toggle.RegisterValueChangedCallback(e => set(e.newValue));
             row.Add(toggle);
             return row;
