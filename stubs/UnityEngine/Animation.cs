@@ -26,10 +26,6 @@ namespace UnityEngine
         private readonly RuntimeAnimatorController _controller;
         private readonly Dictionary<AnimationClip, AnimationClip> _overrides = new Dictionary<AnimationClip, AnimationClip>();
 
-        public AnimatorOverrideController()
-        {
-        }
-
         public AnimatorOverrideController(RuntimeAnimatorController controller)
         {
             _controller = controller;

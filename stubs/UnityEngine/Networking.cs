@@ -32,14 +32,14 @@ namespace UnityEngine.Networking
 
     /// <summary>
     /// An HTTP request. <see cref="SendWebRequest"/> starts it on a background task; the returned
-    /// operation is done when it has finished, and by then <see cref="result"/>, <see cref="error"/>,
-    /// <see cref="responseCode"/> and <see cref="downloadHandler"/> hold the outcome. A response outside
+    /// operation is done when it has finished, and by then <see cref="result"/>, <see cref="error"/>
+    /// and <see cref="downloadHandler"/> hold the outcome. A response outside
     /// 2xx is a <see cref="Result.ProtocolError"/>; no answer (unreachable host, <see cref="timeout"/>) is a
     /// <see cref="Result.ConnectionError"/>.
     /// </summary>
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError, ProtocolError }
 
         private static readonly HttpClient _client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
 
@@ -52,7 +52,6 @@ namespace UnityEngine.Networking
         private volatile bool _disposed;
         private Result _result = Result.InProgress;
         private string _error;
-        private long _responseCode;
 
         private UnityWebRequest(string url, string method, byte[] body)
         {
@@ -73,9 +72,6 @@ namespace UnityEngine.Networking
 
         /// <summary>What went wrong (null on success).</summary>
         public string error => _error;
-
-        /// <summary>The HTTP status code (0 when no response arrived).</summary>
-        public long responseCode => _responseCode;
 
         public DownloadHandler downloadHandler { get; } = new DownloadHandler();
 
@@ -149,7 +145,6 @@ namespace UnityEngine.Networking
                 byte[] data = await response.Content.ReadAsByteArrayAsync(linked.Token).ConfigureAwait(false);
                 downloadHandler._data = data ?? new byte[0];
                 int code = (int)response.StatusCode;
-                _responseCode = code;
                 if (code >= 200 && code < 300)
                 {
                     _error = null;
@@ -221,7 +216,6 @@ namespace UnityEngine.Networking
 
         private void Fail(string message)
         {
-            _responseCode = 0;
             _error = message;
             _result = Result.ConnectionError;
         }

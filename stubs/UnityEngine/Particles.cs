@@ -1,49 +1,31 @@
 // Stand-in for Unity: the particle system and its modules. They hold their values; nothing is simulated or drawn.
 namespace UnityEngine
 {
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
+    public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
 
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5 }
+    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4, Box = 5 }
 
     public struct GradientColorKey
     {
-        public Color color;
-        public float time;
-
         public GradientColorKey(Color col, float time)
         {
-            color = col;
-            this.time = time;
         }
     }
 
     public struct GradientAlphaKey
     {
-        public float alpha;
-        public float time;
-
         public GradientAlphaKey(float alpha, float time)
         {
-            this.alpha = alpha;
-            this.time = time;
         }
     }
 
-    /// <summary>Color and alpha keys over [0, 1].</summary>
+    /// <summary>Color and alpha keys over [0, 1] (nothing reads them here).</summary>
     public class Gradient
     {
-        internal GradientColorKey[] _colorKeys =
-        {
-            new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f),
-        };
-        internal GradientAlphaKey[] _alphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
-
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
-            _colorKeys = colorKeys != null ? (GradientColorKey[])colorKeys.Clone() : new GradientColorKey[0];
-            _alphaKeys = alphaKeys != null ? (GradientAlphaKey[])alphaKeys.Clone() : new GradientAlphaKey[0];
         }
     }
 
@@ -53,15 +35,12 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// A particle system: Play/Stop and <see cref="isPlaying"/> are recorded, and the module structs
-    /// write through to the system that handed them out, as in Unity. Adding one adds its renderer.
-    /// Like Unity's default (play on awake), a new system is playing until it is stopped.
+    /// A particle system: the module structs write through to the system that handed them out, as in
+    /// Unity. Adding one adds its renderer.
     /// </summary>
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
     {
-        private bool _isPlaying = true;
-
         // main
         internal ParticleSystemSimulationSpace _simulationSpace = ParticleSystemSimulationSpace.Local;
         internal MinMaxCurve _gravityModifier = new MinMaxCurve(0f);
@@ -88,8 +67,6 @@ namespace UnityEngine
         internal MinMaxCurve _radial = new MinMaxCurve(0f);
         internal ParticleSystemSimulationSpace _velocitySpace = ParticleSystemSimulationSpace.Local;
 
-        public bool isPlaying => _isPlaying;
-
         public MainModule main => new MainModule(this);
 
         public EmissionModule emission => new EmissionModule(this);
@@ -102,37 +79,17 @@ namespace UnityEngine
 
         public void Play(bool withChildren = true)
         {
-            foreach (ParticleSystem ps in Affected(withChildren))
-            {
-                ps._isPlaying = true;
-            }
         }
 
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
         {
-            foreach (ParticleSystem ps in Affected(withChildren))
-            {
-                ps._isPlaying = false;
-            }
-        }
-
-        private ParticleSystem[] Affected(bool withChildren)
-        {
-            if (!withChildren || gameObject == null)
-            {
-                return new[] { this };
-            }
-            return GetComponentsInChildren<ParticleSystem>(true);
         }
 
         /// <summary>A value, as Unity's curve in constant mode.</summary>
         public struct MinMaxCurve
         {
-            internal float _constant;
-
             public MinMaxCurve(float constant)
             {
-                _constant = constant;
             }
 
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
@@ -141,19 +98,12 @@ namespace UnityEngine
         /// <summary>A color or a gradient.</summary>
         public struct MinMaxGradient
         {
-            internal Color _color;
-            internal Gradient _gradient;
-
             public MinMaxGradient(Color color)
             {
-                _color = color;
-                _gradient = null;
             }
 
             public MinMaxGradient(Gradient gradient)
             {
-                _color = Color.white;
-                _gradient = gradient;
             }
 
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);

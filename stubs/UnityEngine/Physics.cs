@@ -52,8 +52,6 @@ namespace UnityEngine
         public Vector3 point => _point;
 
         public Collider collider => _collider;
-
-        public Transform transform => _collider != null ? _collider.transform : null;
     }
 
     /// <summary>

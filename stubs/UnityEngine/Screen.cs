@@ -1,4 +1,4 @@
-// Stand-in for Unity: the screen (1920×1080 unless the host sets another size), system information and player preferences.
+// Stand-in for Unity: the screen (1920×1080), system information and player preferences.
 using System.Runtime.InteropServices;
 
 namespace UnityEngine
@@ -6,24 +6,14 @@ namespace UnityEngine
     /// <summary>The screen the game draws to. Nothing is shown; the size is what the game computes with.</summary>
     public static class Screen
     {
-        private static int _width = 1920, _height = 1080;
+        /// <summary>Width in pixels.</summary>
+        public static int width => 1920;
 
-        /// <summary>Width in pixels (1920 unless set by <see cref="SetResolution"/>).</summary>
-        public static int width => _width;
-
-        /// <summary>Height in pixels (1080 unless set by <see cref="SetResolution"/>).</summary>
-        public static int height => _height;
+        /// <summary>Height in pixels.</summary>
+        public static int height => 1080;
 
         /// <summary>Whether the game runs full screen (windowed unless set).</summary>
         public static bool fullScreen { get; set; }
-
-        /// <summary>Sets the screen size and mode (the host's way to choose the screen the game sees).</summary>
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            _width = width > 0 ? width : 1;
-            _height = height > 0 ? height : 1;
-            fullScreen = fullscreen;
-        }
     }
 
     public static class SystemInfo

@@ -6,7 +6,7 @@ namespace TMPro
 {
     public enum TextAlignmentOptions { TopLeft = 257, Center = 514 }
 
-    public enum TextWrappingModes { NoWrap = 0, Normal = 1 }
+    public enum TextWrappingModes { Normal = 1 }
 
     /// <summary>A font asset (a placeholder: it has no glyphs).</summary>
     public class TMP_FontAsset : ScriptableObject

@@ -3,7 +3,7 @@ using UnityEngine.Events;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum RenderMode { ScreenSpaceOverlay = 0, WorldSpace = 2 }
 
     /// <summary>Offsets from the four edges of a rectangle (a layout group's padding).</summary>
     public class RectOffset
@@ -14,19 +14,7 @@ namespace UnityEngine
 
         public RectOffset(int left, int right, int top, int bottom)
         {
-            this.left = left;
-            this.right = right;
-            this.top = top;
-            this.bottom = bottom;
         }
-
-        public int left { get; set; }
-
-        public int right { get; set; }
-
-        public int top { get; set; }
-
-        public int bottom { get; set; }
     }
 
     /// <summary>The root of a uGUI hierarchy. Adding one makes the GameObject's transform a RectTransform.</summary>
@@ -123,13 +111,6 @@ namespace UnityEngine.UI
 
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
 
-        /// <summary>Setting it clamps the value to the range and raises <see cref="onValueChanged"/> when it changes.</summary>
-        public virtual float value
-        {
-            get => _value;
-            set => Set(value, true);
-        }
-
         /// <summary>Changing the range re-clamps the value (raising <see cref="onValueChanged"/> if that changes it).</summary>
         public float minValue
         {
@@ -208,7 +189,7 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class ContentSizeFitter : UIBehaviour
     {
-        public enum FitMode { Unconstrained = 0, MinSize = 1, PreferredSize = 2 }
+        public enum FitMode { Unconstrained = 0, PreferredSize = 2 }
 
         public FitMode horizontalFit { get; set; } = FitMode.Unconstrained;
 

@@ -39,7 +39,6 @@ namespace UnityEngine
     {
         internal volatile bool _isDone;
         public bool isDone => _isDone;
-        public float progress => _isDone ? 1f : 0f;
     }
 
     /// <summary>A running coroutine: a stack of nested enumerators and what the top one waits on.</summary>

@@ -146,9 +146,8 @@ namespace UnityEngine
             if (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract)
                 throw new ArgumentException($"AddComponent: '{type.Name}' is not a concrete Component.");
             foreach (RequireComponent req in type.GetCustomAttributes<RequireComponent>(true))
-            foreach (Type needed in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
             {
-                if (needed == null) continue;
+                Type needed = req.m_Type0;
                 if (needed == typeof(RectTransform)) { MakeRectTransform(go); continue; }
                 if (go.GetComponent(needed) == null) AddComponent(go, needed);
             }
