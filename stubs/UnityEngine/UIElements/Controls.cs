@@ -137,7 +137,7 @@ namespace UnityEngine.UIElements
                 {
                     return;
                 }
-                ChangeEvent<TValueType> evt = new ChangeEvent<TValueType> { previousValue = previous, newValue = _value };
+                ChangeEvent<TValueType> evt = new ChangeEvent<TValueType> { newValue = _value };
                 EventBase.Dispatch(evt, this);
             }
         }
@@ -166,10 +166,6 @@ namespace UnityEngine.UIElements
     public class TextField : TextInputBaseField<string>
     {
         private readonly TextElement _textElement;
-
-        public TextField() : this(null)
-        {
-        }
 
         public TextField(string label) : base(label, new VisualElement { name = "unity-text-input" })
         {
@@ -210,17 +206,6 @@ namespace UnityEngine.UIElements
             AddToClassList("unity-base-slider");
             _lowValue = start;
             _highValue = end;
-        }
-
-        internal TValueType LowValue => _lowValue;
-
-        internal TValueType HighValue => _highValue;
-
-        internal void SetRange(TValueType low, TValueType high)
-        {
-            _lowValue = low;
-            _highValue = high;
-            value = Clamp(value);
         }
 
         public override TValueType value

@@ -6,10 +6,6 @@ namespace UnityEngine.UIElements
     {
         private readonly Painter2D _painter2D = new Painter2D();
 
-        internal MeshGenerationContext()
-        {
-        }
-
         public Painter2D painter2D => _painter2D;
 
         public MeshWriteData Allocate(int vertexCount, int indexCount) => new MeshWriteData();

@@ -21,8 +21,7 @@ namespace UnityEngine.UIElements
 
     public enum Position
     {
-        Relative,
-        Absolute
+        Absolute = 1
     }
 
     public enum FlexDirection
@@ -47,33 +46,26 @@ namespace UnityEngine.UIElements
         FlexStart,
         Center,
         FlexEnd,
-        SpaceBetween,
-        SpaceAround,
-        SpaceEvenly
+        SpaceBetween
     }
 
     public enum Wrap
     {
-        NoWrap,
-        Wrap,
-        WrapReverse
+        Wrap = 1
     }
 
     public enum WhiteSpace
     {
-        Normal,
-        NoWrap
+        Normal
     }
 
     public enum Overflow
     {
-        Visible,
-        Hidden
+        Hidden = 1
     }
 
     public enum BackgroundSizeType
     {
-        Length,
         Cover,
         Contain
     }
@@ -82,57 +74,29 @@ namespace UnityEngine.UIElements
     {
         Center,
         Top,
-        Bottom,
-        Left,
-        Right
+        Left
     }
 
     public enum Repeat
     {
-        NoRepeat,
-        Space,
-        Round,
         Repeat
     }
 
     public enum ScrollerVisibility
     {
         Auto,
-        AlwaysVisible,
         Hidden
     }
 
     public enum TimeUnit
     {
-        Second,
-        Millisecond
+        Second
     }
 
     public enum EasingMode
     {
-        Ease,
-        EaseIn,
-        EaseOut,
-        EaseInOut,
-        Linear,
-        EaseInSine,
-        EaseOutSine,
         EaseInOutSine,
-        EaseInCubic,
-        EaseOutCubic,
-        EaseInOutCubic,
-        EaseInCirc,
-        EaseOutCirc,
-        EaseInOutCirc,
-        EaseInElastic,
-        EaseOutElastic,
-        EaseInOutElastic,
-        EaseInBack,
-        EaseOutBack,
-        EaseInOutBack,
-        EaseInBounce,
-        EaseOutBounce,
-        EaseInOutBounce
+        EaseOutCubic
     }
 
     /// <summary>Unit of a <see cref="Length"/> (internal to the stand-in).</summary>

@@ -82,21 +82,16 @@ namespace UnityEngine.UIElements
         }
     }
 
-    /// <summary>Base of all events: target, propagation.</summary>
+    /// <summary>Base of all events: propagation.</summary>
     public abstract class EventBase : IDisposable
     {
         private bool _propagationStopped;
-
-        /// <summary>The element the event was sent to.</summary>
-        public IEventHandler target { get; internal set; }
 
         /// <summary>The element whose callbacks are running (internal to the stand-in).</summary>
         internal IEventHandler CurrentTarget { get; set; }
 
         /// <summary>Whether the event goes up through the target's ancestors.</summary>
         internal virtual bool Bubbles => false;
-
-        internal bool IsPropagationStopped => _propagationStopped;
 
         /// <summary>Stops the event after the current element's callbacks.</summary>
         public void StopPropagation()
@@ -116,7 +111,6 @@ namespace UnityEngine.UIElements
             {
                 return;
             }
-            evt.target = target;
             List<VisualElement> path = new List<VisualElement>();
             for (VisualElement e = target; e != null; e = e.parent)
             {
@@ -259,17 +253,12 @@ namespace UnityEngine.UIElements
     {
         internal override bool Bubbles => true;
 
-        public T previousValue { get; internal set; }
-
         public T newValue { get; internal set; }
     }
 
     /// <summary>A control with a value that raises <see cref="ChangeEvent{T}"/>.</summary>
     public interface INotifyValueChanged<T>
     {
-        T value { get; set; }
-
-        void SetValueWithoutNotify(T newValue);
     }
 
     public static class INotifyValueChangedExtensions

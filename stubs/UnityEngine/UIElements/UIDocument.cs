@@ -10,7 +10,7 @@ namespace UnityEngine.UIElements
 
     /// <summary>
     /// A component holding a UI tree. <see cref="rootVisualElement"/> is created on first access (with the
-    /// <see cref="visualTreeAsset"/> cloned into it). While the component is enabled on an active object the
+    /// UXML source asset cloned into it). While the component is enabled on an active object the
     /// document is live: its tree has a panel, its scheduled items run and the host lists it.
     /// </summary>
     public class UIDocument : MonoBehaviour
@@ -44,24 +44,6 @@ namespace UnityEngine.UIElements
         {
             get => m_SortingOrder;
             set => m_SortingOrder = value;
-        }
-
-        /// <summary>The UXML tree cloned into the root; setting it rebuilds an existing root from the new asset.</summary>
-        public VisualTreeAsset visualTreeAsset
-        {
-            get => sourceAsset;
-            set
-            {
-                sourceAsset = value;
-                if (OwnsRoot)
-                {
-                    _root.Clear();
-                    if (sourceAsset != null)
-                    {
-                        sourceAsset.CloneTree(_root);
-                    }
-                }
-            }
         }
 
         /// <summary>The document's root element (filling the screen).</summary>

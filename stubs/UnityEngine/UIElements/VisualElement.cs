@@ -15,24 +15,6 @@ namespace UnityEngine.UIElements
             get => _focusable;
             set => _focusable = value;
         }
-
-        /// <summary>Takes focus when focusable, enabled and in a panel.</summary>
-        public virtual void Focus()
-        {
-            if (this is VisualElement ve && focusable && ve.enabledInHierarchy && ve.panel != null)
-            {
-                UIToolkitHost.SetFocus(ve);
-            }
-        }
-
-        /// <summary>Gives up focus when it has it.</summary>
-        public virtual void Blur()
-        {
-            if (this is VisualElement ve && UIToolkitHost.FocusedRaw == ve)
-            {
-                UIToolkitHost.SetFocus(null);
-            }
-        }
     }
 
     /// <summary>
@@ -233,8 +215,6 @@ namespace UnityEngine.UIElements
         public bool ClassListContains(string cls) => _classes.Contains(cls);
 
         // ----- enabled -----
-
-        public bool enabledSelf => _enabledSelf;
 
         public bool enabledInHierarchy => _enabledSelf && (_parent == null || _parent.enabledInHierarchy);
 

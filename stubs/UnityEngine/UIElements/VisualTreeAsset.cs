@@ -54,14 +54,6 @@ namespace UnityEngine.UIElements
             Populate(target, _root);
         }
 
-        /// <summary>Builds a fresh copy of the tree in a new container.</summary>
-        public TemplateContainer Instantiate()
-        {
-            TemplateContainer container = new TemplateContainer();
-            CloneTree(container);
-            return container;
-        }
-
         private static string LocalName(XmlNode node)
         {
             string n = node.Name;
