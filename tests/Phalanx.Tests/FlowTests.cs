@@ -3,8 +3,10 @@ using Phalanx.Combat;
 using Phalanx.Core;
 using Phalanx.Core.States;
 using Phalanx.Party;
+using Phalanx.Player;
 using Phalanx.Units;
 using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
 
 namespace Phalanx.Tests
@@ -26,20 +28,22 @@ namespace Phalanx.Tests
         }
 
         [Fact]
-        public void Options_Hard_RaisesAnEnemysHpInBattle()
+        public void Options_HardAndFullscreen_ApplyToTheBattleAndTheScreen()
         {
-            int FirstFoeMaxHp(params string[] before)
+            int FirstFoeMaxHp(Session s)
             {
-                var s = TestGame.Boot();
-                s.Do(before);
                 s.Do("click New Game", "click Green Field", "click Enter", "click Confirm  →  To Battle");
                 return TurnManager.Instance.Units.First(u => u.Faction == Faction.Enemy).State.Resources.MaxHP;
             }
             try
             {
-                int normal = FirstFoeMaxHp();
-                int hard = FirstFoeMaxHp("click Options", "click Hard", "click Back");
-                Assert.Equal(Mathf.RoundToInt(normal * 1.5f), hard);
+                int normal = FirstFoeMaxHp(TestGame.Boot());
+                var s = TestGame.Boot();
+                s.Do("click Options", "click Hard", "click Fullscreen");
+                Assert.False(Screen.fullScreen);
+                s.Do("click Fullscreen", "click Back");
+                Assert.True(Screen.fullScreen);
+                Assert.Equal(Mathf.RoundToInt(normal * 1.5f), FirstFoeMaxHp(s));
             }
             finally { GameSettings.Tier = GameSettings.DifficultyTier.Normal; }
         }
@@ -152,16 +156,6 @@ namespace Phalanx.Tests
         }
 
         [Fact]
-        public void Options_Fullscreen_AppliesToTheScreen()
-        {
-            var s = TestGame.Boot();
-            s.Do("click Options", "click Fullscreen");
-            Assert.False(Screen.fullScreen);
-            s.Do("click Fullscreen");
-            Assert.True(Screen.fullScreen);
-        }
-
-        [Fact]
         public void Continue_DeletesASlotOnlyAfterConfirming()
         {
             var s = TestGame.Boot();
@@ -177,18 +171,18 @@ namespace Phalanx.Tests
         public void Map_WheelZoomsIn_AndDragPans()
         {
             var s = TestGame.Boot();
-            s.Do("click New Game");
-            var map = Object.FindAnyObjectByType<Phalanx.UI.WorldMapScreen>();
-            var viewport = map.GetComponent<UnityEngine.UIElements.UIDocument>().rootVisualElement.Children().First();
-            var content = viewport.Children().First();
+            s.Do("click New Game", "hover Oakvale");
+            string Readout() => s.Show().Split(System.Environment.NewLine).Single(l => l.StartsWith("x "));
+            string before = Readout();
+            s.Do("wheel Green Field -1", "hover Oakvale");
+            Assert.NotEqual(before, Readout());
 
-            var scale = content.style.scale;
-            UnityEngine.UIElements.UIToolkitHost.Wheel(viewport, -1f);
-            Assert.NotEqual(scale, content.style.scale);
-
-            var translate = content.style.translate;
-            UnityEngine.UIElements.UIToolkitHost.Drag(viewport, new Vector2(-40f, -25f));
-            Assert.NotEqual(translate, content.style.translate);
+            var viewport = Object.FindAnyObjectByType<Phalanx.UI.WorldMapScreen>().GetComponent<UIDocument>().rootVisualElement.Children().First();
+            UIToolkitHost.Hover(viewport);
+            before = Readout();
+            UIToolkitHost.Drag(viewport, new Vector2(-40f, -25f));
+            UIToolkitHost.Hover(viewport);
+            Assert.NotEqual(before, Readout());
         }
 
         [Fact]
