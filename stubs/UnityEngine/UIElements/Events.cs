@@ -243,8 +243,6 @@ namespace UnityEngine.UIElements
     /// <summary>Sent to an element after its layout rect changed (and once after it is attached to a panel).</summary>
     public sealed class GeometryChangedEvent : EventBase<GeometryChangedEvent>
     {
-        public Rect oldRect { get; internal set; }
-
         public Rect newRect { get; internal set; }
     }
 

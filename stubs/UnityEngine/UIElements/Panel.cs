@@ -7,9 +7,6 @@ namespace UnityEngine.UIElements
     /// <summary>The panel a document's tree is drawn in. Panel coordinates: pixels from the top-left of the screen.</summary>
     public interface IPanel
     {
-        /// <summary>The panel's root element (the document's root).</summary>
-        VisualElement visualTree { get; }
-
         /// <summary>The topmost displayed element with pickingMode Position whose worldBound holds the point
         /// (the document's root itself is not picked), or null.</summary>
         VisualElement Pick(Vector2 point);
@@ -24,8 +21,6 @@ namespace UnityEngine.UIElements
         {
             _document = document;
         }
-
-        public VisualElement visualTree => _document.rootVisualElement;
 
         public VisualElement Pick(Vector2 point)
         {

@@ -187,8 +187,6 @@ namespace UnityEngine.UIElements
 
         internal static long NowMs => (long)Math.Round(Time.time * 1000.0);
 
-        internal static VisualElement FocusedRaw => _focused;
-
         internal static void SetFocus(VisualElement element)
         {
             _focused = element;
@@ -303,7 +301,7 @@ namespace UnityEngine.UIElements
             {
                 doc.rootVisualElement.CollectSubtree(elements);
             }
-            List<(VisualElement element, Rect oldRect, Rect newRect)> changed = new List<(VisualElement, Rect, Rect)>();
+            List<(VisualElement element, Rect newRect)> changed = new List<(VisualElement, Rect)>();
             foreach (VisualElement e in elements)
             {
                 if (!e.HasCallbacks(typeof(GeometryChangedEvent)))
@@ -317,12 +315,12 @@ namespace UnityEngine.UIElements
                 if (fresh || !SameRect(old, r))
                 {
                     e.GeometryRect = r;
-                    changed.Add((e, fresh ? default : old, r));
+                    changed.Add((e, r));
                 }
             }
-            foreach ((VisualElement element, Rect oldRect, Rect newRect) in changed)
+            foreach ((VisualElement element, Rect newRect) in changed)
             {
-                EventBase.Dispatch(new GeometryChangedEvent { oldRect = oldRect, newRect = newRect }, element);
+                EventBase.Dispatch(new GeometryChangedEvent { newRect = newRect }, element);
             }
         }
 
