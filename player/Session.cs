@@ -19,7 +19,7 @@ namespace Phalanx.Player
         private const int FrameMilliseconds = 33;
 
         public const string Help = "commands: show | click TEXT | hover TEXT | wheel TEXT N | drag TEXT DX DY | key NAME | tile X Y | type TEXT | wait SECONDS | quit"
-            + " (TEXT #N: the Nth match)";
+            + " (TEXT #N: the Nth match; X Y: the panel point, for the pointer verbs)";
 
         // Log lines written so far (one subscription for the process, however many sessions a test run makes).
         private static int _logLines;
@@ -145,19 +145,32 @@ namespace Phalanx.Player
             return $"nothing visible reads '{arg}'";
         }
 
-        /// <summary>hover TEXT, wheel TEXT N or drag TEXT DX DY: the pointer on the element TEXT names, as for click.</summary>
+        /// <summary>hover TEXT, wheel TEXT N or drag TEXT DX DY: the pointer on the element TEXT names, as for click.
+        /// In place of TEXT, a panel point X Y: the element the topmost document picks there gets the events at that point.</summary>
         private static string Pointer(string verb, string arg)
         {
             int count = verb == "drag" ? 2 : verb == "wheel" ? 1 : 0;
             Match m = Regex.Match(arg, @"^(.*?\S)((?:\s+-?\d+(?:\.\d+)?){" + count + "})$");
             if (!m.Success) return verb + " TEXT" + (count == 2 ? " DX DY" : count == 1 ? " N" : "");
             float[] n = m.Groups[2].Value.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
-            var (text, nth) = Nth(m.Groups[1].Value);
-            VisualElement target = ScreenText.Find(text, nth);
-            if (target == null) return $"nothing visible reads '{m.Groups[1].Value}'";
-            bool done = count == 2 ? UIToolkitHost.Drag(target, new Vector2(n[0], n[1]))
-                : count == 1 ? UIToolkitHost.Wheel(target, n[0])
-                : UIToolkitHost.Hover(target);
+            Match xy = Regex.Match(m.Groups[1].Value, @"^(-?\d+(?:\.\d+)?)\s+(-?\d+(?:\.\d+)?)$");
+            Vector2? at = null;
+            VisualElement target;
+            if (xy.Success)
+            {
+                at = new Vector2(float.Parse(xy.Groups[1].Value, CultureInfo.InvariantCulture), float.Parse(xy.Groups[2].Value, CultureInfo.InvariantCulture));
+                target = UIToolkitHost.Documents.Reverse().Select(d => d.rootVisualElement.panel?.Pick(at.Value)).FirstOrDefault(e => e != null);
+                if (target == null) return $"nothing is at ({m.Groups[1].Value})";
+            }
+            else
+            {
+                var (text, nth) = Nth(m.Groups[1].Value);
+                target = ScreenText.Find(text, nth);
+                if (target == null) return $"nothing visible reads '{m.Groups[1].Value}'";
+            }
+            bool done = count == 2 ? UIToolkitHost.Drag(target, new Vector2(n[0], n[1]), at)
+                : count == 1 ? UIToolkitHost.Wheel(target, n[0], at)
+                : UIToolkitHost.Hover(target, at);
             return done ? null : $"'{m.Groups[1].Value}' is disabled";
         }
 

@@ -12,8 +12,8 @@ namespace UnityEngine
         /// <summary>Height in pixels.</summary>
         public static int height => 1080;
 
-        /// <summary>Whether the game runs full screen (windowed unless set).</summary>
-        public static bool fullScreen { get; set; }
+        /// <summary>Whether the game runs full screen (true at start, as a Unity player starts by default).</summary>
+        public static bool fullScreen { get; set; } = true;
     }
 
     public static class SystemInfo

@@ -6,7 +6,6 @@ using Phalanx.Party;
 using Phalanx.Player;
 using Phalanx.Units;
 using UnityEngine;
-using UnityEngine.UIElements;
 using Xunit;
 
 namespace Phalanx.Tests
@@ -177,11 +176,11 @@ namespace Phalanx.Tests
             s.Do("wheel Green Field -1", "hover Oakvale");
             Assert.NotEqual(before, Readout());
 
-            var viewport = Object.FindAnyObjectByType<Phalanx.UI.WorldMapScreen>().GetComponent<UIDocument>().rootVisualElement.Children().First();
-            UIToolkitHost.Hover(viewport);
+            s.Do("hover 960 540");
             before = Readout();
-            UIToolkitHost.Drag(viewport, new Vector2(-40f, -25f));
-            UIToolkitHost.Hover(viewport);
+            s.Do("drag Oakvale -150 -100", "hover 960 540");
+            Assert.Equal(before, Readout());
+            s.Do("drag 960 540 150 100", "hover 960 540");
             Assert.NotEqual(before, Readout());
         }
 

@@ -10,7 +10,7 @@ namespace UnityEngine.UIElements
     /// The engine loop calls <see cref="Tick"/> once per frame. A front end lists <see cref="Documents"/>,
     /// walks their trees, asks <see cref="IsDisplayed"/>, and acts with <see cref="Click"/>, <see cref="Hover"/>,
     /// <see cref="Type"/> and <see cref="Wheel"/>. Pointer events carry the element's panel position
-    /// (the centre of its worldBound) and pointer id 0 (the mouse).
+    /// (the centre of its worldBound unless a point is given) and pointer id 0 (the mouse).
     /// </summary>
     public static class UIToolkitHost
     {
@@ -93,12 +93,12 @@ namespace UnityEngine.UIElements
 
         /// <summary>Moves the pointer onto the element (null: off every element): PointerLeaveEvent and
         /// MouseLeaveEvent to the elements it leaves, PointerEnterEvent and MouseEnterEvent to those it enters
-        /// (the element and its ancestors), then a PointerMoveEvent to the element. Returns false (and only
-        /// leaves) when the element is not displayed and enabled.</summary>
-        public static bool Hover(VisualElement element)
+        /// (the element and its ancestors), then a PointerMoveEvent to the element, at <paramref name="at"/>
+        /// (default: its centre). Returns false (and only leaves) when the element is not displayed and enabled.</summary>
+        public static bool Hover(VisualElement element, Vector2? at = null)
         {
             VisualElement target = PointerTarget(element);
-            Vector2 p = target != null ? Centre(target) : _pointer;
+            Vector2 p = target != null ? at ?? Centre(target) : _pointer;
             Vector2 delta = p - _pointer;
             _pointer = p;
             List<VisualElement> path = new List<VisualElement>();
@@ -139,31 +139,31 @@ namespace UnityEngine.UIElements
         }
 
         /// <summary>Turns the mouse wheel over the element (delta &gt; 0: towards the user / down): a bubbling WheelEvent.
-        /// Returns whether it was delivered.</summary>
-        public static bool Wheel(VisualElement element, float delta)
+        /// At <paramref name="at"/> (default: its centre). Returns whether it was delivered.</summary>
+        public static bool Wheel(VisualElement element, float delta, Vector2? at = null)
         {
             VisualElement target = PointerTarget(element);
             if (target == null)
             {
                 return false;
             }
-            Hover(target);
-            EventBase.Dispatch(new WheelEvent { MousePosition = Centre(target), delta = new Vector3(0f, delta, 0f) }, target);
+            Hover(target, at);
+            EventBase.Dispatch(new WheelEvent { MousePosition = at ?? Centre(target), delta = new Vector3(0f, delta, 0f) }, target);
             return true;
         }
 
         /// <summary>A left-button drag on the element by <paramref name="delta"/> panel pixels: PointerDownEvent
-        /// at its centre, one PointerMoveEvent carrying the delta, PointerUpEvent (bubbling). Returns whether
-        /// it was delivered.</summary>
-        public static bool Drag(VisualElement element, Vector2 delta)
+        /// at <paramref name="at"/> (default: its centre), one PointerMoveEvent carrying the delta, PointerUpEvent
+        /// (bubbling). Returns whether it was delivered.</summary>
+        public static bool Drag(VisualElement element, Vector2 delta, Vector2? at = null)
         {
             VisualElement target = PointerTarget(element);
             if (target == null)
             {
                 return false;
             }
-            Hover(target);
-            Vector2 p = Centre(target), q = p + delta;
+            Hover(target, at);
+            Vector2 p = at ?? Centre(target), q = p + delta;
             EventBase.Dispatch(new PointerDownEvent { position = p, pointerId = 0, button = 0 }, target);
             EventBase.Dispatch(new PointerMoveEvent { position = q, deltaPosition = delta, pointerId = 0, button = -1 }, target);
             EventBase.Dispatch(new PointerUpEvent { position = q, pointerId = 0, button = 0 }, target);
