@@ -152,27 +152,31 @@ namespace Phalanx.Player
             int count = verb == "drag" ? 2 : verb == "wheel" ? 1 : 0;
             Match m = Regex.Match(arg, @"^(.*?\S)((?:\s+-?\d+(?:\.\d+)?){" + count + "})$");
             if (!m.Success) return verb + " TEXT" + (count == 2 ? " DX DY" : count == 1 ? " N" : "");
-            float[] n = m.Groups[2].Value.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
-            Match xy = Regex.Match(m.Groups[1].Value, @"^(-?\d+(?:\.\d+)?)\s+(-?\d+(?:\.\d+)?)$");
+            float[] n = Numbers(m.Groups[2].Value);
+            string what = m.Groups[1].Value;
             Vector2? at = null;
             VisualElement target;
-            if (xy.Success)
+            if (Regex.IsMatch(what, @"^-?\d+(?:\.\d+)?\s+-?\d+(?:\.\d+)?$"))
             {
-                at = new Vector2(float.Parse(xy.Groups[1].Value, CultureInfo.InvariantCulture), float.Parse(xy.Groups[2].Value, CultureInfo.InvariantCulture));
+                float[] p = Numbers(what);
+                at = new Vector2(p[0], p[1]);
                 target = UIToolkitHost.Documents.Reverse().Select(d => d.rootVisualElement.panel?.Pick(at.Value)).FirstOrDefault(e => e != null);
-                if (target == null) return $"nothing is at ({m.Groups[1].Value})";
+                if (target == null) return $"nothing is at ({what})";
             }
             else
             {
-                var (text, nth) = Nth(m.Groups[1].Value);
+                var (text, nth) = Nth(what);
                 target = ScreenText.Find(text, nth);
-                if (target == null) return $"nothing visible reads '{m.Groups[1].Value}'";
+                if (target == null) return $"nothing visible reads '{what}'";
             }
             bool done = count == 2 ? UIToolkitHost.Drag(target, new Vector2(n[0], n[1]), at)
                 : count == 1 ? UIToolkitHost.Wheel(target, n[0], at)
                 : UIToolkitHost.Hover(target, at);
-            return done ? null : $"'{m.Groups[1].Value}' is disabled";
+            return done ? null : $"'{what}' is disabled";
         }
+
+        private static float[] Numbers(string s) =>
+            s.Split((char[])null, StringSplitOptions.RemoveEmptyEntries).Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray();
 
         /// <summary>TEXT and N from "TEXT #N" (N = 0 without it).</summary>
         private static (string text, int nth) Nth(string arg)
