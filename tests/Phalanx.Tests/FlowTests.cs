@@ -155,6 +155,15 @@ namespace Phalanx.Tests
         }
 
         [Fact]
+        public void Camp_SaveMenuOpensAgain_AfterCyclingUnits()
+        {
+            var s = TestGame.Boot();
+            s.Do("click New Game", "key escape", "click Camp", "click Open Sheet  →", "click Save", "click ✕",
+                 "click Next ›", "click Save", "click ＋   New Save File", "click Confirm");
+            Assert.Single(SaveSystem.ListSlots());
+        }
+
+        [Fact]
         public void Continue_DeletesASlotOnlyAfterConfirming()
         {
             var s = TestGame.Boot();

@@ -1071,8 +1071,8 @@ namespace Phalanx.UI
                 _saveMenuBox.AddToClassList("panel");
                 _saveMenuBox.style.maxWidth = 640;
                 _saveMenuPanel.Add(_saveMenuBox);
-                root.Add(_saveMenuPanel);
             }
+            root.Add(_saveMenuPanel); // again after a roster or sheet rebuild cleared the root
 
             SaveSlotsView.Build(_saveMenuBox, SaveSlotsView.Mode.Save, null, CloseSaveMenu);
             _saveMenuPanel.style.display = DisplayStyle.Flex;
