@@ -9,6 +9,7 @@ using Phalanx.Player;
 using Phalanx.UI;
 using Phalanx.Units;
 using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
 
 namespace Phalanx.Tests
@@ -86,6 +87,25 @@ namespace Phalanx.Tests
 
             Assert.Equal(forecast, actual.Take(6));
             Assert.Equal(TurnManager.Instance.Units.Max(u => u.Speed), forecast[0].Speed);
+        }
+
+        [Fact]
+        public void TheTimeline_ShowsItsChipsAgain_AfterItsRootIsRebuilt()
+        {
+            EnterBattle("Green Field");
+            var sidebar = UnityEngine.Object.FindAnyObjectByType<TurnOrderTimeline>();
+            var root = sidebar.GetComponent<UIDocument>().rootVisualElement;
+            int Chips() => root.Query<VisualElement>("turn-chip").ToList().Count;
+            int chips = Chips();
+
+            // Unity hands a re-enabled document a fresh root; here the old one is emptied.
+            sidebar.gameObject.SetActive(false);
+            root.Clear();
+            sidebar.gameObject.SetActive(true);
+            _s.Run(0.5f);
+
+            Assert.NotEqual(0, chips);
+            Assert.Equal(chips, Chips());
         }
 
         [Fact]

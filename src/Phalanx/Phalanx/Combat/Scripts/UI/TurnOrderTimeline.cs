@@ -658,6 +658,7 @@ namespace Phalanx.UI
             var root = _doc != null ? _doc.rootVisualElement : null;
             if (root == null) { _column = null; return; }
             if (_column != null && _column.parent == root) return; // already built + attached
+            _chips.Clear(); // chips of a detached timeline go with it
             root.pickingMode = PickingMode.Ignore; // only our children catch events
             UITheme.Apply(root);
 
