@@ -168,7 +168,7 @@ namespace Phalanx.UI
             refresh();
         }
 
-        static string PlayTime(long s) { if (s <= 0) return "7H53M"; return $"{s / 3600}H{s % 3600 / 60}M"; }
+        static string PlayTime(long s) { if (s <= 0) return "0H0M"; return $"{s / 3600}H{s % 3600 / 60}M"; }
         static string Loc(string l) => string.IsNullOrEmpty(l) || l == "—" ? "Unknown" : l;
         static string FormatWhen(string iso) =>
             DateTime.TryParse(iso, null, DateTimeStyles.RoundtripKind, out var d) ? d.ToLocalTime().ToString("MMM d, HH:mm") : "";

@@ -52,7 +52,7 @@ namespace Phalanx.Dialogue
             _box.AddToClassList("parchment-panel");
             band.Add(_box);
 
-            _portrait = new VisualElement();
+            _portrait = new VisualElement { pickingMode = PickingMode.Ignore };
             _portrait.style.width  = 96;
             _portrait.style.height = 96;
             _portrait.style.marginRight = 14;
@@ -61,25 +61,25 @@ namespace Phalanx.Dialogue
             SetBorder(_portrait, armor, 1, 4);   // armor ring keeps the old frame look
             _box.Add(_portrait);
 
-            var textCol = new VisualElement();
+            var textCol = new VisualElement { pickingMode = PickingMode.Ignore };
             textCol.style.flexGrow       = 1;
             textCol.style.justifyContent = Justify.FlexStart;   // speaker at the very top of the box
             _box.Add(textCol);
 
-            _speaker = new Label();
+            _speaker = new Label { pickingMode = PickingMode.Ignore };
             _speaker.style.marginTop    = 0;      // override the label's default so the speaker sits at the top
             _speaker.style.marginBottom = 4;
             _speaker.AddToClassList("label-bold");   // same family as normal text, bolded
             _speaker.style.fontSize = 19;
             textCol.Add(_speaker);
 
-            _text = new Label();
+            _text = new Label { pickingMode = PickingMode.Ignore };
             _text.style.whiteSpace = WhiteSpace.Normal;   // wrap long lines (multi-line reactions)
             _text.AddToClassList("label");
             textCol.Add(_text);
 
             // Bouncing "more to say" marker, bottom-right inside the box.
-            _continue = new VisualElement();
+            _continue = new VisualElement { pickingMode = PickingMode.Ignore };
             _continue.style.position = Position.Absolute;
             _continue.style.right    = 12;
             _continue.style.bottom   = 8;
@@ -94,7 +94,7 @@ namespace Phalanx.Dialogue
             }
             else
             {
-                var g = new Label("▼");
+                var g = new Label("▼") { pickingMode = PickingMode.Ignore };
                 g.style.fontSize = 16;
                 g.style.color    = new Color(0.39f, 0.20f, 0.06f, 0.85f);   // dark brown
                 _continue.Add(g);

@@ -660,7 +660,7 @@ namespace Phalanx.UI
 
         private void OnWheel(WheelEvent evt)
         {
-            Zoom(-Mathf.Sign(evt.delta.y), evt.localMousePosition);
+            if (evt.delta.y != 0f) Zoom(-Mathf.Sign(evt.delta.y), evt.localMousePosition);   // no zoom on a sideways-only scroll
             evt.StopPropagation();
         }
 
@@ -769,6 +769,7 @@ namespace Phalanx.UI
             e.style.borderTopWidth = w; e.style.borderBottomWidth = w;
             e.style.borderLeftWidth = w; e.style.borderRightWidth = w;
             e.style.borderTopColor = c; e.style.borderBottomColor = c;
+            e.style.borderLeftColor = c; e.style.borderRightColor = c;
             e.style.borderTopLeftRadius = r; e.style.borderTopRightRadius = r;
             e.style.borderBottomLeftRadius = r; e.style.borderBottomRightRadius = r;
         }
