@@ -93,6 +93,28 @@ namespace Phalanx.Tests
         }
 
         [Fact]
+        public void DownedAreaAbility_LightsItsCellsOnHover()
+        {
+            var rally = ScriptableObject.CreateInstance<AbilityData>(); // every downed unit around the aim
+            rally.AbilityName = "Rally";
+            rally.Targeting = TargetingMode.AoEDowned;
+            rally.AreaRadius = 1;
+            rally.Range = 2;
+            foreach (Unit u in TurnManager.Instance.Units.Where(u => u.Faction == Faction.Player))
+            {
+                u.State.Spellbook.Learn(rally);
+                u.State.Loadout.EquipActive(rally.AbilityName);
+            }
+            Unit unit = NextPlayerTurn();
+            _s.Do(Category(unit, rally), AbilityButton(unit, rally));
+            Vector2Int aim = unit.GridCoord + new Vector2Int(0, 2);
+            Hover(aim);
+
+            var cells = ActionSystem.Instance.AoECells(GridSystem.Instance.GetTile(aim), 1).Where(c => GridSystem.Instance.GetTile(c) != null);
+            Assert.All(cells, c => Assert.Equal(TileHighlight.Selected, GridSystem.Instance.GetTile(c).Highlight));
+        }
+
+        [Fact]
         public void ChargedAbility_AsksForALock_AndTheChargeFollowsTheLockedUnit()
         {
             var (unit, charged, foe) = TurnWith(a => a.ChargeTicks > 0);

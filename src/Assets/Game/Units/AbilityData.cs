@@ -90,7 +90,7 @@ namespace Phalanx.Units
             {
                 switch (Targeting)
                 {
-                    case TargetingMode.AoE: case TargetingMode.AoEEnemy: case TargetingMode.AoEAlly: case TargetingMode.AoECorpse: return true;
+                    case TargetingMode.AoE: case TargetingMode.AoEEnemy: case TargetingMode.AoEAlly: case TargetingMode.AoECorpse: case TargetingMode.AoEDowned: return true;
                     default: return false;
                 }
             }
@@ -103,7 +103,7 @@ namespace Phalanx.Units
                 if (IsTileAoE) return true;
                 switch (Targeting)
                 {
-                    case TargetingMode.AllEnemies: case TargetingMode.AllAllies: case TargetingMode.AllCorpses: return true;
+                    case TargetingMode.AllEnemies: case TargetingMode.AllAllies: case TargetingMode.AllCorpses: case TargetingMode.AllDowned: return true;
                     default: return false;
                 }
             }
