@@ -56,12 +56,19 @@ namespace Phalanx.Tests
             Assert.True(TurnManager.Instance.BattleActive);
         }
 
-        [Fact]
-        public void AnEnemyTurn_MovesTowardTheParty_AndStrikes()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)] // a wounded enemy set to mend the wounded, with no heal, fights on
+        public void AnEnemyTurn_MovesTowardTheParty_AndStrikes(bool woundedMender)
         {
             EnterBattle("Green Field");
             Unit enemy = TurnManager.Instance.ActiveUnit;
             Assert.Equal(Faction.Enemy, enemy.Faction);
+            if (woundedMender)
+            {
+                enemy.GetComponent<UnitBehavior>().HealThreshold = 0.9f;
+                enemy.State.Resources.ModifyHP(-enemy.State.Resources.MaxHP / 2);
+            }
             Vector2Int from = enemy.GridCoord;
             int near = Party().Min(p => p.DistanceTo(enemy));
             bool struck = false;

@@ -62,7 +62,7 @@ namespace Phalanx.Combat
                 {
                     var healNow = ChooseSupport(self, patient, self.GridCoord);
                     if (healNow.HasValue) return new TurnDecision(null, healNow.Value.ability, healNow.Value.targets);
-                    Vector2Int? stepToward = ChooseMoveToward(self, patient);
+                    Vector2Int? stepToward = patient != self ? ChooseMoveToward(self, patient) : null;
                     if (stepToward.HasValue)
                     {
                         var healAfter = ChooseSupport(self, patient, stepToward.Value);
