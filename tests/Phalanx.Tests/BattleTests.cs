@@ -164,6 +164,28 @@ namespace Phalanx.Tests
         }
 
         [Fact]
+        public void TwoChargesFiringInOneTick_TheSecondCancelledBeforeItRuns_IsDropped()
+        {
+            EnterBattle("Green Field");
+            Unit first = Foes().First(), second = Foes().Last(), target = Party().First();
+            var smite = GameContent.Instance.Ability("smite");
+            foreach (Unit u in new[] { first, second })
+                ActionSystem.Instance.TryUseAbility(u, smite, new[] { target }, null, target);
+            bool threw = false;
+            Application.LogCallback onLog = (_, _, type) => threw |= type == LogType.Exception;
+            Application.logMessageReceived += onLog;
+
+            for (int i = 0; i < 20 && ActionSystem.Instance.IsCharging(first); i++)
+                ActionSystem.Instance.TickCharges(new[] { first, second });
+            ActionSystem.Instance.CancelCharge(second); // as the first's strike downing or cleansing it would
+            _s.Run(5f);
+            Application.logMessageReceived -= onLog;
+
+            Assert.False(threw);
+            Assert.False(ActionSystem.Instance.IsAnimating);
+        }
+
+        [Fact]
         public void ARevisitOfAClearedLevel_RollsARandomEncounter()
         {
             _s = TestGame.Boot();

@@ -542,7 +542,7 @@ namespace Phalanx.Combat
             CombatInput.Acquire();
             try
             {
-                var charge = _charges[unit];
+                if (!_charges.TryGetValue(unit, out var charge)) yield break;
                 var res = unit.State.Resources;
                 bool exhausted = res.CurrentStamina < charge.EffectiveCost;
 
