@@ -16,7 +16,7 @@ namespace Phalanx.Tests
     {
         /// <summary>
         /// Builds a sculpted grid from rows drawn north (top, highest y) to south: a digit is the
-        /// height tier, '#' a blocked (Impassable) cell of height 2, '~' ground-blocking water.
+        /// height tier, '#' a blocked (Impassable) cell of height 2, '~' ground-blocking water, '^' spikes.
         /// </summary>
         private static GridSystem Build(params string[] rows)
         {
@@ -41,6 +41,10 @@ namespace Phalanx.Tests
                     {
                         blocked[i] = true;
                         heights[i] = 2;
+                    }
+                    else if (c == '^')
+                    {
+                        content[i] = Resources.Load<TileContentSO>("Content/Tiles/Spikes");
                     }
                     else if (c == '~')
                     {
@@ -163,6 +167,18 @@ namespace Phalanx.Tests
             var glider = new MovementProfile(true, 0, clearsObstacles: true, airborne: false);
             Assert.False(grid.ComputeReachable(C(0, 0), 2, glider, 1, null)[C(1, 0)].Standable);
             Assert.False(grid.CanStandOn(C(1, 0), MovementProfile.Walking(1)));
+        }
+
+        [Fact]
+        public void AWalkerDownedByItsFall_StaysDown_ThoughItsPathCrossesSpikes()
+        {
+            GridSystem grid = Build("5^0");
+            var actions = new GameObject("Actions").AddComponent<Phalanx.Combat.ActionSystem>();
+            Unit walker = Spawn("Walker", Faction.Player, C(0, 0));
+            walker.State.Resources.ModifyHP(30 - walker.State.Resources.CurrentHP); // the five-tier drop deals 30
+
+            Assert.True(actions.TryMove(walker, C(2, 0)));
+            Assert.True(walker.IsDown);
         }
 
         [Fact]

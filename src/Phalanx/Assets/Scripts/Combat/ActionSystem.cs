@@ -385,7 +385,7 @@ namespace Phalanx.Combat
             EventBus.Publish(new UnitMovedEvent(unit, from, targetCoord));
 
             if (fallDmg > 0) ApplyFallDamage(unit, fallDmg);
-            ApplyPathHazards(unit, path);
+            if (unit.IsAlive) ApplyPathHazards(unit, path);
             return true;
         }
 
