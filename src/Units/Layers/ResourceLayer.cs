@@ -88,7 +88,7 @@ namespace Phalanx.Units
 
         public void ModifyStamina(int delta, bool voluntary = true)
         {
-            int floor = (voluntary && delta < 0) ? StaminaFloor : 0;
+            int floor = (voluntary && delta < 0) ? Mathf.Min(StaminaFloor, CurrentStamina) : 0;
             CurrentStamina = Mathf.Clamp(CurrentStamina + delta, floor, MaxStamina);
         }
 
