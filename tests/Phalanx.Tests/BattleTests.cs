@@ -57,12 +57,19 @@ namespace Phalanx.Tests
             Assert.True(TurnManager.Instance.BattleActive);
         }
 
-        [Fact]
-        public void AnEnemyTurn_MovesTowardTheParty_AndStrikes()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)] // a wounded enemy set to mend the wounded, with no heal, fights on
+        public void AnEnemyTurn_MovesTowardTheParty_AndStrikes(bool woundedMender)
         {
             EnterBattle("Green Field");
             Unit enemy = TurnManager.Instance.ActiveUnit;
             Assert.Equal(Faction.Enemy, enemy.Faction);
+            if (woundedMender)
+            {
+                enemy.GetComponent<UnitBehavior>().HealThreshold = 0.9f;
+                enemy.State.Resources.ModifyHP(-enemy.State.Resources.MaxHP / 2);
+            }
             Vector2Int from = enemy.GridCoord;
             int near = Party().Min(p => p.DistanceTo(enemy));
             bool struck = false;
@@ -174,6 +181,28 @@ namespace Phalanx.Tests
 
             Assert.True(fired);
             Assert.False(ActionSystem.Instance.IsCharging(caster));
+        }
+
+        [Fact]
+        public void TwoChargesFiringInOneTick_TheSecondCancelledBeforeItRuns_IsDropped()
+        {
+            EnterBattle("Green Field");
+            Unit first = Foes().First(), second = Foes().Last(), target = Party().First();
+            var smite = GameContent.Instance.Ability("smite");
+            foreach (Unit u in new[] { first, second })
+                ActionSystem.Instance.TryUseAbility(u, smite, new[] { target }, null, target);
+            bool threw = false;
+            Application.LogCallback onLog = (_, _, type) => threw |= type == LogType.Exception;
+            Application.logMessageReceived += onLog;
+
+            for (int i = 0; i < 20 && ActionSystem.Instance.IsCharging(first); i++)
+                ActionSystem.Instance.TickCharges(new[] { first, second });
+            ActionSystem.Instance.CancelCharge(second); // as the first's strike downing or cleansing it would
+            _s.Run(5f);
+            Application.logMessageReceived -= onLog;
+
+            Assert.False(threw);
+            Assert.False(ActionSystem.Instance.IsAnimating);
         }
 
         [Fact]

@@ -385,7 +385,7 @@ namespace Phalanx.Combat
             EventBus.Publish(new UnitMovedEvent(unit, from, targetCoord));
 
             if (fallDmg > 0) ApplyFallDamage(unit, fallDmg);
-            ApplyPathHazards(unit, path);
+            if (unit.IsAlive) ApplyPathHazards(unit, path);
             return true;
         }
 
@@ -542,7 +542,7 @@ namespace Phalanx.Combat
             CombatInput.Acquire();
             try
             {
-                var charge = _charges[unit];
+                if (!_charges.TryGetValue(unit, out var charge)) yield break;
                 var res = unit.State.Resources;
                 bool exhausted = res.CurrentStamina < charge.EffectiveCost;
 
