@@ -206,6 +206,47 @@ namespace Phalanx.Tests
             Assert.Equal(BattleResult.Defeat, survive.Evaluate(units, 9));
         }
 
+        [Fact]
+        public void Animators_SettleAfterHitsAndDowns_AndPlayAnActionOnce()
+        {
+            Engine.Reset();
+            EventBus.Clear();
+            void Run(float seconds) { for (float t = 0f; t < seconds; t += 0.05f) Engine.Step(0.05f); }
+            var go = new GameObject("Hero");
+            new GameObject("Model").AddComponent<Animator>().transform.SetParent(go.transform, false);
+            Unit hero = go.AddComponent<Unit>(), foe = new GameObject("Foe").AddComponent<Unit>();
+            hero.Initialize("Hero", Faction.Player, Vector2Int.zero);
+            foe.Initialize("Foe", Faction.Enemy, new Vector2Int(1, 1));
+            var anim = go.AddComponent<UnitAnimator>();
+            var beast = foe.gameObject.AddComponent<CreatureAnimator>();
+            void Hit(Unit u) => EventBus.Publish(new UnitDamagedEvent(u, u == hero ? foe : hero, 5, new DamageReceiveContext()));
+            var attack = ScriptableObject.CreateInstance<AbilityData>();
+            attack.Animation = AbilityAnim.Attack;
+
+            // A second hit within the first's recovery still settles.
+            Hit(hero); Run(0.1f); Hit(hero); Run(0.5f);
+            Assert.True(anim.IsSettled);
+            // A hit mid-attack doesn't replay the attack: it ends on its first time (1.2 s).
+            EventBus.Publish(new AbilityAnnouncingEvent(hero, attack, foe.transform.position));
+            Run(0.5f); Hit(hero); Run(0.5f);
+            Assert.True(anim.IsActing);
+            Run(0.4f);
+            Assert.False(anim.IsActing);
+            // After it resolves, an announcement with no ability plays as an attack.
+            EventBus.Publish(new AbilityResolvedEvent(hero, attack));
+            EventBus.Publish(new AbilityAnnouncingEvent(hero, null, foe.transform.position));
+            Assert.Equal(UnitAnimationState.Attacking, anim.Current);
+
+            // A lethal hit: the recoil doesn't hold the settle once the body has toppled.
+            Hit(foe); EventBus.Publish(new UnitDiedEvent(foe)); Run(1.5f);
+            Assert.True(beast.IsSettled);
+            // Downed mid-lunge: the lunge ends.
+            EventBus.Publish(new UnitRecoveredEvent(foe, true));
+            EventBus.Publish(new AbilityAnnouncingEvent(foe, attack, hero.transform.position));
+            Run(0.1f); EventBus.Publish(new UnitDownedEvent(foe)); Run(1.5f);
+            Assert.False(beast.IsActing);
+        }
+
         // ---------- playing ----------
 
         private void EnterBattle(string node)

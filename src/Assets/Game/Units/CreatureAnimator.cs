@@ -104,7 +104,7 @@ namespace Phalanx.Units
 
         void OnDied(UnitDiedEvent e)
         {
-            if (e.Unit == _unit) { _dead = true; _deathT = 0f; }
+            if (e.Unit == _unit && !_dead) { _dead = true; _deathT = 0f; }   // a downed body is already toppled
         }
 
         void OnDowned(UnitDownedEvent e)
@@ -129,6 +129,7 @@ namespace Phalanx.Units
 
             if (_dead)
             {
+                _hit = 0f; _attackT = -1f;   // a toppling body drops any recoil or lunge
                 _deathT += dt;
                 float t = Mathf.Clamp01(_deathT / Mathf.Max(0.01f, _deathDuration));
                 float eased = 1f - (1f - t) * (1f - t);   // ease-out

@@ -236,10 +236,10 @@ namespace Phalanx.Units
         }
 
         // Caster animation state by ability record — single source of truth
-        // for each action's clip.
+        // for each action's clip. No ability counts as a hostile action.
         private UnitAnimationState AnimStateFor(AbilityData ability)
         {
-            switch (ability.Animation)
+            switch (ability?.Animation)
             {
                 case AbilityAnim.Attack:  return UnitAnimationState.Attacking;
                 case AbilityAnim.Cast:    return UnitAnimationState.Casting;
@@ -248,7 +248,7 @@ namespace Phalanx.Units
                 // An explicit None means NO caster clip: keep the current
                 // visual state.
                 case AbilityAnim.None:    return _current;
-                default:                  return !ability.IsBeneficialTargeting
+                default:                  return ability == null || !ability.IsBeneficialTargeting
                                               ? UnitAnimationState.Attacking
                                               : UnitAnimationState.Casting;
             }
@@ -323,8 +323,10 @@ namespace Phalanx.Units
             }
 
             // Capture the pre-hit state BEFORE SetState(Hit) overwrites
-            // _current, so RecoverFromHit can return to it.
-            _preHit = _current;
+            // _current, so RecoverFromHit can return to it. A hit landing
+            // during a hit or block keeps the state from before the first.
+            if (_current != UnitAnimationState.Hit && _current != UnitAnimationState.Blocking)
+                _preHit = _current;
             if (_hitRecovery != null)
                 StopCoroutine(_hitRecovery);
 
@@ -356,6 +358,8 @@ namespace Phalanx.Units
         {
             // Reset FIRST so a re-run whose weapon cannot map falls back to
             // the controller base clip, not a stale override.
+            if (_weaponOverride != null)
+                _animator.runtimeAnimatorController = _baseController;
             _weaponOverride = null;
             _atkKey = _atkPrimary = _atkAlt = null;
 
@@ -406,8 +410,9 @@ namespace Phalanx.Units
 
         private void OnBattleEnded(BattleEndedEvent evt)
         {
-            // A unit already down/dead keeps that clip.
-            if (_current == UnitAnimationState.Down || _current == UnitAnimationState.Dead)
+            // A unit already down/dead keeps that clip; with no Unit there is
+            // no side to cheer or mourn.
+            if (_current == UnitAnimationState.Down || _current == UnitAnimationState.Dead || Owner == null)
                 return;
 
             bool isVictor = evt.Result == BattleResult.Victory == (Owner.Faction == Faction.Player);
@@ -416,7 +421,8 @@ namespace Phalanx.Units
 
         private void OnDied(UnitDiedEvent evt)
         {
-            if (evt.Unit != Owner)
+            // A body already settled down stays as it lies.
+            if (evt.Unit != Owner || _current == UnitAnimationState.Dead)
                 return;
 
             // Death overrides a still-running hit reaction.
@@ -474,7 +480,15 @@ namespace Phalanx.Units
             yield return new WaitForSeconds(0.3f);
 
             if (_current == UnitAnimationState.Hit || _current == UnitAnimationState.Blocking)
-                SetState(_preHit);
+            {
+                // An action the hit cut into takes its state back without
+                // replaying its clip or restarting its end time.
+                if (_preHit == UnitAnimationState.Attacking || _preHit == UnitAnimationState.Casting ||
+                    _preHit == UnitAnimationState.Defending || _preHit == UnitAnimationState.Shouting)
+                    _current = _preHit;
+                else
+                    SetState(_preHit);
+            }
 
             RefreshIdle();
             _hitRecovery = null;
