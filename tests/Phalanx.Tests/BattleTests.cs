@@ -247,6 +247,25 @@ namespace Phalanx.Tests
             Assert.False(beast.IsActing);
         }
 
+        [Fact]
+        public void ABlinkCutShortByAShove_LeavesTheModelFullSize()
+        {
+            EnterBattle("Green Field");
+            Unit unit = Party().First();
+            var free = ActionSystem.Instance.ComputeReachable(unit)
+                .Where(kv => kv.Value.Standable && !Phalanx.Grid.GridSystem.Instance.GetTile(kv.Key).IsOccupied)
+                .Select(kv => kv.Key).Take(2).ToList();
+            var scales = unit.GetComponentsInChildren<Transform>().Select(t => t.localScale).ToList();
+
+            unit.Blink(free[0]);
+            _s.Run(0.05f);
+            unit.Shove(free[1]);
+            _s.Run(1f);
+
+            Assert.Equal(scales, unit.GetComponentsInChildren<Transform>().Select(t => t.localScale));
+            Assert.Equal(free[1], unit.GridCoord);
+        }
+
         // ---------- playing ----------
 
         private void EnterBattle(string node)

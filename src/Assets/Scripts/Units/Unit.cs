@@ -60,6 +60,11 @@ namespace Phalanx.Units
         /// <summary>An in-flight drop to the ground — kept off the airborne bob in LateUpdate.</summary>
         private Coroutine _fallCoroutine;
 
+        /// <summary>The model a blink shrinks, and its full scale: a move, shove or placement that
+        /// cuts the blink short sets it back.</summary>
+        private Transform _blinkModel;
+        private Vector3 _blinkScale;
+
         private const float HoverLift = 0.5f;
 
         private const float HoverBobAmp = 0.1f;
@@ -308,6 +313,7 @@ namespace Phalanx.Units
             else
             {
                 if (_moveCoroutine != null) StopCoroutine(_moveCoroutine);
+                if (_blinkModel != null) _blinkModel.localScale = _blinkScale;
                 _moveCoroutine = StartCoroutine(AnimateMove(transform.position, target));
             }
 
@@ -465,6 +471,7 @@ namespace Phalanx.Units
                 _flyAloft = true;
             }
             if (_moveCoroutine != null) StopCoroutine(_moveCoroutine);
+            if (_blinkModel != null) _blinkModel.localScale = _blinkScale;
             _moveCoroutine = StartCoroutine(AnimatePath(worldPath, stepDur, arcHeight, pauseAfter));
         }
 
@@ -593,6 +600,7 @@ namespace Phalanx.Units
             if (grid.GetTile(coord) == null) return;
 
             if (_moveCoroutine != null) StopCoroutine(_moveCoroutine);
+            if (_blinkModel != null) _blinkModel.localScale = _blinkScale;
             _moveCoroutine = StartCoroutine(BlinkTo(CenterWorld(grid, coord)));
         }
 
@@ -612,6 +620,7 @@ namespace Phalanx.Units
             if (grid.GetTile(coord) == null) return;
 
             if (_moveCoroutine != null) StopCoroutine(_moveCoroutine);
+            if (_blinkModel != null) _blinkModel.localScale = _blinkScale;
             _moveCoroutine = StartCoroutine(AnimateShove(CenterWorld(grid, coord)));
         }
 
@@ -634,8 +643,8 @@ namespace Phalanx.Units
         // reuses _moveCoroutine so the blink counts as movement like any other
         private IEnumerator BlinkTo(Vector3 targetPos)
         {
-            Transform model = _modelRoot != null ? _modelRoot : transform;
-            Vector3 baseScale = model.localScale;
+            Transform model = _blinkModel = _modelRoot != null ? _modelRoot : transform;
+            Vector3 baseScale = _blinkScale = model.localScale;
 
             const float shrinkTime = 0.12f;
             float t = 0f;
@@ -657,6 +666,7 @@ namespace Phalanx.Units
                 t += Time.deltaTime;
             }
             model.localScale = baseScale;
+            _blinkModel = null;
             _moveCoroutine = null;
         }
 
