@@ -53,6 +53,7 @@ namespace UnityEngine
         // emission
         internal bool _emissionEnabled = true;
         internal MinMaxCurve _rateOverTime = new MinMaxCurve(10f);
+        internal Burst[] _bursts = new Burst[0];
 
         // shape
         internal ParticleSystemShapeType _shapeType = ParticleSystemShapeType.Cone;
@@ -83,6 +84,23 @@ namespace UnityEngine
 
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
         {
+        }
+
+        /// <summary>A number of particles emitted at once, <see cref="time"/> seconds into the system's cycle.</summary>
+        public struct Burst
+        {
+            public Burst(float _time, short _count)
+            {
+                time = _time;
+                minCount = _count;
+                maxCount = _count;
+            }
+
+            public float time { get; set; }
+
+            public short minCount { get; set; }
+
+            public short maxCount { get; set; }
         }
 
         /// <summary>A value, as Unity's curve in constant mode.</summary>
@@ -183,6 +201,12 @@ namespace UnityEngine
                 get => _ps._rateOverTime;
                 set => _ps._rateOverTime = value;
             }
+
+            public int burstCount => _ps._bursts.Length;
+
+            public void SetBursts(Burst[] bursts) => _ps._bursts = (Burst[])bursts.Clone();
+
+            public Burst GetBurst(int index) => _ps._bursts[index];
         }
 
         public struct ShapeModule

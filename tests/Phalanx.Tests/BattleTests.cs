@@ -266,6 +266,17 @@ namespace Phalanx.Tests
             Assert.Equal(free[1], unit.GridCoord);
         }
 
+        [Fact]
+        public void AnImpactBurst_EmitsItsCountAtOnce()
+        {
+            Engine.Reset();
+            VfxBurst.Burst(Vector3.zero, Color.white, 2f, 44, 0.6f);
+
+            var emission = UnityEngine.Object.FindAnyObjectByType<ParticleSystem>().emission;
+            Assert.Equal(1, emission.burstCount);
+            Assert.Equal((0f, (short)44), (emission.GetBurst(0).time, emission.GetBurst(0).minCount));
+        }
+
         // ---------- playing ----------
 
         private void EnterBattle(string node)

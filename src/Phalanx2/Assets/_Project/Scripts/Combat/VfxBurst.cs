@@ -37,6 +37,9 @@ namespace Phalanx.Combat
             var ps = Emitter("Particles", go.transform, color, 0.25f, lifetime, radius / Mathf.Max(0.01f, lifetime));
             var main = ps.main;
             main.maxParticles = count;
+            var emission = ps.emission;
+            emission.rateOverTime = 0f;
+            emission.SetBursts(new[] { new ParticleSystem.Burst(0f, (short)count) });
             var shape = ps.shape;
             shape.shapeType = ParticleSystemShapeType.Sphere;
             ps.Play();
