@@ -48,6 +48,11 @@ namespace Phalanx.Units
             Unmount();
         }
 
+        private void OnDestroy()
+        {
+            if (_trailMat != null) Destroy(_trailMat);
+        }
+
         private void OnBattleStarted(BattleStartedEvent _) => Mount();
 
         [ContextMenu("Re-mount weapons")]

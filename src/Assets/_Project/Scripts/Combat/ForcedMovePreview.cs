@@ -64,6 +64,11 @@ namespace Phalanx.Combat
             Clear();
         }
 
+        void OnDestroy()
+        {
+            if (_ghostMat != null) Destroy(_ghostMat);
+        }
+
         void OnConfirmed(PlayerConfirmAttackEvent _) { Clear(); }
         void OnFired(AbilityAnnouncingEvent _) { Clear(); }
         void OnHidden(CombatPreviewHiddenEvent _) { Clear(); }
