@@ -93,14 +93,11 @@ namespace UnityEngine
             {
                 time = _time;
                 minCount = _count;
-                maxCount = _count;
             }
 
             public float time { get; set; }
 
             public short minCount { get; set; }
-
-            public short maxCount { get; set; }
         }
 
         /// <summary>A value, as Unity's curve in constant mode.</summary>
