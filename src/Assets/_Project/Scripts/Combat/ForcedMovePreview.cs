@@ -76,57 +76,57 @@ namespace Phalanx.Combat
         void OnShown(CombatPreviewShownEvent e)
         {
             Clear();
-            var ACTION = ActionSystem.Instance;
-            var GRID = GridSystem.Instance;
-            if (ACTION == null || GRID == null || e.Ability == null || e.Attacker == null) return;
+            var sys = ActionSystem.Instance;
+            var grid = GridSystem.Instance;
+            if (sys == null || grid == null || e.Ability == null || e.Attacker == null) return;
 
-            int LEVEL = AbilityMastery.TierFor(e.Attacker, e.Ability);
-            var FORCED = e.Ability.EffectsAt(LEVEL).OfType<ForcedMoveEffect>().FirstOrDefault();
-            if (FORCED == null) return;
+            int tier = AbilityMastery.TierFor(e.Attacker, e.Ability);
+            var forced = e.Ability.EffectsAt(tier).OfType<ForcedMoveEffect>().FirstOrDefault();
+            if (forced == null) return;
 
-            Vector2Int? AIM = (e.Ability.IsAreaEffect && e.AimPoint != Vector3.zero)
-                ? GRID.WorldToGrid(e.AimPoint)
+            Vector2Int? aim = (e.Ability.IsAreaEffect && e.AimPoint != Vector3.zero)
+                ? grid.WorldToGrid(e.AimPoint)
                 : (Vector2Int?)null;
 
-            var TARGETS = (e.Targets != null && e.Targets.Length > 0) ? e.Targets : new[] { e.Defender };
-            foreach (var D in TARGETS)
+            var targets = (e.Targets != null && e.Targets.Length > 0) ? e.Targets : new[] { e.Defender };
+            foreach (var target in targets)
             {
-                if (D == null) continue;
-                var PATH = ACTION.PreviewForcedPath(e.Attacker, D, FORCED,
-                    AIM, out bool HIT_BLOCKER, out Unit BLOCKER, out Vector2Int WALLOP_TILE);
-                if (PATH == null || PATH.Count == 0) continue;
+                if (target == null) continue;
+                var path = sys.PreviewForcedPath(e.Attacker, target, forced,
+                    aim, out bool slammed, out Unit blocker, out Vector2Int impactCoord);
+                if (path == null || path.Count == 0) continue;
 
-                var FROM = GRID.GetTile(PATH[0]);
-                var END = GRID.GetTile(PATH[PATH.Count - 1]);
-                if (FROM == null || END == null) continue;
+                var from = grid.GetTile(path[0]);
+                var end = grid.GetTile(path[path.Count - 1]);
+                if (from == null || end == null) continue;
 
-                Vector3 OFFSET = D.transform.position - GRID.StandPosition(FROM);
-                Vector3 B = GRID.StandPosition(END) + OFFSET;
-                Vector3 ENDPOINT = B + Vector3.up * _height;
+                Vector3 offset = target.transform.position - grid.StandPosition(from);
+                Vector3 b = grid.StandPosition(end) + offset;
+                Vector3 endPoint = b + Vector3.up * _height;
 
-                if (PATH.Count >= 2)
+                if (path.Count >= 2)
                 {
-                    Vector3 DIR = GRID.StandPosition(END) - GRID.StandPosition(FROM);
-                    DIR.y = 0f;
+                    Vector3 dir = grid.StandPosition(end) - grid.StandPosition(from);
+                    dir.y = 0f;
                     _ghostSpecs.Add(new GhostSpec
                     {
-                        Unit = D,
-                        A = D.transform.position,
-                        B = B,
-                        Face = DIR.sqrMagnitude > 0.0001f
-                            ? Quaternion.LookRotation(DIR)
-                            : D.transform.rotation
+                        Unit = target,
+                        A = target.transform.position,
+                        B = b,
+                        Face = dir.sqrMagnitude > 0.0001f
+                            ? Quaternion.LookRotation(dir)
+                            : target.transform.rotation
                     });
                 }
 
-                if (HIT_BLOCKER && FORCED.CollisionDamage > 0)
+                if (slammed && forced.CollisionDamage > 0)
                 {
-                    Vector3 WALLOP = BLOCKER != null
-                        ? BLOCKER.transform.position + Vector3.up * _height
-                        : (GRID.GetTile(WALLOP_TILE) is Tile WALLOP_T
-                            ? GRID.StandPosition(WALLOP_T) + Vector3.up * _height
-                            : ENDPOINT);
-                    _impactPts.Add(Vector3.Lerp(ENDPOINT, WALLOP, 0.5f));
+                    Vector3 impact = blocker != null
+                        ? blocker.transform.position + Vector3.up * _height
+                        : (grid.GetTile(impactCoord) is Tile impactTile
+                            ? grid.StandPosition(impactTile) + Vector3.up * _height
+                            : endPoint);
+                    _impactPts.Add(Vector3.Lerp(endPoint, impact, 0.5f));
                 }
             }
 
@@ -138,28 +138,28 @@ namespace Phalanx.Combat
             _holder = new GameObject("~ForcedMovePreview") { hideFlags = HideFlags.HideAndDontSave };
 
             // GHOSTS
-            foreach (var SPEC in _ghostSpecs)
+            foreach (var spec in _ghostSpecs)
             {
-                var GHOST_GO = MakeGhost(SPEC.Unit);
-                if (GHOST_GO == null) continue;
-                var ANIM = GHOST_GO.GetComponentInChildren<Animator>();
-                if (ANIM != null) ANIM.applyRootMotion = false;
+                var ghostGo = MakeGhost(spec.Unit);
+                if (ghostGo == null) continue;
+                var anim = ghostGo.GetComponentInChildren<Animator>();
+                if (anim != null) anim.applyRootMotion = false;
                 _ghosts.Add(new Ghost
                 {
-                    Root = GHOST_GO.transform,
-                    Anim = ANIM,
-                    HasDown = ANIM != null && HasParam(ANIM, IsDownId),
-                    A = SPEC.A, B = SPEC.B,
-                    Face = SPEC.Face
+                    Root = ghostGo.transform,
+                    Anim = anim,
+                    HasDown = anim != null && HasParam(anim, IsDownId),
+                    A = spec.A, B = spec.B,
+                    Face = spec.Face
                 });
             }
 
             // IMPACTS
-            foreach (var P in _impactPts)
+            foreach (var point in _impactPts)
             {
-                var IMPACT = MakeImpact();
-                IMPACT.position = P;
-                _impacts.Add(IMPACT);
+                var impact = MakeImpact();
+                impact.position = point;
+                _impacts.Add(impact);
             }
 
             _clock = 0f;
@@ -175,84 +175,84 @@ namespace Phalanx.Combat
 
             if (_impacts.Count > 0)
             {
-                float PULSE = _impactScale * (0.72f + 0.28f * Mathf.Sin(Time.time * 9f));
-                foreach (var I in _impacts)
-                    if (I != null) I.localScale = Vector3.one * PULSE;
+                float pulse = _impactScale * (0.72f + 0.28f * Mathf.Sin(Time.time * 9f));
+                foreach (var impact in _impacts)
+                    if (impact != null) impact.localScale = Vector3.one * pulse;
             }
         }
 
         void PlaceGhosts()
         {
             if (_ghosts.Count == 0) return;
-            float CYCLE = _travelTime + _downHold + _gap;
-            float T = Mathf.Repeat(_clock, CYCLE);
-            bool VISIBLE = T < _travelTime + _downHold;
+            float cycle = _travelTime + _downHold + _gap;
+            float t = Mathf.Repeat(_clock, cycle);
+            bool visible = t < _travelTime + _downHold;
 
-            foreach (var G in _ghosts)
+            foreach (var ghost in _ghosts)
             {
-                if (G.Root == null) continue;
-                if (G.Root.gameObject.activeSelf != VISIBLE) G.Root.gameObject.SetActive(VISIBLE);
-                if (!VISIBLE) continue;
+                if (ghost.Root == null) continue;
+                if (ghost.Root.gameObject.activeSelf != visible) ghost.Root.gameObject.SetActive(visible);
+                if (!visible) continue;
 
-                if (T < _travelTime)
+                if (t < _travelTime)
                 {
-                    float S = Mathf.SmoothStep(0f, 1f, T / Mathf.Max(0.001f, _travelTime));
-                    G.Root.position = Vector3.Lerp(G.A, G.B, S);
-                    if (G.Anim != null && G.HasDown) G.Anim.SetBool(IsDownId, false);
+                    float s = Mathf.SmoothStep(0f, 1f, t / Mathf.Max(0.001f, _travelTime));
+                    ghost.Root.position = Vector3.Lerp(ghost.A, ghost.B, s);
+                    if (ghost.Anim != null && ghost.HasDown) ghost.Anim.SetBool(IsDownId, false);
                 }
                 else
                 {
-                    G.Root.position = G.B;
-                    if (G.Anim != null && G.HasDown) G.Anim.SetBool(IsDownId, true);
+                    ghost.Root.position = ghost.B;
+                    if (ghost.Anim != null && ghost.HasDown) ghost.Anim.SetBool(IsDownId, true);
                 }
-                G.Root.rotation = G.Face;
+                ghost.Root.rotation = ghost.Face;
             }
         }
 
-        GameObject MakeGhost(Unit U)
+        GameObject MakeGhost(Unit unit)
         {
-            if (U == null) return null;
-            GameObject VIS = null;
-            var ANIM = U.GetComponentInChildren<Animator>();
-            if (ANIM != null) VIS = ANIM.gameObject;
+            if (unit == null) return null;
+            GameObject visual = null;
+            var anim = unit.GetComponentInChildren<Animator>();
+            if (anim != null) visual = anim.gameObject;
             else
             {
-                var RENDERER = U.GetComponentInChildren<Renderer>();
-                if (RENDERER != null) VIS = RENDERER.gameObject;
+                var renderer = unit.GetComponentInChildren<Renderer>();
+                if (renderer != null) visual = renderer.gameObject;
             }
-            if (VIS == null) return null;
+            if (visual == null) return null;
 
-            var CLONE = Object.Instantiate(VIS);
-            CLONE.name = "~ghost";
-            CLONE.transform.SetParent(_holder.transform, false);
-            CLONE.transform.localScale = VIS.transform.lossyScale;
+            var clone = Object.Instantiate(visual);
+            clone.name = "~ghost";
+            clone.transform.SetParent(_holder.transform, false);
+            clone.transform.localScale = visual.transform.lossyScale;
 
-            foreach (var B in CLONE.GetComponentsInChildren<MonoBehaviour>(true)) Destroy(B);
-            foreach (var COL in CLONE.GetComponentsInChildren<Collider>(true)) Destroy(COL);
-            foreach (var RB in CLONE.GetComponentsInChildren<Rigidbody>(true)) Destroy(RB);
+            foreach (var behaviour in clone.GetComponentsInChildren<MonoBehaviour>(true)) Destroy(behaviour);
+            foreach (var col in clone.GetComponentsInChildren<Collider>(true)) Destroy(col);
+            foreach (var rb in clone.GetComponentsInChildren<Rigidbody>(true)) Destroy(rb);
 
-            ApplyGhostMaterial(CLONE);
-            return CLONE;
+            ApplyGhostMaterial(clone);
+            return clone;
         }
 
         void ApplyGhostMaterial(GameObject clone)
         {
             EnsureGhostMat();
-            foreach (var R in clone.GetComponentsInChildren<Renderer>(true))
+            foreach (var r in clone.GetComponentsInChildren<Renderer>(true))
             {
-                var MATS = new Material[Mathf.Max(1, R.sharedMaterials.Length)];
-                for (int I = 0; I < MATS.Length; I++) MATS[I] = _ghostMat;
-                R.sharedMaterials = MATS;
-                R.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-                R.receiveShadows = false;
+                var mats = new Material[Mathf.Max(1, r.sharedMaterials.Length)];
+                for (int i = 0; i < mats.Length; i++) mats[i] = _ghostMat;
+                r.sharedMaterials = mats;
+                r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+                r.receiveShadows = false;
             }
         }
 
         void EnsureGhostMat()
         {
             if (_ghostMat != null) return;
-            var SHADER = Shader.Find("Universal Render Pipeline/Lit");
-            _ghostMat = new Material(SHADER) { hideFlags = HideFlags.HideAndDontSave };
+            var shader = Shader.Find("Universal Render Pipeline/Lit");
+            _ghostMat = new Material(shader) { hideFlags = HideFlags.HideAndDontSave };
 
             // Surface=Transparent
             _ghostMat.SetFloat("_Surface", 1f);
@@ -272,21 +272,21 @@ namespace Phalanx.Combat
 
         Transform MakeImpact()
         {
-            var GO = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-            GO.transform.SetParent(_holder.transform);
-            foreach (var COL in GO.GetComponentsInChildren<Collider>()) Destroy(COL);
+            var go = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+            go.transform.SetParent(_holder.transform);
+            foreach (var col in go.GetComponentsInChildren<Collider>()) Destroy(col);
 
-            var MPB = new MaterialPropertyBlock();
-            MPB.SetColor(BaseColorId, _impactTint);
-            MPB.SetColor(EmissionColorId, _impactTint);
-            foreach (var R in GO.GetComponentsInChildren<Renderer>()) R.SetPropertyBlock(MPB);
+            var mpb = new MaterialPropertyBlock();
+            mpb.SetColor(BaseColorId, _impactTint);
+            mpb.SetColor(EmissionColorId, _impactTint);
+            foreach (var r in go.GetComponentsInChildren<Renderer>()) r.SetPropertyBlock(mpb);
 
-            return GO.transform;
+            return go.transform;
         }
 
-        static bool HasParam(Animator A, int HASH)
+        static bool HasParam(Animator animator, int hash)
         {
-            foreach (var P in A.parameters) if (P.nameHash == HASH) return true;
+            foreach (var p in animator.parameters) if (p.nameHash == hash) return true;
             return false;
         }
 
