@@ -8,26 +8,26 @@ namespace Phalanx.Combat
     /// <summary>
     /// Heuristic AI brain for a unit.
     ///
-    /// Runs entirely on existing primitives — {@link ActionSystem.ComputeReachable} for movement, {@link ActionSystem.ComputeDamage} /
-    /// {@link ActionSystem.PredictSelfDamage} to score targets, {@link ActionSystem.ComputeEffectiveCost} for stamina — so it weighs
+    /// Runs entirely on existing primitives — <see cref="ActionSystem.ComputeReachable"/> for movement, <see cref="ActionSystem.ComputeDamage"/> /
+    /// <see cref="ActionSystem.PredictSelfDamage"/> to score targets, <see cref="ActionSystem.ComputeEffectiveCost"/> for stamina — so it weighs
     /// resists, absorbs, reflects and fall damage the same way the action itself does.
     ///
     /// Decision each turn:
     ///   0. (timid): flee the nearest enemy, never attack.
-    ///   1. (support, when {@link HealThreshold} &gt; 0): mend the most wounded ally (self included) with a heal, or — for a
-    ///      critical undead patient past {@link DireThreshold} — a self-draining strike. If none is in range, step toward it.
+    ///   1. (support, when <see cref="HealThreshold"/> &gt; 0): mend the most wounded ally (self included) with a heal, or — for a
+    ///      critical undead patient past <see cref="DireThreshold"/> — a self-draining strike. If none is in range, step toward it.
     ///   2. engage: strike the nearest enemy (a living one, else a downed one to finish off) with the damaging ability of the
-    ///      best expected damage net of {@code SelfPreservation}-weighted self-harm; failing that, apply a debuff. If nothing's
+    ///      best expected damage net of <see cref="SelfPreservation"/>-weighted self-harm; failing that, apply a debuff. If nothing's
     ///      in reach, step toward them.
     /// A unit that can do neither just ends its turn.
     /// </summary>
     public class UnitBehavior : MonoBehaviour
     {
-        /// <summary>How heavily each point of a candidate step's fall damage weighs on its score, per {@link SelfPreservation} level.
+        /// <summary>How heavily each point of a candidate step's fall damage weighs on its score, per <see cref="SelfPreservation"/> level.
         /// A landing whose fall would drop the unit to 0 HP is never picked at all.</summary>
         private const float FallWeightPerLevel = 0.1f;
         /// <summary>How heavily each point of a candidate strike's predicted self-damage weighs against the damage it deals, per
-        /// {@link SelfPreservation} level.</summary>
+        /// <see cref="SelfPreservation"/> level.</summary>
         private const float SelfHarmPerLevel = 0.3f;
 
         [Header("Tuning — set by the BehaviorSO at spawn")]
@@ -90,7 +90,7 @@ namespace Phalanx.Combat
             return default(TurnDecision);
         }
 
-        /// <summary>Nearest living enemy to {@code self} (else, failing that, the nearest downed enemy — worth finishing).</summary>
+        /// <summary>Nearest living enemy to <paramref name="self"/> (else, failing that, the nearest downed enemy — worth finishing).</summary>
         protected static Unit FindNearestEnemy(Unit self, IReadOnlyList<Unit> allUnits)
         {
             Unit liveBest = null, downBest = null;
@@ -111,8 +111,8 @@ namespace Phalanx.Combat
             return liveBest ?? downBest; // the living take precedence; a downed one still gets finished
         }
 
-        /// <summary>The most wounded living unit of {@code self}'s team whose HP fraction is below {@code threshold} (i.e. worth a heal attempt), or null.
-        /// {@code includeSelf} decides whether the unit also heals itself. Dead (incl. downed) units aren't patients.</summary>
+        /// <summary>The most wounded living unit of <paramref name="self"/>'s team whose HP fraction is below <paramref name="threshold"/> (i.e. worth a heal attempt), or null.
+        /// <paramref name="includeSelf"/> decides whether the unit also heals itself. Dead (incl. downed) units aren't patients.</summary>
         protected static Unit MostWoundedAlly(Unit self, IReadOnlyList<Unit> allUnits, bool includeSelf, float threshold)
         {
             Unit best = null;
@@ -137,8 +137,8 @@ namespace Phalanx.Combat
 
         // ---------- Movement: score the reachable, safe (non-lethal-drop) landing tiles by distance to target ----------
 
-        /// <summary>The best landing tile to move toward {@code target}: the smallest footprint-to-target Manhattan distance plus the planned fall damage
-        /// weighted by {@link SelfPreservation} (so a cautious unit prefers a gentler drop, while a reckless one shrugs it off). A landing whose fall would
+        /// <summary>The best landing tile to move toward <paramref name="target"/>: the smallest footprint-to-target Manhattan distance plus the planned fall damage
+        /// weighted by <see cref="SelfPreservation"/> (so a cautious unit prefers a gentler drop, while a reckless one shrugs it off). A landing whose fall would
         /// drop this unit to 0 HP is never picked; the unit's own tile and non-standable tiles are skipped. Null when nothing qualifies.</summary>
         protected Vector2Int? ChooseMoveToward(Unit self, Unit target)
         {
@@ -161,8 +161,8 @@ namespace Phalanx.Combat
             return best;
         }
 
-        /// <summary>The other half of {@link ChooseMoveToward}: pick the safe landing tile that puts the most ground between this unit and {@code threat},
-        /// less the planned fall damage weighted by {@link SelfPreservation}. Never a drop that would kill, and only tiles farther than where it stands.
+        /// <summary>The other half of <see cref="ChooseMoveToward"/>: pick the safe landing tile that puts the most ground between this unit and <paramref name="threat"/>,
+        /// less the planned fall damage weighted by <see cref="SelfPreservation"/>. Never a drop that would kill, and only tiles farther than where it stands.
         /// Null when the unit can't get away — then it just holds its ground.</summary>
         protected Vector2Int? ChooseMoveAway(Unit self, Unit threat)
         {
@@ -199,8 +199,8 @@ namespace Phalanx.Combat
 
         // ---------- Action selection (re-evaluated after a move: it might bring something into range) ----------
 
-        /// <summary>True when {@code self} could use {@code ability} this turn at all: not reaction-only, not blocked while charging, and with stamina left
-        /// after the {@link ActionSystem.ComputeEffectiveCost} to stay at or above the unit's floor.</summary>
+        /// <summary>True when <paramref name="self"/> could use <paramref name="ability"/> this turn at all: not reaction-only, not blocked while charging, and with stamina left
+        /// after the <see cref="ActionSystem.ComputeEffectiveCost"/> to stay at or above the unit's floor.</summary>
         protected static bool CanAct(Unit self, AbilityData ability)
         {
             if (ability == null || ability.ReactionOnly) return false;
@@ -211,7 +211,7 @@ namespace Phalanx.Combat
             return res.CurrentStamina - combat.ComputeEffectiveCost(self, ability) >= res.StaminaFloor;
         }
 
-        /// <summary>The targets {@code ability}'s {@link TargetingMode} resolves to when aimed at {@code primaryTarget}, or null when it doesn't apply for that aim
+        /// <summary>The targets <paramref name="ability"/>'s <see cref="TargetingMode"/> resolves to when aimed at <paramref name="primaryTarget"/>, or null when it doesn't apply for that aim
         /// (e.g. a single-ally ability pointed at a foe).</summary>
         protected static Unit[] BuildTargets(Unit self, AbilityData ability, Unit primaryTarget)
         {
@@ -233,7 +233,7 @@ namespace Phalanx.Combat
             }
         }
 
-        /// <summary>Living units within Manhattan {@code <= radius} of {@code center}, filtered by side.</summary>
+        /// <summary>Living units within Manhattan <c>&lt;= radius</c> of <paramref name="center"/>, filtered by side.</summary>
         protected static Unit[] GatherAoELiving(Vector2Int center, int radius, Unit self, bool enemyOnly, bool allyOnly = false)
         {
             var results = new List<Unit>();
@@ -276,8 +276,8 @@ namespace Phalanx.Combat
             return results.ToArray();
         }
 
-        /// <summary>The best action to plant on {@code target} from the tile {@code fromCoord} (the unit's current grid coord, or a candidate
-        /// landing it's about to move to): offense first ({@link BestDamageAbility}), else a debuff ({@link FirstDebuff}).</summary>
+        /// <summary>The best action to plant on <paramref name="target"/> from the tile <paramref name="fromCoord"/> (the unit's current grid coord, or a candidate
+        /// landing it's about to move to): offense first (<see cref="BestDamageAbility"/>), else a debuff (<see cref="FirstDebuff"/>).</summary>
         protected (AbilityData ability, Unit[] targets)? BestOffensive(Unit self, Unit target, Vector2Int fromCoord)
         {
             // Offense first: a damaging ability worth landing wins over any debuff.
@@ -288,8 +288,8 @@ namespace Phalanx.Combat
             return FirstDebuff(self, target, fromCoord);
         }
 
-        /// <summary>The best damaging action into {@code target} from {@code fromCoord}, ranked by expected damage (effective damage × hit chance; an
-        /// area effect always lands) minus the predicted self-damage weighted by {@link SelfPreservation} — or null when none scores above zero.
+        /// <summary>The best damaging action into <paramref name="target"/> from <paramref name="fromCoord"/>, ranked by expected damage (effective damage × hit chance; an
+        /// area effect always lands) minus the predicted self-damage weighted by <see cref="SelfPreservation"/> — or null when none scores above zero.
         /// Out-of-range, trajectory-less, absorbed, immune, zero-damage and reflected strikes are skipped.</summary>
         protected (AbilityData ability, Unit[] targets)? BestDamageAbility(Unit self, Unit target, Vector2Int fromCoord)
         {
@@ -318,7 +318,7 @@ namespace Phalanx.Combat
             return (best, bestTargets);
         }
 
-        /// <summary>The first usable non-damaging, status-applying ability aimed at {@code target} from {@code fromCoord}: not reflected by the target,
+        /// <summary>The first usable non-damaging, status-applying ability aimed at <paramref name="target"/> from <paramref name="fromCoord"/>: not reflected by the target,
         /// within range, and with a trajectory.</summary>
         protected static (AbilityData ability, Unit[] targets)? FirstDebuff(Unit self, Unit target, Vector2Int fromCoord)
         {
@@ -340,9 +340,9 @@ namespace Phalanx.Combat
 
         // ---------- Support ----------
 
-        /// <summary>Pick how to mend {@code patient} from {@code selfCoord}: a fitting healing ability first, else — only when {@link DireThreshold} is set,
+        /// <summary>Pick how to mend <paramref name="patient"/> from <paramref name="selfCoord"/>: a fitting healing ability first, else — only when <see cref="DireThreshold"/> is set,
         /// the patient's race inverts healing and its HP fraction is at or below that threshold — a self-draining strike that wouldn't leave the unit below
-        /// {@link SelfSafetyFloor}.</summary>
+        /// <see cref="SelfSafetyFloor"/>.</summary>
         private (AbilityData ability, Unit[] targets)? ChooseSupport(Unit self, Unit patient, Vector2Int selfCoord)
         {
             var heal = ChooseHeal(self, patient, selfCoord);   // the cure is preferred when it fits

@@ -3,7 +3,7 @@ using UnityEngine;
 namespace Phalanx.Combat
 {
     /// <summary>
-    /// AI tuning data — the asset half of the behavior pair. {@link AddTo} puts a {@link UnitBehavior} with the same
+    /// AI tuning data — the asset half of the behavior pair. <see cref="AddTo"/> puts a <see cref="UnitBehavior"/> with the same
     /// tuning on a unit's GameObject.
     /// </summary>
     [CreateAssetMenu(menuName = "Phalanx/Behavior")]
@@ -27,7 +27,7 @@ namespace Phalanx.Combat
                + "Use for escort targets like Lord Merrow.")]
         public bool Timid = false;
 
-        /// <summary>Adds a {@link UnitBehavior} to {@code go}, copying this asset's tuning field by field.</summary>
+        /// <summary>Adds a <see cref="UnitBehavior"/> to <paramref name="go"/>, copying this asset's tuning field by field.</summary>
         public UnitBehavior AddTo(GameObject go)
         {
             var behavior = go.AddComponent<UnitBehavior>();
