@@ -246,9 +246,9 @@ namespace Phalanx.Combat
                 // Melee: if target and caster are more than 1 tile apart in height stand position, invalid
                 if (ability.Range <= 1 && grid != null)
                 {
-                    var from2 = grid.GetTile(fromCoord);
-                    var to2 = grid.GetTile(target);
-                    if (from2 != null && to2 != null && Mathf.Abs(grid.StandPosition(from2).y - grid.StandPosition(to2).y) > MeleeHeightCap)
+                    var fromTile = grid.GetTile(fromCoord);
+                    var toTile = grid.GetTile(target);
+                    if (fromTile != null && toTile != null && Mathf.Abs(grid.StandPosition(fromTile).y - grid.StandPosition(toTile).y) > MeleeHeightCap)
                         return 0; // Target is elevated too high for direct melee contact.
                 }
                 return ability.Range;
