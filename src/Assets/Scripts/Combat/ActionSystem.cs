@@ -1241,13 +1241,13 @@ namespace Phalanx.Combat
             // Hit chance by the attacker's side relative to the target's facing:
             // 85 on the faced side, 100 on the opposite side, 92 on the flanks.
             Vector2Int delta = attacker.GridCoord - target.GridCoord;
-            int octant;
+            int side;
             if (Mathf.Abs(delta.x) >= Mathf.Abs(delta.y))
-                octant = delta.x > 0 ? 1 : 3;
+                side = delta.x > 0 ? 1 : 3;
             else
-                octant = delta.y > 0 ? 0 : 2;
+                side = delta.y > 0 ? 0 : 2;
 
-            int relative = (octant - (int)target.State.Position.Facing + 4) % 4;
+            int relative = (side - (int)target.State.Position.Facing + 4) % 4;
             return relative switch { 0 => 100 - 15, 2 => 100, _ => 100 - 8 };
         }
 
