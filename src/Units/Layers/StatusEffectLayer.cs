@@ -87,7 +87,7 @@ namespace Phalanx.Units
                         return;
 
                     if (newData.So.Stacking == StatusStacking.Stack)
-                        newData.Stacks = System.Math.Min(eData.Stacks + 1, 5);
+                        newData.Stacks = System.Math.Min(eData.Stacks + 1, DataStatusEffect.MaxStacks);
                 }
             }
 
