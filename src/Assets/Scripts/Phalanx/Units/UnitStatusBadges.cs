@@ -161,7 +161,7 @@ namespace Phalanx.Units
         private string Tip(StatusEffectSO so, int turns, int stacks)
         {
             string line = so.DisplayName;
-            if (so.Id == "down") line = $"{so.DisplayName} — {Mathf.Max(0, 3 - _unit.State.Resources.RecoveryFails)} saves left";
+            if (so.Id == "down") line = $"{so.DisplayName} — {Mathf.Max(0, ResourceLayer.MaxRecoveryFails - _unit.State.Resources.RecoveryFails)} saves left";
             else if (turns > 0) line += $" — {turns} turn{(turns == 1 ? "" : "s")}";
             else if (turns < 0) line += " — permanent";
             if (stacks > 1) line += $"  ×{stacks}";
@@ -192,7 +192,7 @@ namespace Phalanx.Units
             icon.sprite = so.Icon;
             icon.color = so.Icon != null ? Color.white : new Color(1f, 1f, 1f, 0.25f);
 
-            if (so.Id == "down") CornerBadge(card, Mathf.Max(0, 3 - _unit.State.Resources.RecoveryFails).ToString(), new Vector2(_cardPx * 0.4f, _cardPx * 0.4f));
+            if (so.Id == "down") CornerBadge(card, Mathf.Max(0, ResourceLayer.MaxRecoveryFails - _unit.State.Resources.RecoveryFails).ToString(), new Vector2(_cardPx * 0.4f, _cardPx * 0.4f));
             else if (turns > 0) CornerBadge(card, turns.ToString(), new Vector2(_cardPx * 0.4f, _cardPx * 0.4f));
             if (stacks > 1) CornerBadge(card, "x" + stacks, new Vector2(-_cardPx * 0.4f, _cardPx * 0.4f));
         }
