@@ -366,7 +366,7 @@ namespace Phalanx.Units
             if (_animator == null || _baseController == null || Owner == null || Owner.State == null)
                 return;
 
-            WeaponAnimSet set = Resources.Load<WeaponAnimSet>("WeaponAnimSet");
+            WeaponAnimSet set = Resources.Load<WeaponAnimSet>(WeaponAnimSet.ResourcePath);
             if (set == null || set.DefaultAttack == null)
                 return;
 
