@@ -734,7 +734,7 @@ namespace Phalanx.Units
             // projects straight down onto the ground
             _activeRing.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
             float scale = Mathf.Max(0.0001f, transform.localScale.x);
-            float footprint = HoverIntensity * FootprintSize / scale; // ~1.4 per cell
+            float footprint = 1.4f * FootprintSize / scale; // ~1.4 per cell
             var decal = _activeRing.AddComponent<UnityEngine.Rendering.Universal.DecalProjector>();
             decal.size = new Vector3(footprint, footprint, 6f / scale);
             var grid = GridSystem.Instance;
