@@ -137,8 +137,7 @@ namespace Phalanx.Units
         {
             if (_trailMat == null)
             {
-                var sh = Shader.Find("Sprites/Default");
-                _trailMat = new Material(sh) { name = "BladeTrail" };
+                _trailMat = new Material(Shader.Find("Sprites/Default")) { name = "BladeTrail" };
             }
             return _trailMat;
         }
