@@ -33,8 +33,8 @@ namespace Phalanx.Units
         [Min(0)] public int BlockChanceBonus;        // flat add to block chance on physical hits, capped at 95
         [Min(0)] public int BlockAmountBonus;        // flat add to block amount on physical hits
 
-        [HeaderAttribute("Reflect (OnDamageTaken)")]
-        [RangeAttribute(0f, 1f)] public float ReflectFraction;      // fraction of the incoming damage sent back to the attacker
+        [Header("Reflect (OnDamageTaken)")]
+        [Range(0f, 1f)] public float ReflectFraction;      // fraction of the incoming damage sent back to the attacker
         public ElementFlags ReflectElements;                            // incoming element must be any of these (None = any element/physical)
         public bool ReflectSpellsOnly;                                  // reflect only spell damage
 
