@@ -31,13 +31,13 @@ namespace Phalanx.Units
             Defense   = new DefenseLayer(Resources, Spellbook);
             StatusEffects = new StatusEffectLayer();
 
-            Spellbook.SetLoadout(Loadout);   // the ability grid picker is always gated by this point's deck
+            Spellbook.SetLoadout(Loadout);   // the ability grid picker is always gated by this unit's deck
 
             // Ordered position → race → job → spellbook → loadout → equipment → resources → defense → passives → status.
             _layers = new IStateLayer[] { Position, Race, Job, Spellbook, Loadout, Equipment, Resources, Defense, PassiveLoadout, StatusEffects };
         }
 
-        /// <summary>The point's equipped ACTIVE abilities — equipped by ID, resolved through the spellbook. ReactionOnly abilities
+        /// <summary>The unit's equipped ACTIVE abilities — equipped by ID, resolved through the spellbook. ReactionOnly abilities
         /// are skipped here; everything else is usable on the player turn.</summary>
         public IEnumerable<AbilityData> EquippedActives()
         {

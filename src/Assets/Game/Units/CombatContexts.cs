@@ -7,7 +7,7 @@ namespace Phalanx.Units
     /// process it in order and may adjust the fields they are allowed to write.
     /// </summary>
 
-    /// <summary>"Can this point use the ability?" Memory/stamina spending is deferred until execution.
+    /// <summary>"Can this unit use the ability?" Memory/stamina spending is deferred until execution.
     /// A layer (e.g. StatusEffectLayer) sets IsSilenced to block it.</summary>
     public class AbilityUseContext
     {
