@@ -498,8 +498,8 @@ namespace Phalanx.UI
             chip.style.width = _chipSize;
             chip.style.height = _chipSize;
             chip.style.borderLeftWidth = chip.style.borderRightWidth = chip.style.borderBottomWidth = chip.style.borderTopWidth = 2;
-            var depth = new Color(0.98f, 0.78f, 0.30f); // cast amber
-            chip.style.borderLeftColor = chip.style.borderRightColor = chip.style.borderBottomColor = chip.style.borderTopColor = depth;
+            var frameColor = new Color(0.98f, 0.78f, 0.30f); // cast amber
+            chip.style.borderLeftColor = chip.style.borderRightColor = chip.style.borderBottomColor = chip.style.borderTopColor = frameColor;
             Radius(chip, 5);
             chip.style.overflow = Overflow.Hidden;
             var backdrop = new VisualElement { pickingMode = PickingMode.Ignore };
@@ -508,15 +508,15 @@ namespace Phalanx.UI
             backdrop.style.opacity = 0.45f; // dimmed, so the icon on top reads as a state change
             ApplyPortrait(backdrop, unit.Portrait);
             chip.Add(backdrop);
-            var shade = new VisualElement { pickingMode = PickingMode.Ignore };
-            shade.style.position = Position.Absolute;
-            shade.style.left = 4; shade.style.right = 4; shade.style.top = 4; shade.style.bottom = 4;
+            var icon = new VisualElement { pickingMode = PickingMode.Ignore };
+            icon.style.position = Position.Absolute;
+            icon.style.left = 4; icon.style.right = 4; icon.style.top = 4; icon.style.bottom = 4;
             if (cast.Icon != null)
             {
-                shade.style.backgroundImage = new StyleBackground(cast.Icon);
-                shade.style.backgroundSize = new BackgroundSize(BackgroundSizeType.Contain);
+                icon.style.backgroundImage = new StyleBackground(cast.Icon);
+                icon.style.backgroundSize = new BackgroundSize(BackgroundSizeType.Contain);
             }
-            chip.Add(shade);
+            chip.Add(icon);
             return chip;
         }
 
@@ -568,7 +568,7 @@ namespace Phalanx.UI
             }
             outer.Add(tint);
 
-            int copiesLeft = Mathf.Max(0, 3 - unit.State.Resources.RecoveryFails);
+            int chancesLeft = Mathf.Max(0, 3 - unit.State.Resources.RecoveryFails);
             var badge = new VisualElement { pickingMode = PickingMode.Ignore };
             badge.style.position = Position.Absolute;
             badge.style.right = 1;
@@ -576,7 +576,7 @@ namespace Phalanx.UI
             badge.style.width = 18; badge.style.height = 18;
             badge.style.backgroundColor = new Color(0.82f, 0.12f, 0.12f, 1f);
             Radius(badge, 9);
-            var count = new Label(copiesLeft.ToString()) { pickingMode = PickingMode.Ignore };
+            var count = new Label(chancesLeft.ToString()) { pickingMode = PickingMode.Ignore };
             count.style.position = Position.Absolute;
             count.style.left = count.style.right = count.style.top = count.style.bottom = 0; // fills + centers via TextAnchor
             count.style.unityTextAlign = TextAnchor.MiddleCenter;
@@ -791,10 +791,10 @@ namespace Phalanx.UI
             ctCap.text = "CT";
             ctCap.style.marginLeft = ctCap.style.marginRight = 4f;
             ctRow.Add(ctCap);
-            var cp = Gauge(new Color(0.35f, 0.70f, 0.95f));
-            c.CtFill = cp.fill;
-            cp.track.style.flexGrow = 1;
-            ctRow.Add(cp.track);
+            var ct = Gauge(new Color(0.35f, 0.70f, 0.95f));
+            c.CtFill = ct.fill;
+            ct.track.style.flexGrow = 1;
+            ctRow.Add(ct.track);
             hpBlock.Add(ctRow);
             grid.Add(hpBlock);
 
