@@ -554,7 +554,7 @@ namespace Phalanx.UI
         {
             if (!unit.IsDown) return;
             Sprite downSprite = null;
-            foreach (var se in (IEnumerable<StatusEffect>)unit.State.StatusEffects.ActiveEffects)
+            foreach (var se in unit.State.StatusEffects.ActiveEffects)
                 if (se is DataStatusEffect d && d.So != null && d.So.Id == "down") { downSprite = d.So.Icon; break; }
 
             var tint = new VisualElement { pickingMode = PickingMode.Ignore };
@@ -568,7 +568,7 @@ namespace Phalanx.UI
             }
             outer.Add(tint);
 
-            int chancesLeft = Mathf.Max(0, 3 - unit.State.Resources.RecoveryFails);
+            int chancesLeft = Mathf.Max(0, ResourceLayer.MaxRecoveryFails - unit.State.Resources.RecoveryFails);
             var badge = new VisualElement { pickingMode = PickingMode.Ignore };
             badge.style.position = Position.Absolute;
             badge.style.right = 1;
