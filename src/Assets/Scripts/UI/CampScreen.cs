@@ -241,10 +241,10 @@ namespace Phalanx.UI
             }
             MovementModeSO mvM = EquippedMovement();
             for (int k = 0; k < MovementCost(mvM) && used < total; k++, used++)
-                _memMeter.Add(MemCell(new Color(0.32f, 0.50f, 0.72f)));
+                _memMeter.Add(MemCell(MovementSwatch));
             foreach (string pid in EquippedPassiveIds())
                 for (int k = PassiveCost(GameContent.Instance?.Passive(pid)); k > 0 && used < total; k--, used++)
-                    _memMeter.Add(MemCell(new Color(0.45f, 0.62f, 0.38f)));
+                    _memMeter.Add(MemCell(PassiveSwatch));
             for (; used < total; used++)
             {
                 VisualElement free = MemCell(MemEmpty);
@@ -1635,7 +1635,7 @@ namespace Phalanx.UI
                 btnRow.style.marginTop = 6;
                 if (!selected)
                     btnRow.Add(Btn("Switch", () => { prog.CurrentClassId = jid; ShowSheet(); }));
-                Button lvl = Btn("+Lvl", () => { cp.Level = Mathf.Min(20, cp.Level + 1); ShowSheet(); });
+                Button lvl = Btn("+Lvl", () => { cp.Level = Mathf.Min(ProgressionData.MaxClassLevel, cp.Level + 1); ShowSheet(); });
                 lvl.style.marginLeft = 4;
                 btnRow.Add(lvl);
                 card.Add(btnRow);
