@@ -1109,7 +1109,7 @@ namespace Phalanx.UI
             left.style.alignItems = Align.Center;
             left.Add(Portrait(t.Faction, t.Portrait, 60f, 68f));
 
-            (int level, int mhp, int mst, int speed, StatBlock eff) eff = UnitBuilder.EffectiveStats(_sheetMember);
+            var eff = UnitBuilder.EffectiveStats(_sheetMember);
 
             VisualElement info = new VisualElement();
             info.style.flexGrow = 1f;
@@ -1127,8 +1127,8 @@ namespace Phalanx.UI
             race.style.marginBottom = 4;
             info.Add(race);
 
-            info.Add(Bar("HP", eff.mhp, eff.mhp, new Color(0.55f, 0.24f, 0.24f)));
-            info.Add(Bar("ST", eff.mst, eff.mst, new Color(0.27f, 0.42f, 0.55f)));
+            info.Add(Bar("HP", eff.hp, eff.hp, new Color(0.55f, 0.24f, 0.24f)));
+            info.Add(Bar("ST", eff.stamina, eff.stamina, new Color(0.27f, 0.42f, 0.55f)));
             left.Add(info);
 
             VisualElement statTable = StatTable(_sheetMember);
