@@ -1232,34 +1232,34 @@ namespace Phalanx.UI
             cols.style.marginTop = 6;
             _tabContent.Add(cols);
 
-            VisualElement worn1 = new VisualElement();
-            worn1.style.width = Length.Percent(46);
-            worn1.style.marginRight = 16;
-            worn1.Add(Lbl("Worn", "section"));
+            VisualElement wornColumn = new VisualElement();
+            wornColumn.style.width = Length.Percent(46);
+            wornColumn.style.marginRight = 16;
+            wornColumn.Add(Lbl("Worn", "section"));
             foreach (var rowDef in SlotRows)
             {
                 bySlot.TryGetValue(rowDef.slot, out var e);
-                worn1.Add(SlotRowView(rowDef.slot, rowDef.name, e.item, e.id));
+                wornColumn.Add(SlotRowView(rowDef.slot, rowDef.name, e.item, e.id));
             }
-            cols.Add(worn1);
+            cols.Add(wornColumn);
 
             VisualElement bag = new VisualElement();
             bag.style.flexGrow = 1f;
             bag.Add(Lbl("Inventory", "section"));
-            ScrollView lib = new ScrollView();
-            lib.style.flexGrow = 1f;
-            lib.style.marginTop = 6;
-            AutoHideScroller(lib);
+            ScrollView bagScroll = new ScrollView();
+            bagScroll.style.flexGrow = 1f;
+            bagScroll.style.marginTop = 6;
+            AutoHideScroller(bagScroll);
             PartyState p = PartyState.Instance;
             GameContent gc = GameContent.Instance;
             List<(string id, int count, EquipmentItemSO item)> owned = p != null && gc != null
                 ? p.Inventory.Select(kv => (id: kv.Key, count: kv.Value, item: gc.Item(kv.Key)))
                     .Where(t => t.item != null && t.count > 0).OrderBy(t => ItemName(t.item)).ToList()
                 : new List<(string, int, EquipmentItemSO)>();
-            foreach (var o in owned) lib.contentContainer.Add(BagRow(o.item, o.id, o.count));
+            foreach (var o in owned) bagScroll.contentContainer.Add(BagRow(o.item, o.id, o.count));
             if (owned.Count == 0)
-                lib.contentContainer.Add(Lbl("Bag is empty — win fights to find gear.", "body"));
-            bag.Add(lib);
+                bagScroll.contentContainer.Add(Lbl("Bag is empty — win fights to find gear.", "body"));
+            bag.Add(bagScroll);
             cols.Add(bag);
         }
 
@@ -1610,10 +1610,10 @@ namespace Phalanx.UI
             }
 
             // Cards go into the ScrollView's contentContainer.
-            ScrollView libScroll = new ScrollView();
-            libScroll.style.flexGrow = 1f;
-            AutoHideScroller(libScroll);
-            VisualElement grid = libScroll.contentContainer;
+            ScrollView jobScroll = new ScrollView();
+            jobScroll.style.flexGrow = 1f;
+            AutoHideScroller(jobScroll);
+            VisualElement grid = jobScroll.contentContainer;
             grid.style.flexDirection = FlexDirection.Row;
             grid.style.flexWrap = Wrap.Wrap;
             foreach (JobDataSO job in list)
@@ -1642,7 +1642,7 @@ namespace Phalanx.UI
 
                 grid.Add(card);
             }
-            _tabContent.Add(libScroll);
+            _tabContent.Add(jobScroll);
 
             Label hint = Lbl("Switch sets the unit's current class (carries into battle + save). +Lvl is a dev grant — real XP comes from acting in combat. Class levels grow class-flavored base stats once you author GrowthPerLevel on the JobDataSO (all zero today = no stat change yet).", "sub");
             hint.style.marginTop = 8;
