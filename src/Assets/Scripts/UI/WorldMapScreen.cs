@@ -198,7 +198,7 @@ namespace Phalanx.UI
                 node.style.rotate = new Rotate(new Angle(45f));   // diamond out of a square
                 SetBorder(node, Phalanx.Core.Palette.DarkBrown, 2f, 4f);
                 // 46*0.7 gives a 32px footprint; the pin keeps its 46px center anchor.
-                node.style.width = 46 * 0.7f; node.style.height = 46 * 0.7f;
+                node.style.width = NodeSize * 0.7f; node.style.height = NodeSize * 0.7f;
             }
             root.Add(node);
 
