@@ -257,8 +257,7 @@ namespace Phalanx.UI
 
             var btn = new Button { text = label };
             btn.SetEnabled(canAfford);
-            var captured = ability;
-            btn.clicked += () => EventBus.Publish(new PlayerAbilityChosenEvent(captured));
+            btn.clicked += () => EventBus.Publish(new PlayerAbilityChosenEvent(ability));
             _abilityList.Add(btn);
         }
 

@@ -1158,8 +1158,7 @@ namespace Phalanx.UI
             _tabBar.style.marginTop = 10;
             foreach (Tab t in System.Enum.GetValues(typeof(Tab)))
             {
-                Tab captured = t;
-                Button b = Btn(TabName(t), () => { _tab = captured; RenderTab(); RefreshTabBar(); });
+                Button b = Btn(TabName(t), () => { _tab = t; RenderTab(); RefreshTabBar(); });
                 b.style.marginRight = 6; // Celeste tabs press apart, no fake percent gaps
                 _tabBar.Add(b);
             }

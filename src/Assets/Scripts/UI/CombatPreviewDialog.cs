@@ -124,8 +124,7 @@ namespace Phalanx.UI
                 if (a == null || !a.UsableAsReaction || a.BuiltinReaction != ReactionChoice.None) continue;
                 int cost = ActionSystem.Instance.ComputeEffectiveCost(defender, a);
                 if (stamina < cost) continue;
-                var held = a;
-                row.Add(Choice(a.AbilityName, () => EventBus.Publish(new PlayerReactionChosenEvent(ReactionChoice.None, held)), cost));
+                row.Add(Choice(a.AbilityName, () => EventBus.Publish(new PlayerReactionChosenEvent(ReactionChoice.None, a)), cost));
             }
             row.Add(Choice("No reaction", () => EventBus.Publish(new PlayerReactionChosenEvent(ReactionChoice.None))));
         }
