@@ -241,10 +241,10 @@ namespace Phalanx.UI
             }
             MovementModeSO mvM = EquippedMovement();
             for (int k = 0; k < MovementCost(mvM) && used < total; k++, used++)
-                _memMeter.Add(MemCell(new Color(0.32f, 0.50f, 0.72f)));
+                _memMeter.Add(MemCell(MovementSwatch));
             foreach (string pid in EquippedPassiveIds())
                 for (int k = PassiveCost(GameContent.Instance?.Passive(pid)); k > 0 && used < total; k--, used++)
-                    _memMeter.Add(MemCell(new Color(0.45f, 0.62f, 0.38f)));
+                    _memMeter.Add(MemCell(PassiveSwatch));
             for (; used < total; used++)
             {
                 VisualElement free = MemCell(MemEmpty);
@@ -1109,7 +1109,7 @@ namespace Phalanx.UI
             left.style.alignItems = Align.Center;
             left.Add(Portrait(t.Faction, t.Portrait, 60f, 68f));
 
-            (int level, int mhp, int mst, int speed, StatBlock eff) eff = UnitBuilder.EffectiveStats(_sheetMember);
+            var eff = UnitBuilder.EffectiveStats(_sheetMember);
 
             VisualElement info = new VisualElement();
             info.style.flexGrow = 1f;
@@ -1127,8 +1127,8 @@ namespace Phalanx.UI
             race.style.marginBottom = 4;
             info.Add(race);
 
-            info.Add(Bar("HP", eff.mhp, eff.mhp, new Color(0.55f, 0.24f, 0.24f)));
-            info.Add(Bar("ST", eff.mst, eff.mst, new Color(0.27f, 0.42f, 0.55f)));
+            info.Add(Bar("HP", eff.hp, eff.hp, new Color(0.55f, 0.24f, 0.24f)));
+            info.Add(Bar("ST", eff.stamina, eff.stamina, new Color(0.27f, 0.42f, 0.55f)));
             left.Add(info);
 
             VisualElement statTable = StatTable(_sheetMember);
@@ -1158,8 +1158,7 @@ namespace Phalanx.UI
             _tabBar.style.marginTop = 10;
             foreach (Tab t in System.Enum.GetValues(typeof(Tab)))
             {
-                Tab captured = t;
-                Button b = Btn(TabName(t), () => { _tab = captured; RenderTab(); RefreshTabBar(); });
+                Button b = Btn(TabName(t), () => { _tab = t; RenderTab(); RefreshTabBar(); });
                 b.style.marginRight = 6; // Celeste tabs press apart, no fake percent gaps
                 _tabBar.Add(b);
             }
@@ -1232,34 +1231,34 @@ namespace Phalanx.UI
             cols.style.marginTop = 6;
             _tabContent.Add(cols);
 
-            VisualElement worn1 = new VisualElement();
-            worn1.style.width = Length.Percent(46);
-            worn1.style.marginRight = 16;
-            worn1.Add(Lbl("Worn", "section"));
+            VisualElement wornColumn = new VisualElement();
+            wornColumn.style.width = Length.Percent(46);
+            wornColumn.style.marginRight = 16;
+            wornColumn.Add(Lbl("Worn", "section"));
             foreach (var rowDef in SlotRows)
             {
                 bySlot.TryGetValue(rowDef.slot, out var e);
-                worn1.Add(SlotRowView(rowDef.slot, rowDef.name, e.item, e.id));
+                wornColumn.Add(SlotRowView(rowDef.slot, rowDef.name, e.item, e.id));
             }
-            cols.Add(worn1);
+            cols.Add(wornColumn);
 
             VisualElement bag = new VisualElement();
             bag.style.flexGrow = 1f;
             bag.Add(Lbl("Inventory", "section"));
-            ScrollView lib = new ScrollView();
-            lib.style.flexGrow = 1f;
-            lib.style.marginTop = 6;
-            AutoHideScroller(lib);
+            ScrollView bagScroll = new ScrollView();
+            bagScroll.style.flexGrow = 1f;
+            bagScroll.style.marginTop = 6;
+            AutoHideScroller(bagScroll);
             PartyState p = PartyState.Instance;
             GameContent gc = GameContent.Instance;
             List<(string id, int count, EquipmentItemSO item)> owned = p != null && gc != null
                 ? p.Inventory.Select(kv => (id: kv.Key, count: kv.Value, item: gc.Item(kv.Key)))
                     .Where(t => t.item != null && t.count > 0).OrderBy(t => ItemName(t.item)).ToList()
                 : new List<(string, int, EquipmentItemSO)>();
-            foreach (var o in owned) lib.contentContainer.Add(BagRow(o.item, o.id, o.count));
+            foreach (var o in owned) bagScroll.contentContainer.Add(BagRow(o.item, o.id, o.count));
             if (owned.Count == 0)
-                lib.contentContainer.Add(Lbl("Bag is empty — win fights to find gear.", "body"));
-            bag.Add(lib);
+                bagScroll.contentContainer.Add(Lbl("Bag is empty — win fights to find gear.", "body"));
+            bag.Add(bagScroll);
             cols.Add(bag);
         }
 
@@ -1610,10 +1609,10 @@ namespace Phalanx.UI
             }
 
             // Cards go into the ScrollView's contentContainer.
-            ScrollView libScroll = new ScrollView();
-            libScroll.style.flexGrow = 1f;
-            AutoHideScroller(libScroll);
-            VisualElement grid = libScroll.contentContainer;
+            ScrollView jobScroll = new ScrollView();
+            jobScroll.style.flexGrow = 1f;
+            AutoHideScroller(jobScroll);
+            VisualElement grid = jobScroll.contentContainer;
             grid.style.flexDirection = FlexDirection.Row;
             grid.style.flexWrap = Wrap.Wrap;
             foreach (JobDataSO job in list)
@@ -1635,14 +1634,14 @@ namespace Phalanx.UI
                 btnRow.style.marginTop = 6;
                 if (!selected)
                     btnRow.Add(Btn("Switch", () => { prog.CurrentClassId = jid; ShowSheet(); }));
-                Button lvl = Btn("+Lvl", () => { cp.Level = Mathf.Min(20, cp.Level + 1); ShowSheet(); });
+                Button lvl = Btn("+Lvl", () => { cp.Level = Mathf.Min(ProgressionData.MaxClassLevel, cp.Level + 1); ShowSheet(); });
                 lvl.style.marginLeft = 4;
                 btnRow.Add(lvl);
                 card.Add(btnRow);
 
                 grid.Add(card);
             }
-            _tabContent.Add(libScroll);
+            _tabContent.Add(jobScroll);
 
             Label hint = Lbl("Switch sets the unit's current class (carries into battle + save). +Lvl is a dev grant — real XP comes from acting in combat. Class levels grow class-flavored base stats once you author GrowthPerLevel on the JobDataSO (all zero today = no stat change yet).", "sub");
             hint.style.marginTop = 8;
