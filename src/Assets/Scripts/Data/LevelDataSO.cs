@@ -85,7 +85,7 @@ namespace Phalanx.Data
             Tiles = fresh;
         }
 
-        /// <summary>Enumerates the deployment-zone tiles (Content.IsDeploymentZone) for the pre-battle roster (C2). Empty when the level hasn't been sculpted, or has no deployment-zone tiles.</summary>
+        /// <summary>Enumerates the deployment-zone tiles (Content.IsDeploymentZone) for the pre-battle roster. Empty when the level hasn't been sculpted, or has no deployment-zone tiles.</summary>
         public System.Collections.Generic.IEnumerable<Vector2Int> DeploymentTiles()
         {
             if (!HasSculptedTiles) yield break;

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace Phalanx.Data
 {
     /// <summary>
-    /// D.8 per-level spoils: a weighted roll that may or may not produce an
+    /// Per-level spoils: a weighted roll that may or may not produce an
     /// item. Weights are small integers — readable in the inspector.
     /// </summary>
     [CreateAssetMenu(menuName = "Phalanx/LootTable")]

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace Phalanx.Data
 {
     /// <summary>
-    /// The war's map (v2): a branching node graph — combat levels and town
+    /// The war's map: a branching node graph — combat levels and town
     /// interiors — the player navigates between. Built as DATA so a level
     /// editor can emit it.
     /// </summary>

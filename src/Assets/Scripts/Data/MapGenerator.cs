@@ -5,7 +5,7 @@ using UnityEngine;
 namespace Phalanx.Data
 {
     /// <summary>
-    /// D.3: a FEW stiff, hand-tuned biomes rather than a high-variety generator.
+    /// A FEW stiff, hand-tuned biomes rather than a high-variety generator.
     /// Each biome is a distinct pure function assembled from the shared
     /// LevelTile vocabulary (ground material + travel content + height), so a
     /// battle's terrain IS its chosen ground type — visual and mechanical at
