@@ -77,7 +77,7 @@ public class CombatBootstrap : MonoBehaviour
                                          && u.Template.Faction == Faction.Player
                                          && u.Template.Behavior == null));
 
-            // Random encounter (#117): a revisit of a cleared level rolls its
+            // Random encounter: a revisit of a cleared level rolls its
             // mob pool over the level's free tiles instead of the static
             // enemies. First visits keep the designed set.
             var table = level.RandomEncounters;
@@ -165,7 +165,7 @@ public class CombatBootstrap : MonoBehaviour
 
     /// <summary>Spawn one roster <see cref="PartyMember"/> on the battlefield,
     /// granting class and job-level abilities.
-    /// <paramref name="facing"/> restores the player's placed heading (#96);
+    /// <paramref name="facing"/> restores the player's placed heading;
     /// null keeps the default for scripted spawns.</summary>
     private Unit SpawnMember(PartyMember member, Vector2Int coord, Facing? facing = null)
     {
@@ -201,7 +201,7 @@ public class CombatBootstrap : MonoBehaviour
             hpMod += it.HPModifier;
             staminaMod += it.StaminaModifier;
             speedMod += it.SpeedModifier;
-            equipStats += it.StatModifiers;        // additively with stats/race (#98)
+            equipStats += it.StatModifiers;        // additively with stats/race
             equipRes |= it.Resistances; equipWeak |= it.Weaknesses;
             equipAbs |= it.Absorptions; equipImm |= it.Immunities;
         }
@@ -271,7 +271,7 @@ public class CombatBootstrap : MonoBehaviour
         // never grants an uncastable row.
         //
         // An explicit loadout is authoritative: the learn loops above skip
-        // auto-equipping for this unit (#122).
+        // auto-equipping for this unit.
         if (hasLoadout)
         {
             foreach (var key in member.Loadout.Actives)
@@ -311,7 +311,7 @@ public class CombatBootstrap : MonoBehaviour
 
         unit.Portrait = template.Portrait;
 
-        // Restore the placed heading (#96).
+        // Restore the placed heading.
         if (facing.HasValue) unit.SetFacing(facing.Value);
 
         ProgressionTracker.Register(unit, member);
