@@ -53,7 +53,7 @@ namespace Phalanx.Party {
 
             var race = EffectiveRace(m);
             var job = EffectiveJob(m);
-            var growth = ClassGrowth(m, out int g_hp, out int g_sta, out int g_spd);
+            var growth = ClassGrowth(m, out int grownHp, out int grownSta, out int grownSpd);
             var equip = EffectiveEquipment(m);
             int jobLv = m.Progression != null
                 ? System.Math.Max(1, m.Progression.LevelOf(Phalanx.Data.GameContent.JobKey(job))) : 1;
@@ -67,11 +67,11 @@ namespace Phalanx.Party {
             }
 
             int hpTotal = t.BaseHP + (race != null ? race.HPModifier : 0)
-                                   + (job != null ? job.HPModifier : 0) + g_hp + hp;
+                                   + (job != null ? job.HPModifier : 0) + grownHp + hp;
             int staTotal = t.BaseStamina + (race != null ? race.StaminaModifier : 0)
-                                         + (job != null ? job.StaminaModifier : 0) + g_sta + sta;
+                                         + (job != null ? job.StaminaModifier : 0) + grownSta + sta;
             int spdTotal = t.BaseSpeed + (race != null ? race.SpeedModifier : 0)
-                                       + (job != null ? job.SpeedModifier : 0) + g_spd + spd;
+                                       + (job != null ? job.SpeedModifier : 0) + grownSpd + spd;
             var total = t.BaseStats
                     + (race != null ? race.StatModifiers : new Phalanx.Units.StatBlock())
                     + (job != null ? job.StatModifiers : new Phalanx.Units.StatBlock())
