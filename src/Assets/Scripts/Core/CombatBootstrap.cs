@@ -68,14 +68,14 @@ public class CombatBootstrap : MonoBehaviour
 
             // Player-faction spawns with a behavior are spawned as-is; those
             // without one are placement slots for party members from PartyState.
-            var playerSpawns = System.Linq.Enumerable.ToList(System.Linq.Enumerable
-                .Where(level.Units, u => u.Template != null
-                                         && u.Template.Faction == Faction.Player
-                                         && u.Template.Behavior != null));
-            var rolePlaced = System.Linq.Enumerable.ToList(System.Linq.Enumerable
-                .Where(level.Units, u => u.Template != null
-                                         && u.Template.Faction == Faction.Player
-                                         && u.Template.Behavior == null));
+            var playerSpawns = level.Units
+                .Where(u => u.Template != null
+                            && u.Template.Faction == Faction.Player
+                            && u.Template.Behavior != null).ToList();
+            var rolePlaced = level.Units
+                .Where(u => u.Template != null
+                            && u.Template.Faction == Faction.Player
+                            && u.Template.Behavior == null).ToList();
 
             // Random encounter: a revisit of a cleared level rolls its
             // mob pool over the level's free tiles instead of the static
